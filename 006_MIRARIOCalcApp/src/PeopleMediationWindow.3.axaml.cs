@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+
+namespace MIRARIO.Calc.App;
+
+/// <summary>
+/// Форма задачи индивидуального посредничества.
+/// </summary>
+public partial class PeopleMediationWindow : Window
+{
+}

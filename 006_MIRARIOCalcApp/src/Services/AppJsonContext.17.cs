@@ -1,0 +1,52 @@
+using System.Text.Json.Serialization;
+using MIRARIO.Calc.App.Features.Documents;
+using MIRARIO.Calc.App.Licensing;
+using MIRARIO.Calc.App.Services.Print;
+using MIRARIO.Calc.App.Services.Styles;
+using MIRARIO.Calc.App.Services.Update;
+using MIRARIO.Calc.App.ViewModels;
+using MIRARIO.Calc.Contracts.Update;
+
+namespace MIRARIO.Calc.App.Services;
+
+// These options apply to every type listed below, including the licence and style request and
+// response bodies, so all of them are written indented and read with case-insensitive property
+// names. A new shape read or written as JSON must get its own JsonSerializable line here, or this
+// context has no generated metadata for it.
+[JsonSourceGenerationOptions(WriteIndented = true, PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(AppSettings))]
+[JsonSerializable(typeof(StatementPrintData))]
+[JsonSerializable(typeof(ResultsMarkdownPrintData))]
+[JsonSerializable(typeof(ReceiptPrintData))]
+[JsonSerializable(typeof(ApplicationPrintData))]
+[JsonSerializable(typeof(RecordPrintData))]
+[JsonSerializable(typeof(RightsNoticePrintData))]
+[JsonSerializable(typeof(MediationCaseSettings))]
+[JsonSerializable(typeof(ReceiptCaseSettings))]
+[JsonSerializable(typeof(ApplicationCaseSettings))]
+[JsonSerializable(typeof(MediationRecordCaseSettings))]
+[JsonSerializable(typeof(RightsNoticeCaseSettings))]
+[JsonSerializable(typeof(PartyCaseSettings))]
+[JsonSerializable(typeof(CaseDraftSnapshot))]
+[JsonSerializable(typeof(LicenseCachePayload))]
+[JsonSerializable(typeof(LicensePollRequest))]
+[JsonSerializable(typeof(LicensePollResponse))]
+[JsonSerializable(typeof(HeartbeatRequest))]
+[JsonSerializable(typeof(HeartbeatResponse))]
+[JsonSerializable(typeof(RegisterResponse))]
+[JsonSerializable(typeof(DocumentStyleCatalogResponse))]
+[JsonSerializable(typeof(DocumentStyleItem))]
+[JsonSerializable(typeof(StyleSyncState))]
+[JsonSerializable(typeof(UpdateBackupManifest))]
+[JsonSerializable(typeof(UpdateFileEntry))]
+[JsonSerializable(typeof(UpdateProgramEntry))]
+[JsonSerializable(typeof(UpdateDatabaseInfo))]
+[JsonSerializable(typeof(UpdateSkippedEntry))]
+[JsonSerializable(typeof(UpdatePendingPlan))]
+[JsonSerializable(typeof(UpdatePendingPaths))]
+[JsonSerializable(typeof(UpdateState))]
+[JsonSerializable(typeof(AppUpdateManifest))]
+[JsonSerializable(typeof(AppUpdateRelease))]
+internal sealed partial class AppJsonContext : JsonSerializerContext
+{
+}

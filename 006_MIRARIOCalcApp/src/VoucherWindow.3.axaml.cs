@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace MIRARIO.Calc.App;
+
+public partial class VoucherWindow : Window
+{
+}
