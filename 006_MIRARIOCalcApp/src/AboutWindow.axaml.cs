@@ -11,6 +11,14 @@ public partial class AboutWindow : Window
 {
     private const string OwnerName = "知广科技 Elvito";
 
+    public AboutWindow()
+    {
+        InitializeComponent();
+        KeyDown += OnWindowKeyDown;
+        Opened += OnWindowOpened;
+        CopyrightText.Text = $"© {DateTime.Now.Year} {OwnerName}";
+    }
+
     public void SetVersion(string version)
         => VersionText.Text = $"版本 {version} · {OwnerName}";
 

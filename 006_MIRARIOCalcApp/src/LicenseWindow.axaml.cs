@@ -45,7 +45,7 @@ namespace MIRARIO.Calc.App
         {
         }
 
-        public LicenseWindow(string serverBaseUrl)
+        public LicenseWindow(string serverBaseUrl, bool promoteTrial = false)
         {
             InitializeComponent();
             _service = LicenseService.Instance;
@@ -77,6 +77,12 @@ namespace MIRARIO.Calc.App
             else
             {
                 _ = _service.TryHeartbeatAsync();
+            }
+
+            // Opened from the trial offer: the QR is the way to claim the free trial.
+            if (promoteTrial)
+            {
+                QrHint.Text = "免费领取试用：手机扫码进入小程序领取，领取后会自动激活，不需手动输入授权码。";
             }
         }
 
@@ -403,10 +409,10 @@ namespace MIRARIO.Calc.App
             var state = _service.Refresh();
 
             StatusText.Text = state.StatusText;
-            // Active is green, Inactive is neutral, and every other status is red.
+            // Active is green, NotActivated is neutral, and every other status is red.
             StatusText.Foreground = state.Status == LicenseStatus.Active
                 ? SuccessBrush
-                : state.Status == LicenseStatus.Inactive ? NeutralBrush : ErrorBrush;
+                : state.Status == LicenseStatus.NotActivated ? NeutralBrush : ErrorBrush;
             StatusSub.Text = state.Detail;
 
             MachineCodeText.Text = _service.Hardware.DisplayCode;

@@ -22,5 +22,11 @@ namespace MIRARIO.Calc.App
         public string BadgeText => Ok ? "✓" : "!";
         public string BadgeBackground => Ok ? "#DCFCE7" : "#FEF3C7";
         public string BadgeForeground => Ok ? "#15803D" : "#B45309";
+
+        // ResultsWindow.axaml binds these names.
+        public string Mark => BadgeText;
+        public string MarkBackground => BadgeBackground;
+        public string MarkForeground => BadgeForeground;
+        public string Detail => Hint;
     }
 }

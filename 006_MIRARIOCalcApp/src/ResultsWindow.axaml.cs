@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using MIRARIO.Calc.App.Features.Documents;
@@ -753,8 +754,8 @@ public partial class ResultsWindow : Window
             var result = await WinCasePublishService.PublishAsync(
                 LicenseService.Instance.Hardware.MachineCode,
                 caseId,
-                caseVersion: 1,
-                body: content,
+                caseType: 1,
+                content: content,
                 jqxType: WinCasePublishService.JqxTypeOf(settings.UseCurrentStandard));
 
             if (!result.Ok)
