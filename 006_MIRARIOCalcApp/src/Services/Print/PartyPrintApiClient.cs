@@ -111,7 +111,7 @@ public sealed class PartyPrintApiClient
         string mchid,
         string clientId,
         string version,
-        string? title,
+        string? title = null,
         CancellationToken ct = default)
     {
         var body = new PartyPrintPosterRequest

@@ -322,8 +322,8 @@ public sealed class PartyPrintWatcher : IDisposable
             }
             catch (MIRARIO.Printing.PrintStationException ex)
             {
-                await ReportFailedAsync(fileId, mchid, $"打印站拒绍了任务：{ex.Message}");
-                SetLinkState(PartyPrintLinkState.Failed($"打印站拒绍：{ex.Message}"));
+                await ReportFailedAsync(fileId, mchid, $"打印站拒绝了任务：{ex.Message}");
+                SetLinkState(PartyPrintLinkState.Failed($"打印站拒绝：{ex.Message}"));
                 return false;
             }
 
@@ -385,7 +385,7 @@ public sealed class PartyPrintWatcher : IDisposable
 
     private async Task ReportDoneAsync(string fileId, string mchid)
     {
-        await _api.ReportResultAsync(fileId, mchid, success: true, error: null);
+        await _api.ReportResultAsync(fileId, mchid, ok: true, error: null);
     }
 
     /// <summary>回写失败结果。回写本身出错也不向上抛，避免中断下一条任务。</summary>
@@ -393,7 +393,7 @@ public sealed class PartyPrintWatcher : IDisposable
     {
         try
         {
-            await _api.ReportResultAsync(fileId, mchid, success: false, error: error);
+            await _api.ReportResultAsync(fileId, mchid, ok: false, error: error);
             LastError = error;
         }
         catch (Exception ex)

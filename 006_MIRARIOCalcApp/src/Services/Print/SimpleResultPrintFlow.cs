@@ -127,7 +127,7 @@ public static class SimpleResultPrintFlow
         AppSettings settings,
         Action<string>? report = null,
         Action? openPrintStationSettings = null,
-        string? caseRegionCode = null)
+        string? regionCode = null)
     {
         if (!Licensing.LicenseGuard.Ensure(Licensing.LicenseCapability.Print, out var licenseMessage))
         {
@@ -142,16 +142,15 @@ public static class SimpleResultPrintFlow
             return "未配置打印站，未打印。";
         }
 
-        // caseRegionCode reaches only the preview call; the print call receives the preview
-        // response instead.
+        // The case's region code goes to both the preview and the print job.
         return await RunStationAsync(
             owner,
             settings,
             data.CaseNo,
             text => report?.Invoke(text),
             openPrintStationSettings,
-            service => service.PreviewReceiptAsync(data, false, caseRegionCode),
-            (service, preview, copies, pageRange) => service.PrintReceiptAsync(data, preview, false, copies, pageRange)).ConfigureAwait(true);
+            service => service.PreviewReceiptAsync(data, false, regionCode),
+            (service, preview, copies, pageRange) => service.PrintReceiptAsync(data, preview, false, copies, pageRange, regionCode)).ConfigureAwait(true);
     }
 
     /// <summary>
@@ -163,7 +162,7 @@ public static class SimpleResultPrintFlow
         AppSettings settings,
         Action<string>? report = null,
         Action? openPrintStationSettings = null,
-        string? caseRegionCode = null)
+        string? regionCode = null)
     {
         if (!Licensing.LicenseGuard.Ensure(Licensing.LicenseCapability.Print, out var licenseMessage))
         {
@@ -184,8 +183,8 @@ public static class SimpleResultPrintFlow
             data.CaseNo,
             text => report?.Invoke(text),
             openPrintStationSettings,
-            service => service.PreviewApplicationAsync(data, false, caseRegionCode),
-            (service, preview, copies, pageRange) => service.PrintApplicationAsync(data, preview, false, copies, pageRange)).ConfigureAwait(true);
+            service => service.PreviewApplicationAsync(data, false, regionCode),
+            (service, preview, copies, pageRange) => service.PrintApplicationAsync(data, preview, false, copies, pageRange, regionCode)).ConfigureAwait(true);
     }
 
     /// <summary>
@@ -197,7 +196,7 @@ public static class SimpleResultPrintFlow
         AppSettings settings,
         Action<string>? report = null,
         Action? openPrintStationSettings = null,
-        string? caseRegionCode = null)
+        string? regionCode = null)
     {
         if (!Licensing.LicenseGuard.Ensure(Licensing.LicenseCapability.Print, out var licenseMessage))
         {
@@ -218,8 +217,8 @@ public static class SimpleResultPrintFlow
             data.CaseNo,
             text => report?.Invoke(text),
             openPrintStationSettings,
-            service => service.PreviewRecordAsync(data, false, caseRegionCode),
-            (service, preview, copies, pageRange) => service.PrintRecordAsync(data, preview, false, copies, pageRange)).ConfigureAwait(true);
+            service => service.PreviewRecordAsync(data, false, regionCode),
+            (service, preview, copies, pageRange) => service.PrintRecordAsync(data, preview, false, copies, pageRange, regionCode)).ConfigureAwait(true);
     }
 
     /// <summary>
@@ -231,7 +230,7 @@ public static class SimpleResultPrintFlow
         AppSettings settings,
         Action<string>? report = null,
         Action? openPrintStationSettings = null,
-        string? caseRegionCode = null)
+        string? regionCode = null)
     {
         if (!Licensing.LicenseGuard.Ensure(Licensing.LicenseCapability.Print, out var licenseMessage))
         {
@@ -252,8 +251,42 @@ public static class SimpleResultPrintFlow
             data.CaseNo,
             text => report?.Invoke(text),
             openPrintStationSettings,
-            service => service.PreviewNoticeAsync(data, false, caseRegionCode),
-            (service, preview, copies, pageRange) => service.PrintNoticeAsync(data, preview, false, copies, pageRange)).ConfigureAwait(true);
+            service => service.PreviewNoticeAsync(data, false, regionCode),
+            (service, preview, copies, pageRange) => service.PrintNoticeAsync(data, preview, false, copies, pageRange, regionCode)).ConfigureAwait(true);
+    }
+
+    /// <summary>
+    /// 缴费凭证打印：先预览、再提交。
+    /// </summary>
+    public static async Task<string> PrintVoucherAsync(
+        Window owner,
+        PaymentVoucherPrintData data,
+        AppSettings settings,
+        Action<string>? report = null,
+        Action? openPrintStationSettings = null,
+        string? regionCode = null)
+    {
+        if (!Licensing.LicenseGuard.Ensure(Licensing.LicenseCapability.Print, out var licenseMessage))
+        {
+            await MessageDialog.ShowAsync(owner, "发送打印", licenseMessage);
+            return licenseMessage;
+        }
+
+        if (string.IsNullOrWhiteSpace(settings.PrintStationUrl))
+        {
+            await MessageDialog.ShowAsync(owner, "发送打印", "尚未配置打印站。\n请在「配置信息 › 打印站」中填写地址与令牌；只想在本机出纸请点「Web打印」。");
+            openPrintStationSettings?.Invoke();
+            return "未配置打印站，未打印。";
+        }
+
+        return await RunStationAsync(
+            owner,
+            settings,
+            data.CaseNo,
+            text => report?.Invoke(text),
+            openPrintStationSettings,
+            service => service.PreviewVoucherAsync(data, false, regionCode),
+            (service, preview, copies, pageRange) => service.PrintVoucherAsync(data, preview, false, copies, pageRange, regionCode)).ConfigureAwait(true);
     }
 
     /// <summary>
