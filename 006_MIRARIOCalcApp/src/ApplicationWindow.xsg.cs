@@ -6,7 +6,7 @@ namespace MIRARIO.Calc.App
 {
     public partial class ApplicationWindow : global::Avalonia.Controls.Window
     {
-        private static Control BuildTextTemplate(object? item)
+        private static Control BuildApplicantItem(object? item)
         {
             var obj = new global::Avalonia.Controls.TextBlock();
             // The path resolves against this TextBlock's DataContext, so the value must expose

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -406,7 +407,7 @@ public partial class PeopleMediationWindow : Window
         // Web 打印直接走 PrintService.TryPrint，失败时退回浏览器打开。
         try
         {
-            var path = PrintService.WriteHtml(_vm.Document.ToPrintableHtml(), "人民调解协议书-" + _vm.Document.Number);
+            var path = PrintService.WriteHtml(PeopleMediationHtml.ToPrintableHtml(_vm.Document), "人民调解协议书-" + _vm.Document.Number);
             // When direct printing fails, the file opens in the browser, and the footer shows both
             // messages one after the other.
             if (PrintService.TryPrint(path, out var message))
@@ -505,7 +506,7 @@ public partial class PeopleMediationWindow : Window
         }
 
         // 上传的是适合手机端阅读的正文形态。
-        var content = _vm.Document.ToMiniProgramHtml();
+        var content = PeopleMediationHtml.ToBodyHtml(_vm.Document);
         // Empty content ends the upload quietly, with a footer note and no dialog.
         if (content.Length == 0)
         {

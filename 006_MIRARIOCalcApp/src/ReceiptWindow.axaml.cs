@@ -10,7 +10,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using MIRARIO.Calc.App.Controls;
 using MIRARIO.Calc.App.Features.Documents;
-using MIRARIO.Calc.App.Frameworks;
 using MIRARIO.Calc.App.Licensing;
 using MIRARIO.Calc.App.Services;
 using MIRARIO.Calc.App.Services.Print;

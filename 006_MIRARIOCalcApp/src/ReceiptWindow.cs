@@ -135,7 +135,7 @@ public partial class ReceiptWindow : Window
         var conclusion = ReceiptStore.ParseConclusion(_settings.Conclusion);
         ConclAccept.IsChecked = conclusion == ReceiptConclusion.Accept;
         ConclRefuse.IsChecked = conclusion == ReceiptConclusion.Refuse;
-        ConclFailed.IsChecked = conclusion == ReceiptConclusion.NotifyFailed;
+        ConclFailed.IsChecked = conclusion == ReceiptConclusion.Failed;
         ConclusionExtra.IsVisible = conclusion != ReceiptConclusion.Accept;
         ReasonBox.Text = _settings.Reason ?? string.Empty;
         NotifyDatePicker.SelectedDate = ParseDate(_settings.NotifyDate);
@@ -237,7 +237,7 @@ public partial class ReceiptWindow : Window
         }
         if (ConclFailed.IsChecked == true)
         {
-            return ReceiptConclusion.NotifyFailed;
+            return ReceiptConclusion.Failed;
         }
         return ReceiptConclusion.Accept;
     }
@@ -246,7 +246,7 @@ public partial class ReceiptWindow : Window
     private CaseRecord BuildEffectiveRecord()
     {
         var source = _record ?? new CaseRecord(string.Empty, null, null,
-            TrafficInsuranceStandard.Standard2024, Array.Empty<CasePartyRecord>());
+            TrafficInsuranceStandard.Current, Array.Empty<CasePartyRecord>());
         var date = AccidentDatePicker?.SelectedDate;
         string accidentTime = source.AccidentTime;
         if (date is not null)
@@ -407,7 +407,7 @@ public partial class ReceiptWindow : Window
         {
             missing.Add("不予受理的原因");
         }
-        if (CurrentConclusion() == ReceiptConclusion.NotifyFailed
+        if (CurrentConclusion() == ReceiptConclusion.Failed
             && NotifyDatePicker.SelectedDate is null)
         {
             missing.Add("告知日期");

@@ -94,17 +94,18 @@ public partial class SavedMediationWindow : Window
             return;
         }
 
-        // Only these four keys have a window below. A new form needs its key added here and its
+        // Only these five keys have a window below. A new form needs its key added here and its
         // own branch; otherwise it gets the not-yet-built message.
-        if (key != "acceptanceForm" && key != "mediationApplication" && key != "mediationRecord" && key != "rightsNotice")
+        if (key != "acceptanceForm" && key != "mediationApplication" && key != "mediationRecord" && key != "rightsNotice"
+            && key != "paymentVoucher")
         {
             var templateTitle = DocumentService.CaseFileCatalog.FirstOrDefault(t => t.Key == key)?.Title ?? key;
             await MessageDialog.ShowAsync(this, "案卷文书",
-                $"「{templateTitle}」的制作界面还没落地。\n\n目前已完成受理登记表、调解申请书、调解笔录与权利义务告知书，其余文书按同一套做法逐个补齐。");
+                $"「{templateTitle}」的制作界面还没落地。\n\n目前已完成受理登记表、调解申请书、调解笔录、权利义务告知书与赔偿凭证，其余文书按同一套做法逐个补齐。");
             return;
         }
 
-        // All four forms are built from the case record. Without one, none of them can open.
+        // All five forms are built from the case record. Without one, none of them can open.
         if (_record is null)
         {
             var documentTitle = DocumentService.CaseFileCatalog.FirstOrDefault(t => t.Key == key)?.Title ?? key;
@@ -143,6 +144,15 @@ public partial class SavedMediationWindow : Window
         if (key == "rightsNotice")
         {
             var window = new RightsNoticeWindow();
+            window.Initialize(_caseId, _record);
+            await window.ShowDialog(this);
+            return;
+        }
+
+        // 赔偿凭证（没有结算结果时付款人/收款人从全部当事人里选）。
+        if (key == "paymentVoucher")
+        {
+            var window = new VoucherWindow();
             window.Initialize(_caseId, _record);
             await window.ShowDialog(this);
         }

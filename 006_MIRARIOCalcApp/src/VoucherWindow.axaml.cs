@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using MIRARIO.Calc.App.Features.Documents;
@@ -348,11 +349,11 @@ public partial class VoucherWindow : Window
         var label = EntryLabel(_current);
         if (document.Payer.Length == 0)
         {
-            return label + "付款人不为为空！";
+            return label + "付款人不能为空！";
         }
         if (document.Payee.Length == 0)
         {
-            return label + "收款人不为为空！";
+            return label + "收款人不能为空！";
         }
         if (document.AmountText.Length == 0)
         {
