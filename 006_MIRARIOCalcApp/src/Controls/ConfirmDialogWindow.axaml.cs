@@ -10,6 +10,13 @@ namespace MIRARIO.Calc.App.Controls
     /// </summary>
     public partial class ConfirmDialogWindow : Window
     {
+        public ConfirmDialogWindow()
+        {
+            InitializeComponent();
+            KeyDown += OnDialogKeyDown;
+            Opened += OnDialogOpened;
+        }
+
         public void SetContent(string title, string message, string yesText, string noText)
         {
             // Titles that are blank or longer than 12 UTF-16 characters fall back to the default

@@ -32,4 +32,14 @@ public static class MessageDialog
         // default for bool.
         return dialog.ShowDialog<bool>(owner);
     }
+
+    /// <summary>
+    /// 试用邀请对话框：领取试用 / 购买授权 / 稍后再说（关闭窗口即稍后再说）。
+    /// </summary>
+    public static Task<TrialOfferResult> TrialOfferAsync(Window owner, string title, string message, string trialText, string buyText, string laterText)
+    {
+        var dialog = new TrialOfferDialogWindow { Title = title };
+        dialog.SetContent(title, message, trialText, buyText, laterText);
+        return dialog.ShowDialog<TrialOfferResult>(owner);
+    }
 }

@@ -77,7 +77,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
     private string _statusText = string.Empty;
     private string _totalText = "-";
     private string _caseId = string.Empty;
-    private TrafficInsuranceStandard _standard = TrafficInsuranceStandard.Current2024;
+    private TrafficInsuranceStandard _standard = TrafficInsuranceStandard.Current;
     private string _searchText = string.Empty;
     private string _memoText = string.Empty;
     private readonly List<CaseSummary> _allCases = new();
@@ -91,13 +91,16 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
     public ObservableCollection<DocumentItemViewModel> DocumentItems { get; } = new();
     public ObservableCollection<CaseSummary> Cases { get; } = [];
     public ObservableCollection<PartyRow> Parties { get; } = [];
-    public IReadOnlyList<OptionItem> StandardOptions { get; } = [new((int)TrafficInsuranceStandard.Current2024, "现行 18万/1.8万/2000"), new((int)TrafficInsuranceStandard.Previous2021, "旧 11万/1万/2000")];
+    public IReadOnlyList<OptionItem> StandardOptions { get; } = [new((int)TrafficInsuranceStandard.Current, "现行 18万/1.8万/2000"), new((int)TrafficInsuranceStandard.Legacy, "旧 11万/1万/2000")];
     /// <summary>新建案件与欢迎页统一使用的交强险标准（在「其它设置」里调整）。</summary>
-    public TrafficInsuranceStandard DefaultStandard { get; set; } = TrafficInsuranceStandard.Current2024;
+    public TrafficInsuranceStandard DefaultStandard { get; set; } = TrafficInsuranceStandard.Current;
     public IReadOnlyList<int> RatioPresets { get; } = [0, 10, 20, 30, 40, 50, 60, 70, 80, 90, 100];
 
     private bool _isCalcSound = true;
     private bool _isCalcRelated = true;
+    private bool _showPeopleMediation = true;
+    private bool _showTrafficPoliceMediation;
+    private bool _showDocumentCustomization = true;
 
     public ObservableCollection<ItemRow> Items => _selectedParty?.ItemRows ?? EmptyItems;
     public ObservableCollection<CategoryRow> CategoryRows { get; }
@@ -171,7 +174,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
             StatusText = "已生成文书：" + path;
             // Work is logged only when the key matches a listed document item.
             if (item != null)
-                RecordWork(WorkLogKind.DocumentDrawn, item.Category, item.Key, item.Title);
+                RecordWork(WorkLogKind.Document, item.Category, item.Key, item.Title);
             return path;
         }
         catch (Exception ex)
@@ -563,12 +566,12 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
     /// <summary>「采用2024年8月1日交强险标准」勾选绑定。</summary>
     public bool UseCurrentStandard
     {
-        get => _standard == TrafficInsuranceStandard.Current2024;
+        get => _standard == TrafficInsuranceStandard.Current;
         set
         {
             if (value == UseCurrentStandard) return;
             SelectedStandard = StandardOptions.First(o =>
-                o.Value == (value ? (int)TrafficInsuranceStandard.Current2024 : (int)TrafficInsuranceStandard.Previous2021));
+                o.Value == (value ? (int)TrafficInsuranceStandard.Current : (int)TrafficInsuranceStandard.Legacy));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(UseCurrentStandard)));
         }
     }
@@ -616,6 +619,14 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
 
     public bool IsCalcSound { get => _isCalcSound; set => SetField(ref _isCalcSound, value); }
     public bool IsCalcRelated { get => _isCalcRelated; set => SetField(ref _isCalcRelated, value); }
+
+    /// <summary>菜单可见性（与 AppSettings 同名开关对应，由主窗口读写）。</summary>
+    public bool ShowPeopleMediation { get => _showPeopleMediation; set => SetField(ref _showPeopleMediation, value); }
+    public bool ShowTrafficPoliceMediation { get => _showTrafficPoliceMediation; set => SetField(ref _showTrafficPoliceMediation, value); }
+    public bool ShowDocumentCustomization { get => _showDocumentCustomization; set => SetField(ref _showDocumentCustomization, value); }
+
+    /// <summary>最近一次引擎计算返回的结构化数字（未算或本地草稿时为 null）。</summary>
+    public EngineCalcNumbers? LastNumbers => _lastNumbers;
 
     public bool ApplyCalculatorText(string text)
     {
@@ -1161,7 +1172,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
             var path = Path.Combine(dir, $"赔偿清单_{_caseId}.html");
             File.WriteAllText(path, html, new UTF8Encoding(true));
             StatusText = "已生成文书：" + path;
-            RecordWork(WorkLogKind.DocumentDrawn, DocumentCategory.SimpleCalculation, "simpleStatement", "交通事故损害赔偿计算清单");
+            RecordWork(WorkLogKind.Document, DocumentCategory.SimpleCalculation, "simpleStatement", "交通事故损害赔偿计算清单");
             return path;
         }
         catch (Exception ex)
@@ -1765,9 +1776,9 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
                 Parties[i].SetLossTotal(losses[i].TotalLoss);
                 Parties[i].SetCategoryTotals(
                     losses[i].LossOf(CompensationCategory.Medical),
-                    losses[i].LossOf(CompensationCategory.DeathDisability),
-                    losses[i].LossOf(CompensationCategory.ProperyLoss),
-                    losses[i].LossOf(CompensationCategory.NotInsurance));
+                    losses[i].LossOf(CompensationCategory.DisabilityDeath),
+                    losses[i].LossOf(CompensationCategory.Property),
+                    losses[i].LossOf(CompensationCategory.Excluded));
             }
             // The result is marked stale only when one exists. The flag is cleared only by a
             // successful calculation.
@@ -1854,16 +1865,16 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
             Parties[i].SetSettlement(settlement.Parties[i]);
             Parties[i].SetCategoryTotals(
                 losses[i].LossOf(CompensationCategory.Medical),
-                losses[i].LossOf(CompensationCategory.DeathDisability),
-                losses[i].LossOf(CompensationCategory.ProperyLoss),
-                losses[i].LossOf(CompensationCategory.NotInsurance));
+                losses[i].LossOf(CompensationCategory.DisabilityDeath),
+                losses[i].LossOf(CompensationCategory.Property),
+                losses[i].LossOf(CompensationCategory.Excluded));
         }
         // Rows 0–2 follow the constructor order (death/disability, medical, property) and the
         // 第一项/第二项/第三项 wording in InsuranceCategoryNote. The SetCategoryTotals arguments above use
         // a different order.
-        UpdateCategoryRow(0, result, CompensationCategory.DeathDisability);   // 第一项 死亡伤残费用
+        UpdateCategoryRow(0, result, CompensationCategory.DisabilityDeath);   // 第一项 死亡伤残费用
         UpdateCategoryRow(1, result, CompensationCategory.Medical);           // 第二项 医疗费用
-        UpdateCategoryRow(2, result, CompensationCategory.ProperyLoss);       // 第三项 财产损失
+        UpdateCategoryRow(2, result, CompensationCategory.Property);       // 第三项 财产损失
 
         TotalText = Money.Format(result.TotalPayable);
         SimpleReport = RenderSimpleReport(result, settlement, _lastNumbers);
@@ -2112,9 +2123,9 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
         {
             int catIndex = category switch
             {
-                CompensationCategory.DeathDisability => 0,
+                CompensationCategory.DisabilityDeath => 0,
                 CompensationCategory.Medical => 1,
-                CompensationCategory.ProperyLoss => 2,
+                CompensationCategory.Property => 2,
                 _ => -1
             };
             if (catIndex < 0) continue;
@@ -2255,7 +2266,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
     private void UpdateStatus()
     {
         var dirty = _dirty ? "｜未保存" : string.Empty;
-        var standardText = _standard == TrafficInsuranceStandard.Previous2021 ? "旧标准（11万/1万/2000）" : "现行标准（18万/1.8万/2000）";
+        var standardText = _standard == TrafficInsuranceStandard.Legacy ? "旧标准（11万/1万/2000）" : "现行标准（18万/1.8万/2000）";
         var idText = _isPersisted ? "案件 " + _caseId : "草稿（待生成案件ID）";
         StatusText = $"{idText}｜{Parties.Count} 方｜{standardText}{dirty}";
     }

@@ -142,12 +142,12 @@ public sealed class MediationCheckChip
         bool ok,
         string title,
         string value,
-        string hint)
+        string note)
     {
         Ok = ok;
         Title = title;
         Value = value;
-        Hint = hint;
+        Hint = note;
     }
 
     public bool Ok { get; }

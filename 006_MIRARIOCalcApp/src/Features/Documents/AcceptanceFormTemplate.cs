@@ -13,7 +13,7 @@ public sealed class AcceptanceFormTemplate : DocumentTemplateBase
 {
     public override string Key => "acceptanceForm";
     public override string Title => "受理登记表";
-    public override DocumentCategory Category => DocumentCategory.Record;
+    public override DocumentCategory Category => DocumentCategory.PeopleMediation;
     public override bool IsAvailable => true;
 
     /// <summary>

@@ -29,7 +29,7 @@ public sealed class DocumentService
         }
         // The traffic police agreement keeps its key and title here, but generating it always
         // throws NotSupportedException.
-        _registry.Register(new PendingTemplate("trafficPoliceMediation", "交警调解协议", DocumentCategory.WordPolice));
+        _registry.Register(new PendingTemplate("trafficPoliceMediation", "交警调解协议", DocumentCategory.TrafficPoliceMediation));
     }
 
     public IReadOnlyList<IDocumentTemplate> All => _registry.All;
@@ -77,7 +77,7 @@ public sealed class SimpleStatementTemplate : DocumentTemplateBase
 
     public override string Key => "simpleStatement";
     public override string Title => "交通事故损害赔偿计算清单";
-    public override DocumentCategory Category => DocumentCategory.Calculation;
+    public override DocumentCategory Category => DocumentCategory.SimpleCalculation;
     public override bool IsAvailable => true;
 
     /// <summary>

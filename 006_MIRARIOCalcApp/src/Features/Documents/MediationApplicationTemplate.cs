@@ -13,7 +13,7 @@ public sealed class MediationApplicationTemplate : DocumentTemplateBase
 {
     public override string Key => "mediationApplication";
     public override string Title => "调解申请书";
-    public override DocumentCategory Category => DocumentCategory.WordAdmin;
+    public override DocumentCategory Category => DocumentCategory.PeopleMediation;
     public override bool IsAvailable => true;
 
     /// <summary>

@@ -13,7 +13,7 @@ public sealed class MediationRecordTemplate : DocumentTemplateBase
 {
     public override string Key => "mediationRecord";
     public override string Title => "调解笔录";
-    public override DocumentCategory Category => DocumentCategory.WordAdmin;
+    public override DocumentCategory Category => DocumentCategory.PeopleMediation;
     public override bool IsAvailable => true;
 
     /// <summary>

@@ -71,17 +71,6 @@ public sealed class PartyEntry
     }
 }
 
-/// <summary>
-/// This is the shape DefaultSchema produces. PartyFieldState holds the same fields and is stored
-/// per case.
-/// </summary>
-public sealed class PartyFieldSetting
-{
-    public string Key { get; set; } = string.Empty;
-    public bool Visible { get; set; } = true;
-    public bool Required { get; set; }
-}
-
 public sealed class PartyFieldState
 {
     public string Key { get; set; } = string.Empty;

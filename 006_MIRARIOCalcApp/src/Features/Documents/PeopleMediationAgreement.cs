@@ -10,7 +10,7 @@ public sealed class PeopleMediationAgreementTemplate(
 {
     public override string Key => "peopleMediation";
     public override string Title => "人民调解协议书";
-    public override DocumentCategory Category => DocumentCategory.Agreement;
+    public override DocumentCategory Category => DocumentCategory.PeopleMediation;
     public override bool IsAvailable => true;
 
     /// <summary>

@@ -137,7 +137,7 @@ public static class ReceiptStore
         // Party overrides are read under the template id zh-receipt-form. Values saved under
         // another id do not show up here.
         return PeopleMediationReceipt.Render(new ReceiptInput(
-            Record: WithAccidentOverrides(settings, record),
+            Case: WithAccidentOverrides(settings, record),
             Number: settings.Number,
             Category: settings.Category,
             AcceptDate: settings.AcceptDate,
@@ -148,7 +148,7 @@ public static class ReceiptStore
             Reason: settings.Reason,
             NotifyDate: settings.NotifyDate,
             NotifyText: settings.NotifyText,
-            FactsText: settings.FactsText,
+            FactsOverride: settings.FactsText,
             PartyOverrides: PartyStore.RenderOverrides(party, "zh-receipt-form")));
     }
 
