@@ -129,13 +129,15 @@ public sealed class CaseRepository
                 using var insertItem = connection.CreateCommand();
                 insertItem.Transaction = tx;
                 insertItem.CommandText = """
-                    INSERT INTO case_item (case_id, party_seq, item_id, amount_cents)
-                    VALUES ($id, $seq, $item, $cents);
+                    INSERT INTO case_item (case_id, party_seq, item_id, amount_cents, formula)
+                    VALUES ($id, $seq, $item, $cents, $formula);
                     """;
                 insertItem.Parameters.AddWithValue("$id", record.CaseId);
                 insertItem.Parameters.AddWithValue("$seq", party.Seq);
                 insertItem.Parameters.AddWithValue("$item", itemId);
                 insertItem.Parameters.AddWithValue("$cents", ToCents(yuan));
+                var formula = party.FormulaOf(itemId);
+                insertItem.Parameters.AddWithValue("$formula", formula.Length == 0 ? DBNull.Value : formula);
                 insertItem.ExecuteNonQuery();
             }
         }
@@ -221,9 +223,10 @@ public sealed class CaseRepository
 
         // 赔偿项（按当事人 seq 分组）
         var itemsBySeq = new Dictionary<int, Dictionary<int, decimal>>();
+        var formulasBySeq = new Dictionary<int, Dictionary<int, string>>();
         using (var cmd = connection.CreateCommand())
         {
-            cmd.CommandText = "SELECT party_seq, item_id, amount_cents FROM case_item WHERE case_id = $id;";
+            cmd.CommandText = "SELECT party_seq, item_id, amount_cents, formula FROM case_item WHERE case_id = $id;";
             cmd.Parameters.AddWithValue("$id", caseId);
             using var reader = cmd.ExecuteReader();
             while (reader.Read())
@@ -240,6 +243,12 @@ public sealed class CaseRepository
                 }
                 // A repeated item id for the same party keeps the last value read.
                 bucket[itemId] = yuan;
+                if (!reader.IsDBNull(3))
+                {
+                    if (!formulasBySeq.TryGetValue(seq, out var formulas))
+                        formulasBySeq[seq] = formulas = new Dictionary<int, string>();
+                    formulas[itemId] = reader.GetString(3);
+                }
             }
         }
 
@@ -264,7 +273,8 @@ public sealed class CaseRepository
                 Age: p.Age,
                 Agent: p.Agent,
                 Other: p.Other,
-                RatioSelfOnly: p.RatioSelfOnly))
+                RatioSelfOnly: p.RatioSelfOnly,
+                Formulas: formulasBySeq.TryGetValue(p.Seq, out var formulas) ? formulas : null))
             .ToArray();
 
         return new CaseRecord(

@@ -10,7 +10,7 @@ namespace MIRARIO.Calc.Data;
 public enum WorkLogKind
 {
     Calculation,
-    Document
+    DocumentDrawn
 }
 
 /// <summary>
@@ -85,7 +85,7 @@ public sealed class WorkLogRepository
     /// 记一笔。CaseId 为空时不记，避免日志里出现对不上案件的孤儿记录。
     /// </summary>
     /// <param name="category"><see cref="WorkLogKind.Calculation"/> 不填（记作空串）；
-    /// <see cref="WorkLogKind.Document"/> 按文书类别填。</param>
+    /// <see cref="WorkLogKind.DocumentDrawn"/> 按文书类别填。</param>
     public void Record(
         string caseId,
         WorkLogKind kind,
@@ -133,7 +133,7 @@ public sealed class WorkLogRepository
         command.Parameters.AddWithValue("$title", (object?)title ?? DBNull.Value);
         // Times are stored as local wall-clock text without offset, so entries written across a
         // clock or zone change do not compare correctly.
-        command.Parameters.AddWithValue("$time", (occurredAt ?? DateTime.Now).ToString(DateFormat));
+        command.Parameters.AddWithValue("$time", (occurredAt ?? DateTime.Now).ToString(DateFormat, CultureInfo.InvariantCulture));
         command.ExecuteNonQuery();
     }
 
@@ -165,8 +165,8 @@ public sealed class WorkLogRepository
             """;
         // Bounds are formatted with the same DateFormat as stored rows, so string comparison
         // matches time order; a stored time in any other layout falls outside this comparison.
-        command.Parameters.AddWithValue("$from", fromInclusive.ToString(DateFormat));
-        command.Parameters.AddWithValue("$to", toExclusive.ToString(DateFormat));
+        command.Parameters.AddWithValue("$from", fromInclusive.ToString(DateFormat, CultureInfo.InvariantCulture));
+        command.Parameters.AddWithValue("$to", toExclusive.ToString(DateFormat, CultureInfo.InvariantCulture));
 
         using var reader = command.ExecuteReader();
         // An aggregate query always returns one row, so this branch is a guard only; on an empty
@@ -198,8 +198,8 @@ public sealed class WorkLogRepository
                     GROUP BY ci.case_id
                 ) t;
                 """;
-            amountCommand.Parameters.AddWithValue("$from", fromInclusive.ToString(DateFormat));
-            amountCommand.Parameters.AddWithValue("$to", toExclusive.ToString(DateFormat));
+            amountCommand.Parameters.AddWithValue("$from", fromInclusive.ToString(DateFormat, CultureInfo.InvariantCulture));
+            amountCommand.Parameters.AddWithValue("$to", toExclusive.ToString(DateFormat, CultureInfo.InvariantCulture));
             // The sum comes back as an integer count of cents and is turned into yuan by dividing
             // by 100m, so 123456 cents becomes 1234.56 with no rounding from binary floating
             // point.

@@ -59,9 +59,9 @@ public static class ZgEngineCalc
         }
 
         var json = EngineCalcRequest.ToMetadataJson(record);
-        // The Tpd standard uses the service's default constructor, and every other standard passes
+        // The Legacy standard uses the service's default constructor, and every other standard passes
         // "v2". Changing this condition changes which service variant computes the figures.
-        var svc = record.Standard != TrafficInsuranceStandard.Tpd
+        var svc = record.Standard != TrafficInsuranceStandard.Legacy
             ? new CalcService("v2")
             : new CalcService();
         // The insurance and settlement mappings both read this same converted numbers object, and

@@ -51,19 +51,19 @@ public static class PeopleMediationRecord
         var parties = record.Parties.OrderBy(p => p.Seq).ToArray();
 
         return new PeopleMediationRecordDocument(
-            Title: DefaultTitle,
-            Time: FormatRecordTime(input.Time),
-            Place: (input.Place ?? string.Empty).Trim(),
-            Mediator: (input.Mediator ?? string.Empty).Trim(),
-            Recorder: (input.Recorder ?? string.Empty).Trim(),
-            PartyLines: BuildPartyLines(record, input.PartyOverrides),
-            Body: string.IsNullOrWhiteSpace(input.BodyOverride)
+            title: DefaultTitle,
+            time: FormatRecordTime(input.Time),
+            place: (input.Place ?? string.Empty).Trim(),
+            mediator: (input.Mediator ?? string.Empty).Trim(),
+            recorder: (input.Recorder ?? string.Empty).Trim(),
+            parties: BuildPartyLines(record, input.PartyOverrides),
+            body: string.IsNullOrWhiteSpace(input.BodyOverride)
                 ? BuildBodyText(record)
                 : NormalizeOverride(input.BodyOverride!),
-            ConfirmLine: DefaultConfirmLine,
-            SignIntro: DefaultSignIntro,
-            SignatureBlock: BuildSignatureBlock(parties.Length),
-            WitnessLine: DefaultWitnessLine
+            confirmLine: DefaultConfirmLine,
+            signIntro: DefaultSignIntro,
+            signatureBlock: BuildSignatureBlock(parties.Length),
+            witnessLine: DefaultWitnessLine
         );
     }
 

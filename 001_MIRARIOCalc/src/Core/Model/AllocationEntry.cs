@@ -14,4 +14,7 @@ public sealed partial record AllocationEntry(
     /// <summary>创建带金额的副本</summary>
     public AllocationEntry WithAmount(decimal? amount) =>
         this with { Amount = amount };
+
+    /// <summary>有金额的条目为有效条目。</summary>
+    public bool IsValid => Amount.HasValue;
 }

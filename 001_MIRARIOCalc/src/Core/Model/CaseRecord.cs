@@ -8,8 +8,8 @@ using MIRARIO.Calc.Core.Rules;
 /// <summary>一条交通事故案件的领域记录。</summary>
 public sealed record CaseRecord(
     string CaseId,
-    string AccidentTime,
-    string RegionCode,
+    string? AccidentTime,
+    string? RegionCode,
     TrafficInsuranceStandard Standard,
     IReadOnlyList<CasePartyRecord> Parties,
     string? AccidentAddress = null,
