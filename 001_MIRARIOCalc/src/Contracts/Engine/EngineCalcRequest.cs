@@ -51,8 +51,8 @@ public static class EngineCalcRequest
                 writer.WriteBoolean("isSelf", party.RatioSelfOnly);
                 // A missing injury status is sent as 1.
                 writer.WriteNumber("shqk", party.InjuryStatus ?? 1);
-                // The pcxm text and formula are always sent empty; only the numeric items carry
-                // data.
+                // The pcxm text is always sent empty; each item carries its amount and its saved
+                // formula (empty when none).
                 writer.WriteString("pcxm", string.Empty);
 
                 writer.WriteStartArray("pcxms");
@@ -70,7 +70,7 @@ public static class EngineCalcRequest
                     // The decimal is converted to double because the engine contract carries
                     // amounts as doubles.
                     writer.WriteNumber("costs", (double)item.Value);
-                    writer.WriteString("formula", string.Empty);
+                    writer.WriteString("formula", party.FormulaOf(item.Key));
                     writer.WriteEndObject();
                 }
                 writer.WriteEndArray();
