@@ -28,6 +28,7 @@ public class CoreTests
     {
         var record = TwoPartyCase();
         Assert.True(ZgEngineCalc.IsComputable(record));
+        Assert.False(ZgEngineCalc.IsComputable(record with { Parties = [record.Parties[0] with { LiabilityDegree = 6 }] }));
         var outcome = ZgEngineCalc.Calculate(record);
 
         var s = outcome.Settlement;
