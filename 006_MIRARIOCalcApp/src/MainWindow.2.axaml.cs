@@ -12,16 +12,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using MIRARIO.Calc.App.Controls;
-using MIRARIO.Calc.App.Calculations;
 using MIRARIO.Calc.App.Services;
-using MIRARIO.Calc.App.Settings;
-using MIRARIO.Calc.Rendering.Calculations;
-using MIRARIO.Calc.Rendering.Excel;
-using MIRARIO.Calc.Rendering.Export;
-using MIRARIO.Calc.Rendering.Models;
-using MIRARIO.Calc.Rendering.Print;
-using MIRARIO.Calc.Rendering.Settings;
-using MIRARIO.Calc.Rendering.Text;
 
 namespace MIRARIO.Calc.App;
 
@@ -41,7 +32,7 @@ public partial class MainWindow : Window
     /// Returns null instead of throwing when the PNG cannot be built or decoded, so callers must
     /// handle a missing image.
     /// </summary>
-    internal static Bitmap? CreateMiniProgramQrBitmap(string url)
+    internal static Bitmap? RenderQrImage(string url)
     {
         try
         {

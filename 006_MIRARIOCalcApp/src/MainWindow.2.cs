@@ -228,8 +228,8 @@ public partial class MainWindow : Window
             "· 已生成的协议书 / 赔偿清单文件保留在磁盘上（如需清理请自行删除）。\n\n" +
             (isActive ? "这是当事人模块正在操作的案件，删除后将回到新建草稿。\n\n" : string.Empty) +
             "删除后不可恢复，是否继续？",
-            confirmText: "删除",
-            cancelText: "取消");
+            yesText: "删除",
+            noText: "取消");
 
         if (!confirmed)
         {
@@ -270,8 +270,8 @@ public partial class MainWindow : Window
                 $"当事人模块正在操作：{_viewModel.CaseIdDisplay}（{_viewModel.PartyNamesHint}）。\n\n" +
                 $"继续将切换到案件 {summary.CaseId}，当前录入的核算数据会被该案件的数据覆盖。\n" +
                 "（已保存到数据库的内容不会被删除。）\n\n是否覆盖当前核算数据？",
-                confirmText: "是，覆盖",
-                cancelText: "否");
+                yesText: "是，覆盖",
+                noText: "否");
 
             if (!overwrite)
             {

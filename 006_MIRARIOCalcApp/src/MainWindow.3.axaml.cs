@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     /// then writes the log and closes the window. Exceptions are caught so the log is still written
     /// and the window still closes.
     /// </summary>
-    private async Task OnWindowOpenedSelfTest()
+    private async Task RunSelfTestCalcAsync()
     {
         var log = new System.Text.StringBuilder();
         try
@@ -148,52 +148,5 @@ public partial class MainWindow : Window
         var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zgcalc-selftest.json");
         System.IO.File.WriteAllText(path, log.ToString(), new System.Text.UTF8Encoding(false));
         CloseWithoutPrompt();
-    }
-
-    /// <summary>
-    /// The styles below target Ellipses named PART_Ring and PART_Dot, so the template must create
-    /// them under those names. Checked state only raises PART_Dot's opacity to 1.
-    /// </summary>
-    private static ControlTheme CreateRadioButtonTheme()
-    {
-        return new ControlTheme(typeof(RadioButton))
-        {
-            Setters =
-            {
-                new Setter(TemplatedControl.FontSizeProperty, 13d),
-                new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("TextSecondaryBrush")),
-                new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
-                new Setter(Layoutable.MinHeightProperty, 24d),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<RadioButton>(BuildRadioButtonTemplate)),
-            },
-            Children =
-            {
-                new Style(x => x.Nesting().Class(":pointerover").Template().OfType<Ellipse>().Name("PART_Ring"))
-                {
-                    // Hover and checked give the ring the same PrimaryBrush stroke.
-                    Setters = { new Setter(Shape.StrokeProperty, new DynamicResourceExtension("PrimaryBrush")) }
-                },
-                new Style(x => x.Nesting().Class(":pointerover"))
-                {
-                    Setters = { new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("TextPrimaryBrush")) }
-                },
-                new Style(x => x.Nesting().Class(":checked"))
-                {
-                    Setters =
-                    {
-                        new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("PrimaryBrush")),
-                        new Setter(TemplatedControl.FontWeightProperty, FontWeight.SemiBold),
-                    }
-                },
-                new Style(x => x.Nesting().Class(":checked").Template().OfType<Ellipse>().Name("PART_Ring"))
-                {
-                    Setters = { new Setter(Shape.StrokeProperty, new DynamicResourceExtension("PrimaryBrush")) }
-                },
-                new Style(x => x.Nesting().Class(":checked").Template().OfType<Ellipse>().Name("PART_Dot"))
-                {
-                    Setters = { new Setter(Avalonia.Visual.OpacityProperty, 1d) }
-                },
-            }
-        };
     }
 }

@@ -159,7 +159,7 @@ public partial class MainWindow : Window
             "购买授权",
             "稍后再说");
 
-        if (choice == Controls.TrialOfferResult.Skip)
+        if (choice == Controls.TrialOfferResult.Later)
         {
             return;
         }
@@ -505,9 +505,9 @@ public partial class MainWindow : Window
             _settings.LastCaseId = _viewModel.CurrentCaseId;
         }
 
-        // Stored as true only for Current2026; every other standard is saved as false.
+        // Stored as true only for Current; every other standard is saved as false.
         _settings.UseCurrentStandard =
-            _viewModel.DefaultStandard == TrafficInsuranceStandard.Current2026;
+            _viewModel.DefaultStandard == TrafficInsuranceStandard.Current;
         _settings.IsCalcSound = _viewModel.IsCalcSound;
         _settings.IsCalcRelated = _viewModel.IsCalcRelated;
         _settings.ShowTrafficPoliceMediation = _viewModel.ShowTrafficPoliceMediation;

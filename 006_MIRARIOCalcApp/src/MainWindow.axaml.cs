@@ -223,7 +223,7 @@ public MainWindow()
         {
             // Opened handlers run in the order they were added, so the license panel opens before
             // the self-test starts.
-            Opened += async (_, _) => await ShowLicenseWindowAsync(openUpdateAfter: false);
+            Opened += async (_, _) => await ShowLicenseWindowAsync();
         }
         if (StartupSelfTestCalc)
         {

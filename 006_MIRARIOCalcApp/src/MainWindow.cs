@@ -149,7 +149,7 @@ public partial class MainWindow
         // and 150 seconds shows 2.
         var minutes = Math.Max(1, response.RemainSeconds / 60);
         // Only the first 8 characters of the session id are shown as a hint.
-        var expire = $"会话码 {sid.Substring(0, 8)}… · {minutes} 分钟内有效 · 一码一用";
+        var expire = $"会话码 {sid[..Math.Min(8, sid.Length)]}… · {minutes} 分钟内有效 · 一码一用";
         var window = new CaseQrWindow(
             "https://party-print.example/win/calc/party-print?s=" + sid,
             expire,
@@ -300,6 +300,15 @@ public partial class MainWindow
             UpdateRowPill.Classes.Add("warn");
             UpdateRowPillText.Text = "已回滚";
             UpdateRowText.Text = "当前版本 " + current + " · 上次升级失败已自动回滚";
+            return;
+        }
+
+        // The --after-abort switch records an update that was stopped before it began.
+        if (string.Equals(state.Action, "abort", StringComparison.OrdinalIgnoreCase))
+        {
+            UpdateRowPill.Classes.Add("local");
+            UpdateRowPillText.Text = "未升级";
+            UpdateRowText.Text = $"当前版本 {current} · 上次升级未开始，已中止";
             return;
         }
 
