@@ -229,7 +229,7 @@ public sealed class AgreementPreviewView : UserControl
         line.Children.Add(rail);
         Grid.SetColumn(body, 1);
         line.Children.Add(body);
-        ToolTip.SetTip(line, row.Block.Source == Documents.AgreementBlockSource.Manual
+        ToolTip.SetTip(line, row.Block.Source == Documents.AgreementBlockSource.Linked
             ? "这一段已人工修改，不再随要素联动（改当事人 / 改金额 / 重算都不会覆盖它）。点左边 ↺ 可恢复自动生成。"
             : "这一段（模板文字）已人工修改。点左边 ↺ 可恢复。");
         return line;
@@ -307,7 +307,7 @@ public sealed class AgreementPreviewView : UserControl
         }
         if (row.Block.Kind is
             Documents.AgreementBlockKind.Title or
-            Documents.AgreementBlockKind.SectionHeading)
+            Documents.AgreementBlockKind.Heading)
         {
             editor.FontWeight = FontWeight.Bold;
         }
@@ -348,7 +348,7 @@ public sealed class AgreementPreviewView : UserControl
                 row.Key,
                 text,
                 row.Block.Kind,
-                row.Block.Source == Documents.AgreementBlockSource.Manual));
+                row.Block.Source == Documents.AgreementBlockSource.Linked));
         }
         display.PointerPressed += (_, e) =>
         {
@@ -391,9 +391,9 @@ public sealed class AgreementPreviewView : UserControl
     }
     private static TextBlock BuildBlock(Documents.AgreementBlock block, bool editable)
     {
-        // Only a Blank with no text becomes a fixed 12px spacer. A Blank that has text falls
-        // through and is styled like a default paragraph.
-        if (block.Kind == Documents.AgreementBlockKind.Blank && block.TrimmedText.Length == 0)
+        // Only a Body with no text (a blank line) becomes a fixed 12px spacer; any other block
+        // is styled below.
+        if (block.Kind == Documents.AgreementBlockKind.Body && block.TrimmedText.Length == 0)
         {
             // 模板里那些空段：原文件里它们各自带着 12pt 段前距，拼起来就是
             // 标题与「甲方 / 住所」之间、尾部签字之间的那几页宽空——稿面同样留出。
@@ -412,9 +412,9 @@ public sealed class AgreementPreviewView : UserControl
             TextAlignment = TextAlignment.Justify,
         };
         // 加粗的：标题与小节标题整段加粗。
-        var bold = block.Kind is Documents.AgreementBlockKind.Title or Documents.AgreementBlockKind.SectionHeading;
+        var bold = block.Kind is Documents.AgreementBlockKind.Title or Documents.AgreementBlockKind.Heading;
         // 带 Indent 的小节标题：在第一个 run 前补上对应个数的全角空格（U+3000）。
-        var indentPad = block.Kind == Documents.AgreementBlockKind.SectionHeading && block.Indent > 0
+        var indentPad = block.Kind == Documents.AgreementBlockKind.Heading && block.Indent > 0
             ? new string('\u3000', block.Indent)
             : null;
         // The indent goes onto the first run only. If ToInlineRuns yields no runs, the block stays
@@ -442,30 +442,30 @@ public sealed class AgreementPreviewView : UserControl
                 block0.TextAlignment = TextAlignment.Center;
                 block0.Margin = new Thickness(0, 0, 0, 8);
                 break;
-            case Documents.AgreementBlockKind.Subtitle:
+            case Documents.AgreementBlockKind.Number:
                 block0.FontSize = 13.5;
                 block0.LineHeight = 24;
                 block0.TextAlignment = TextAlignment.Right;
                 block0.Margin = new Thickness(0, 0, 0, 22);
                 break;
-            case Documents.AgreementBlockKind.SectionHeading:
+            case Documents.AgreementBlockKind.Heading:
                 block0.FontWeight = FontWeight.Bold;
                 block0.TextAlignment = TextAlignment.Left;
                 block0.Margin = new Thickness(0, 8, 0, 2);
                 break;
-            case Documents.AgreementBlockKind.Party:
+            case Documents.AgreementBlockKind.Center:
                 block0.TextAlignment = TextAlignment.Center;
                 block0.Margin = new Thickness(0, 0, 0, 2);
                 break;
-            case Documents.AgreementBlockKind.PartyDetail:
+            case Documents.AgreementBlockKind.Right:
                 block0.TextAlignment = TextAlignment.Right;
                 block0.Margin = new Thickness(0, 0, 0, 2);
                 break;
-            case Documents.AgreementBlockKind.Intro:
+            case Documents.AgreementBlockKind.Body:
                 block0.TextAlignment = TextAlignment.Left;
                 block0.Margin = new Thickness(0, 6, 0, 0);
                 break;
-            case Documents.AgreementBlockKind.SignRow:
+            case Documents.AgreementBlockKind.Footer:
                 block0.TextAlignment = TextAlignment.Right;
                 block0.Margin = new Thickness(0, 20, 0, 0);
                 break;

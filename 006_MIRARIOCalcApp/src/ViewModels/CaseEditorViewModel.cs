@@ -174,7 +174,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
             StatusText = "已生成文书：" + path;
             // Work is logged only when the key matches a listed document item.
             if (item != null)
-                RecordWork(WorkLogKind.Document, item.Category, item.Key, item.Title);
+                RecordWork(WorkLogKind.DocumentDrawn, item.Category, item.Key, item.Title);
             return path;
         }
         catch (Exception ex)
@@ -1172,7 +1172,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
             var path = Path.Combine(dir, $"赔偿清单_{_caseId}.html");
             File.WriteAllText(path, html, new UTF8Encoding(true));
             StatusText = "已生成文书：" + path;
-            RecordWork(WorkLogKind.Document, DocumentCategory.SimpleCalculation, "simpleStatement", "交通事故损害赔偿计算清单");
+            RecordWork(WorkLogKind.DocumentDrawn, DocumentCategory.SimpleCalculation, "simpleStatement", "交通事故损害赔偿计算清单");
             return path;
         }
         catch (Exception ex)
@@ -1680,6 +1680,8 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
                 p.Age, p.Agent, p.Other, p.RatioSelfOnly);
             foreach (var (itemId, amount) in p.Items)
                 row.SetItemAmount(itemId, amount);
+            foreach (var item in row.ItemRows)
+                item.Input = p.FormulaOf(item.ItemId);
             Parties.Add(row);
         }
         // Options are built after all rows exist, so a rider of a later party's car still finds
@@ -1739,7 +1741,8 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
                 p.Injury.Value == 0 ? null : p.Injury.Value,
                 p.Items.Where(kv => kv.Value != 0).ToDictionary(kv => kv.Key, kv => kv.Value),
                 p.Gender, p.BirthDate, p.Nation, p.IdCard, p.Phone, p.Address, p.PlateNo, p.VehicleModel, p.InsuranceNo, p.Age, p.Agent, p.Other,
-                p.RatioSelfOnlyEffective)).ToArray(),
+                p.RatioSelfOnlyEffective,
+                Formulas: p.ItemRows.Where(r => r.Input.Trim().Length > 0).ToDictionary(r => r.ItemId, r => r.Input.Trim()))).ToArray(),
             _accidentAddress, _description);
 
     // ── 计算 ────────────────────────────────────────────────

@@ -82,17 +82,17 @@ public static class PeopleMediationHtmlReader
             {
                 // 打印条是桌面端自己拼出来的外壳，不是正文。
                 if (Has(cls, "print-bar")) continue;
-                kind = Has(cls, "doc-no") ? AgreementBlockKind.DocNo
-                    : Has(cls, "sign-date") ? AgreementBlockKind.SignDate
+                kind = Has(cls, "doc-no") ? AgreementBlockKind.Number
+                    : Has(cls, "sign-date") ? AgreementBlockKind.Footer
                     : AgreementBlockKind.Body;
             }
             else if (Has(cls, "ctr"))
             {
-                kind = AgreementBlockKind.Centered;
+                kind = AgreementBlockKind.Center;
             }
             else if (Has(cls, "rgt"))
             {
-                kind = AgreementBlockKind.RightAligned;
+                kind = AgreementBlockKind.Right;
             }
             else if (Has(cls, "sig"))
             {
@@ -118,7 +118,7 @@ public static class PeopleMediationHtmlReader
             // Only the first non-empty title and document number are kept. Later ones stay as
             // ordinary blocks.
             if (kind == AgreementBlockKind.Title && title.Length == 0) title = text;
-            if (kind == AgreementBlockKind.DocNo && number.Length == 0) number = text;
+            if (kind == AgreementBlockKind.Number && number.Length == 0) number = text;
             // Indent is stored twice, as the number and as leading U+3000 spaces: an ind paragraph
             // "X" becomes two ideographic spaces then "X", with indent 2. Empty text gets no
             // prefix.

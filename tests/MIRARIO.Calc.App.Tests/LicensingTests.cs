@@ -1,0 +1,60 @@
+using MIRARIO.Calc.App.Licensing;
+using Xunit;
+
+namespace MIRARIO.Calc.App.Tests;
+
+public class LicensingTests
+{
+    [Fact]
+    public void Gate_refuses_calculation_documents_and_printing_on_a_fresh_machine()
+    {
+        foreach (var (capability, job) in new[]
+                 {
+                     (LicenseCapability.Calculate, "计算"),
+                     (LicenseCapability.GenerateDocument, "生成文书"),
+                     (LicenseCapability.Print, "打印"),
+                 })
+        {
+            Assert.False(LicenseGuard.Ensure(capability, out var reason));
+            Assert.Contains("未授权", reason);
+            Assert.Contains(job, reason);
+        }
+
+        Assert.Equal(LicenseStatus.NotActivated, LicenseService.Instance.State.Status);
+        Assert.Null(LicenseService.Instance.State.Payload);
+    }
+
+    [Fact]
+    public void A_well_formed_code_is_read_but_not_accepted()
+    {
+        const string code = "0000-0000-0000-0000-0000";
+        Assert.True(OfflineLicenseCode.TryReadPayload(CrockfordBase32.Normalize(code), out var payload));
+        Assert.Equal(LicenseEdition.Standard, payload.Edition);
+
+        Assert.False(LicenseService.Instance.TryActivate(code, out var message, null));
+        Assert.Contains("未通过", message);
+        Assert.Null(LicenseService.Instance.Cache);
+        Assert.False(LicenseGuard.Ensure(LicenseCapability.Calculate, out _));
+    }
+
+    [Fact]
+    public async Task Fetching_from_the_licence_stand_in_leaves_the_machine_unlicensed()
+    {
+        var dataDir = Path.Combine(TestApp.DataRoot, "stub-licence");
+        var (app, url) = await MIRARIO.CloudStub.CloudStubHost.StartAsync(dataDir);
+        await using var _ = app;
+        LicenseService.Instance.ServerBaseUrl = url;
+
+        await LicenseService.Instance.TryFetchLicenseAsync();
+
+        Assert.Equal(LicenseStatus.NotActivated, LicenseService.Instance.Refresh().Status);
+        Assert.Contains(LicenseService.Instance.Hardware.MachineCode, File.ReadAllText(Path.Combine(dataDir, "license-requests.log")));
+    }
+
+    [Fact]
+    public void Crockford_normalising_maps_look_alikes_and_drops_separators()
+    {
+        Assert.Equal("1100ABCD", CrockfordBase32.Normalize(" il-oO ab cd "));
+        Assert.False(OfflineLicenseCode.TryReadPayload("ABC", out _));
+    }
+}
