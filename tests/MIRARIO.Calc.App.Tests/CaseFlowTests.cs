@@ -2,6 +2,7 @@ using Avalonia.Headless.XUnit;
 using MIRARIO.Calc.App.Features.Documents;
 using MIRARIO.Calc.App.Licensing;
 using MIRARIO.Calc.App.ViewModels;
+using MIRARIO.Calc.Core.Documents;
 using Xunit;
 
 namespace MIRARIO.Calc.App.Tests;
@@ -64,5 +65,36 @@ public class CaseFlowTests
         var workLoss = reopened.Parties[1].ItemRows.First(r => r.ItemId == 5);
         Assert.Equal(8000m, workLoss.Amount);
         Assert.Equal("200*40", workLoss.Input);
+    }
+
+    [AvaloniaFact]
+    public async Task Every_document_is_generated_and_the_agreement_keeps_the_body_edits()
+    {
+        var vm = new CaseEditorViewModel();
+        vm.OpenDatabase(Path.Combine(TestApp.DataRoot, "cases-docs.db"));
+        vm.StartNewCase();
+        Fill(vm.Parties[0], "王五", "110105199003071538", 1, 3, "50", 4);
+        vm.Parties[0].ItemRows.First(r => r.ItemId == 16).SetAmount(6000m);
+        Assert.True(vm.AddParty());
+        Fill(vm.Parties[1], "赵六", "440304198511200021", 1, 3, "50", 4);
+        Assert.True(vm.EnsureCasePersisted(), vm.StatusText);
+        Assert.True(await vm.RecalculateAsync(), vm.StatusText);
+
+        var id = vm.CurrentCaseId!;
+        var auto = vm.BuildPeopleMediationDocument(vm.BuildCurrentRecord());
+        var (key, _) = PeopleMediationEdits.Describe(auto).First(b => b.Block.Kind == AgreementBlockKind.Body && b.Block.TrimmedText.Length > 4);
+        var caseSettings = MediationStore.EnsureCase(id, DateTime.Now);
+        caseSettings.BodyEdits = new() { [key] = "双方同意本段由调解员改写。" };
+        MediationStore.SaveCase(id, caseSettings);
+
+        foreach (var item in vm.DocumentItems.Where(i => i.Key != "trafficPoliceMediation"))
+        {
+            var path = vm.GenerateDocument(item.Key);
+            Assert.True(path is not null && File.Exists(path), item.Key + ": " + vm.StatusText);
+            if (item.Key == "peopleMediation")
+            {
+                Assert.Contains("双方同意本段由调解员改写。", File.ReadAllText(path!));
+            }
+        }
     }
 }

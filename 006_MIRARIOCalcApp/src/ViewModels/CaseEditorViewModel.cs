@@ -155,10 +155,13 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
             Title = string.IsNullOrWhiteSpace(caseSettings.Title) ? defaults.Title : caseSettings.Title,
             Unit = string.IsNullOrWhiteSpace(caseSettings.Unit) ? defaults.Unit : caseSettings.Unit
         };
-        return PeopleMediationAgreement.Render(
+        // The supplement and the body edits made in the agreement window belong to the document too.
+        var document = PeopleMediationAgreement.Render(
             new MediationDocumentInput(record, _lastInsurance, _lastSettlement, settings, caseSettings.Number,
-                PeopleMediationAgreement.ToChineseDateText(caseSettings.Date), caseSettings.DecisionNumber, caseSettings.FactsText, null),
+                PeopleMediationAgreement.ToChineseDateText(caseSettings.Date), caseSettings.DecisionNumber, caseSettings.FactsText,
+                caseSettings.SupplementText, _lastNumbers),
             MediationStore.LoadTemplate());
+        return caseSettings.BodyEdits is { Count: > 0 } edits ? PeopleMediationEdits.Apply(document, edits, out _) : document;
     }
 
     /// <summary>生成指定文书；生成前先确保案件已入库。</summary>

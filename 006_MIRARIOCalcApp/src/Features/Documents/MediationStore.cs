@@ -172,9 +172,9 @@ public static class MediationStore
         global.Save();
         var created = existing ?? new MediationCaseSettings();
         created.Number = number;
-        // Existing dates are kept. The format is zero-padded with literal 年月日, e.g. the 5th of
-        // March gives "…年03月05日".
-        created.Date ??= now.ToString("yyyy年MM月dd日", CultureInfo.InvariantCulture);
+        // Existing dates are kept. New ones are ISO (yyyy-MM-dd), the form the agreement window
+        // stores and parses.
+        created.Date ??= now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         // These stay null when the global value is blank.
         created.Unit ??= NullIfBlank(global.MediationUnit);
         created.Title ??= NullIfBlank(global.MediationTitle);
