@@ -1,0 +1,115 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using MIRARIO.Calc.App.Services;
+using MIRARIO.Calc.App.ViewModels;
+using Xunit;
+
+namespace MIRARIO.Calc.App.Tests;
+
+/// <summary>Small helpers to drive the app's windows through their own controls.</summary>
+internal static class MainUi
+{
+    public static void Pump(Window? window = null)
+    {
+        Dispatcher.UIThread.RunJobs();
+        window?.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public static async Task UntilAsync(Func<bool> condition, string what, int timeoutMs = 15000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < until, "timed out waiting for " + what);
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+    }
+
+    /// <summary>The single modal window of type T the owner has open.</summary>
+    public static T Dialog<T>(Window owner) where T : Window
+    {
+        Pump(owner);
+        var dialog = Assert.Single(owner.OwnedWindows.OfType<T>());
+        dialog.UpdateLayout();
+        return dialog;
+    }
+
+    public static Task<T> DialogAsync<T>(Window owner) where T : Window =>
+        UntilAsync(() => owner.OwnedWindows.OfType<T>().Any(), typeof(T).Name)
+            .ContinueWith(_ => Dialog<T>(owner), TaskScheduler.FromCurrentSynchronizationContext());
+
+    public static Button Button(Visual root, string content) =>
+        root.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && Equals(b.Content, content));
+
+    public static void Click(Button button)
+    {
+        button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        Pump(TopLevel.GetTopLevel(button) as Window);
+    }
+
+    public static void Click(Visual root, string content) => Click(Button(root, content));
+
+    /// <summary>Presses the left mouse button on a control (for handlers wired to PointerPressed).</summary>
+    public static void Press(Window window, Control control)
+    {
+        var point = control.TranslatePoint(new Point(3, 3), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Pump(window);
+    }
+
+    /// <summary>Answers the message dialog the owner shows and returns its text.</summary>
+    public static string AcceptMessage(Window owner)
+    {
+        var dialog = Dialog<Controls.MessageDialogWindow>(owner);
+        var text = dialog.FindControl<TextBlock>("MessageText")!.Text ?? string.Empty;
+        Click(dialog.FindControl<Button>("ConfirmButton")!);
+        return text;
+    }
+
+    public static Window ShowOwner()
+    {
+        var owner = new Window();
+        owner.Show();
+        return owner;
+    }
+
+    public static void SaveSettings(Action<AppSettings> change)
+    {
+        var settings = AppSettings.Load();
+        change(settings);
+        settings.Save();
+    }
+
+    /// <summary>A persisted two-party case with amounts, as the party page leaves it.</summary>
+    public static CaseEditorViewModel TwoPartyCase(string dbName)
+    {
+        var vm = new CaseEditorViewModel();
+        vm.OpenDatabase(Path.Combine(TestApp.DataRoot, dbName));
+        vm.StartNewCase();
+        Fill(vm.Parties[0], "张三", "110105199003071538", 1, "70", 12000m);
+        if (vm.Parties.Count < 2) Assert.True(vm.AddParty());
+        Fill(vm.Parties[1], "李四", "440304198511200021", 3, "30", 3000m);
+        Assert.True(vm.ValidateBeforeCalculate(), vm.StatusText);
+        Assert.True(vm.EnsureCasePersisted(), vm.StatusText);
+        return vm;
+    }
+
+    public static void Fill(PartyRow party, string name, string idCard, int transport, string ratio, decimal medical)
+    {
+        party.Name = name;
+        party.IdCard = idCard;
+        party.Transport = party.TransportOptions.First(o => o.Value == transport);
+        party.Liability = party.LiabilityOptions.First(o => o.Value == (ratio == "70" ? 2 : 4));
+        party.Injury = party.InjuryOptions.First(o => o.Value == 1);
+        party.LiabilityRatioText = ratio;
+        party.SetItemAmount(1, medical);
+    }
+}
