@@ -35,6 +35,17 @@ public class StoreTests
         RightsNoticeStore.Save(id, notice);
         Assert.Equal("某某人民调解委员会", RightsNoticeStore.TryLoad(id)!.Unit);
 
+        var receipt = ReceiptStore.Ensure(id, DateTime.Now);
+        Assert.Equal("accept", receipt.Conclusion);
+        receipt.Handler = "王调解员";
+        ReceiptStore.Save(id, receipt);
+        Assert.Equal("王调解员", ReceiptStore.TryLoad(id)!.Handler);
+
+        var application = ApplicationStore.Ensure(id, DateTime.Now);
+        application.Request1 = "请求赔偿医疗费";
+        ApplicationStore.Save(id, application);
+        Assert.Equal("请求赔偿医疗费", ApplicationStore.TryLoad(id)!.Request1);
+
         var voucher = VoucherStore.Ensure(id, new DateTime(2024, 5, 6));
         Assert.Equal("2024-05-06", voucher.Entries[0].PayDate);
         voucher.Entries[0].Amount = "1200";
