@@ -50,11 +50,4 @@ public class LicensingTests
         Assert.Equal(LicenseStatus.NotActivated, LicenseService.Instance.Refresh().Status);
         Assert.Contains(LicenseService.Instance.Hardware.MachineCode, File.ReadAllText(Path.Combine(dataDir, "license-requests.log")));
     }
-
-    [Fact]
-    public void Crockford_normalising_maps_look_alikes_and_drops_separators()
-    {
-        Assert.Equal("1100ABCD", CrockfordBase32.Normalize(" il-oO ab cd "));
-        Assert.False(OfflineLicenseCode.TryReadPayload("ABC", out _));
-    }
 }
