@@ -12,7 +12,7 @@ public class LicenseWindowTests
     public async Task Licence_window_shows_machine_code_and_qr_refuses_codes_and_the_stand_in_and_clears()
     {
         var (app, url) = await CloudStub.CloudStubHost.StartAsync(Path.Combine(TestApp.DataRoot, "stub-licence-window"));
-        await using var _ = app;
+        await using var host = app;
         var owner = MainUi.ShowOwner();
         var window = new LicenseWindow(url);
         _ = window.ShowDialog(owner);

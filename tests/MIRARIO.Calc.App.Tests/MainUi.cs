@@ -59,9 +59,9 @@ internal static class MainUi
     /// <summary>Presses the left mouse button on a control (for handlers wired to PointerPressed).</summary>
     public static void Press(Window window, Control control)
     {
-        var point = control.TranslatePoint(new Point(3, 3), window)!.Value;
-        window.MouseDown(point, MouseButton.Left);
-        window.MouseUp(point, MouseButton.Left);
+        var pointer = new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true);
+        var properties = new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed);
+        control.RaiseEvent(new PointerPressedEventArgs(control, pointer, window, new Point(3, 3), 0, properties, KeyModifiers.None));
         Pump(window);
     }
 

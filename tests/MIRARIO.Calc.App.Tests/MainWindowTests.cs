@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Controls.Shapes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
@@ -52,15 +51,18 @@ public class MainWindowTests
     public async Task Case_editor_calculator_gates_and_case_list_are_driven_from_the_window()
     {
         var (window, vm, stub, _) = await StartAsync("main-case.db");
-        await using var _ = stub;
+        await using var host = stub;
         Assert.Contains("未授权", window.Title);
         Assert.Equal("未授权", window.FindControl<TextBlock>("EditionBadgeText")!.Text);
 
         MainUi.Click(window, "新建案件");
-        var parties = vm.Parties.Count;
+        Assert.Single(vm.Parties);
+        // A party is added only once the ones before it are filled in.
         MainUi.Click(window, "添加当事人");
-        Assert.Equal(parties + 1, vm.Parties.Count);
+        Assert.NotEmpty(MainUi.AcceptMessage(window));
         MainUi.Fill(vm.Parties[0], "张三", "110105199003071538", 1, "70", 0m);
+        MainUi.Click(window, "添加当事人");
+        Assert.Equal(2, vm.Parties.Count);
         MainUi.Fill(vm.Parties[1], "李四", "440304198511200021", 3, "30", 3000m);
 
         // Calculator "=" fills the item row selected in the grid.
@@ -135,7 +137,7 @@ public class MainWindowTests
     public async Task Config_page_settings_windows_licence_card_and_update_are_reached_from_the_window()
     {
         var (window, vm, stub, url) = await StartAsync("main-config.db");
-        await using var _ = stub;
+        await using var host = stub;
         MainUi.Click(window, "⚙ 配置");
         Assert.Equal(4, window.FindControl<TabControl>("NavTabs")!.SelectedIndex);
 
@@ -238,7 +240,7 @@ public class MainWindowTests
         try
         {
             var (window, _, stub, _) = await StartAsync("main-license.db");
-            await using var _ = stub;
+            await using var host = stub;
             MainUi.Dialog<LicenseWindow>(window).Close();
             Quit(window);
         }
@@ -253,7 +255,7 @@ public class MainWindowTests
         try
         {
             var (window, vm, stub, _) = await StartAsync("main-selftest.db");
-            await using var _ = stub;
+            await using var host = stub;
             await MainUi.UntilAsync(() => !window.IsVisible, "the self-test to close the window", 30000);
             var text = File.ReadAllText(log);
             Assert.Contains("parties=2", text);

@@ -29,6 +29,7 @@ public class ResultsWindowTests
         Assert.Contains(checks, c => c.Title == "收付抵平核对" && c.Ok);
 
         editor.Text += "\n附：双方当场确认。";
+        MainUi.Pump(latest);
         Assert.True(latest.FindControl<Border>("EditedBadge")!.IsVisible);
         MainUi.Click(latest.FindControl<Button>("ResetContentButton")!);
         Assert.Equal(vm.SimpleReport, editor.Text);
@@ -52,6 +53,7 @@ public class ResultsWindowTests
         var historyEditor = history.FindControl<TextBox>("ContentEditor")!;
         Assert.Equal(saved.Markdown, historyEditor.Text);
         historyEditor.Text = saved.Markdown + "\n调解员备注。";
+        MainUi.Pump(history);
         MainUi.Click(history.FindControl<Button>("SaveContentButton")!);
         Assert.EndsWith("调解员备注。", SavedResultStore.Load(vm.CurrentCaseId!)!.Markdown);
         history.Close();
@@ -62,7 +64,7 @@ public class ResultsWindowTests
     public async Task Scan_check_posts_the_text_to_the_case_publish_stand_in_and_shows_its_code()
     {
         var (app, url) = await CloudStub.CloudStubHost.StartAsync(Path.Combine(TestApp.DataRoot, "stub-publish"));
-        await using var _ = app;
+        await using var host = app;
         MainUi.SaveSettings(s => { s.ProvideBaseUrl = url; s.QrScanNoticeAccepted = true; });
         try
         {
