@@ -28,7 +28,9 @@ public sealed class PrintStationClient : IDisposable
     {
         Options = options ?? throw new ArgumentNullException(nameof(options));
         _ownsHttp = http is null;
-        _http = http ?? new HttpClient();
+        // The operator name is often Chinese: header values go out as UTF-8 (the station's Kestrel
+        // reads them as UTF-8), where the default handler refuses anything outside ASCII.
+        _http = http ?? new HttpClient(new SocketsHttpHandler { RequestHeaderEncodingSelector = (_, _) => Encoding.UTF8 });
     }
 
     public PrintStationOptions Options { get; }
@@ -103,6 +105,15 @@ public sealed class PrintStationClient : IDisposable
             PrintApiJsonContext.Default.PrintJobStatus,
             ct);
 
+    public Task<PrintJobAccepted> PrintFileAsync(PrintFileRequest request, CancellationToken ct = default)
+        => SendCoreAsync<PrintFileRequest, PrintJobAccepted>(
+            HttpMethod.Post,
+            "/v1/print-file",
+            request,
+            PrintApiJsonContext.Default.PrintFileRequest,
+            PrintApiJsonContext.Default.PrintJobAccepted,
+            ct);
+
     /// <summary>
     /// 向打印站上传模板包（application/zip），返回打印站给出的提示消息。
     /// </summary>
@@ -131,6 +142,8 @@ public sealed class PrintStationClient : IDisposable
                     request.Headers.TryAddWithoutValidation("X-MIRARIO-Client-Id", Options.ClientId);
                 if (!string.IsNullOrEmpty(Options.ClientHost))
                     request.Headers.TryAddWithoutValidation("X-MIRARIO-Client-Host", Options.ClientHost);
+                if (!string.IsNullOrEmpty(Options.Operator))
+                    request.Headers.TryAddWithoutValidation("X-MIRARIO-Operator", Options.Operator);
                 // A fresh content object is built on each attempt, because a request message
                 // cannot be sent twice.
                 request.Content = new ByteArrayContent(zip);
@@ -232,6 +245,8 @@ public sealed class PrintStationClient : IDisposable
                     request.Headers.TryAddWithoutValidation("X-MIRARIO-Client-Id", Options.ClientId);
                 if (!string.IsNullOrEmpty(Options.ClientHost))
                     request.Headers.TryAddWithoutValidation("X-MIRARIO-Client-Host", Options.ClientHost);
+                if (!string.IsNullOrEmpty(Options.Operator))
+                    request.Headers.TryAddWithoutValidation("X-MIRARIO-Operator", Options.Operator);
 
                 // A body is sent only when both the value and its type info are present. The GET
                 // and action calls pass null for both and send no content.

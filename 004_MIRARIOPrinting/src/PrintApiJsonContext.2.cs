@@ -28,6 +28,7 @@ namespace MIRARIO.Printing
     [JsonSerializable(typeof(PrinterInfo))]
     [JsonSerializable(typeof(TemplateInfo))]
     [JsonSerializable(typeof(PrintApiError))]
+    [JsonSerializable(typeof(PrintFileRequest))]
     public sealed partial class PrintApiJsonContext : JsonSerializerContext
     {
     }
