@@ -35,15 +35,18 @@ public sealed class RenderedDocument
 /// </summary>
 public sealed class DocumentRenderer : IDisposable
 {
-    public DocumentRenderer(PrintFontSet fonts, RenderOptions? options = null, bool ownsFonts = true)
+    /// <param name="forGdiPlus">页图交给 GDI+ 打印时为 true：PNG 一律写 RGBA，不写 8 位灰度。</param>
+    public DocumentRenderer(PrintFontSet fonts, RenderOptions? options = null, bool ownsFonts = true, bool forGdiPlus = false)
     {
         _fonts = fonts ?? throw new ArgumentNullException(nameof(fonts));
         _ownsFonts = ownsFonts;
+        _forGdiPlus = forGdiPlus;
         Options = options ?? new RenderOptions();
     }
 
     private readonly PrintFontSet _fonts;
     private readonly bool _ownsFonts;
+    private readonly bool _forGdiPlus;
 
     public RenderOptions Options { get; set; }
 
@@ -102,7 +105,7 @@ public sealed class DocumentRenderer : IDisposable
 
         // Try an 8-bit grayscale surface first and fall back to RGBA when that colour type cannot
         // be created; if both fail, the method throws rather than returning a blank image.
-        using var surface = TryCreateSurface(pxW, pxH, SkiaSharp.SKColorType.Gray8)
+        using var surface = (_forGdiPlus ? null : TryCreateSurface(pxW, pxH, SkiaSharp.SKColorType.Gray8))
                             ?? TryCreateSurface(pxW, pxH, SkiaSharp.SKColorType.Rgba8888)
                             ?? throw new InvalidOperationException("无法创建渲染画布。");
         var canvas = surface.Canvas;
@@ -213,7 +216,8 @@ public static class ContentHash
 {
     public static string Compute(
         string templateId, string templateVersion, JsonElement data,
-        string? paper = null, bool draftWatermark = false, string? pageNumbering = null)
+        string? paper = null, bool draftWatermark = false, string? pageNumbering = null,
+        string? regionCode = null)
     {
         // Each parameter goes on its own "key=value" line after a fixed version header, so a
         // change in any option or default changes the hash, and the data is always the last field.
@@ -226,6 +230,11 @@ public static class ContentHash
         sb.Append("paper=").Append(paper ?? "A4").Append('\n');
         sb.Append("draft=").Append(draftWatermark ? '1' : '0').Append('\n');
         sb.Append("numbering=").Append(pageNumbering ?? "x-of-y").Append('\n');
+        // The region line is written only for a regional style, so public-style hashes stay as
+        // they were.
+        var region = TemplateStore.NormalizeRegion(regionCode);
+        if (region.Length > 0)
+            sb.Append("region=").Append(region).Append('\n');
         sb.Append("data=");
         WriteCanonical(data, sb);
         return DocumentRenderer.Sha256(Encoding.UTF8.GetBytes(sb.ToString()));

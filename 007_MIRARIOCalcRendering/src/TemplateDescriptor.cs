@@ -29,4 +29,7 @@ public sealed class TemplateDescriptor
 
     /// <summary>是否可用（退役 / 加载失败 / 缺失为 false）。</summary>
     public bool Available { get; init; }
+
+    /// <summary>命中的地区式样区划前缀（6/4/2 位）；空串表示公共式样。</summary>
+    public string MatchedRegion { get; init; } = string.Empty;
 }

@@ -280,19 +280,59 @@ public sealed class TemplateStore
         }
     }
 
+    /// <summary>
+    /// 列出模板已装的式样，每项为「区划@版本」：区划树 <c>&lt;区划&gt;/&lt;版本&gt;</c>，公共式样
+    /// （<c>000000/&lt;版本&gt;</c> 与旧平铺版本目录）记为「000000@版本」，旧区划命名
+    /// <c>&lt;版本&gt;-&lt;区划&gt;</c> 记为「区划@版本」。只计含 layout.json 的目录。
+    /// </summary>
+    public IReadOnlyList<string> EnumerateRegionStyles(string templateId)
+    {
+        var styles = new List<string>();
+        foreach (var dir in TemplateDirs(templateId))
+        {
+            foreach (var sub in Directory.GetDirectories(dir).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
+            {
+                var name = Path.GetFileName(sub);
+                if (name.StartsWith(".", StringComparison.Ordinal))
+                    continue;
+
+                if (File.Exists(Path.Combine(sub, "layout.json")))
+                {
+                    var dash = name.LastIndexOf('-');
+                    var suffix = dash > 0 ? name[(dash + 1)..] : string.Empty;
+                    styles.Add(suffix.Length == 6 && suffix.All(char.IsAsciiDigit)
+                        ? suffix + "@" + name[..dash]
+                        : PublicRegionKey + "@" + name);
+                    continue;
+                }
+
+                if (name.Length == 0 || !name.All(char.IsAsciiDigit))
+                    continue;
+
+                foreach (var v in Directory.GetDirectories(sub).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
+                {
+                    if (File.Exists(Path.Combine(v, "layout.json")))
+                        styles.Add(name + "@" + Path.GetFileName(v));
+                }
+            }
+        }
+
+        return styles.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+    }
+
     /// <summary>请求解析：未指定版本时返回 manifest 固定版本或目录中最新一份。</summary>
     public TemplateDescriptor Resolve(string? templateId, string? version)
         => Resolve(templateId, version, null);
 
     /// <summary>带区划提示的解析：按 manifest <c>regionVariants</c> 选取该区划的渲染版本；
     /// 模板不可用时抛出 <see cref="TemplateUnavailableException"/>。</summary>
-    public TemplateDescriptor Resolve(string? templateId, string? version, string? regionCode)
+    public TemplateDescriptor Resolve(string? templateId, string? version = null, string? region = null)
     {
         // A blank ID fails here with an empty TemplateId. Load is not called.
         if (string.IsNullOrWhiteSpace(templateId))
             throw new TemplateUnavailableException(string.Empty, "未指定模板 ID。");
 
-        var d = Load(templateId.Trim(), version, regionCode);
+        var d = Load(templateId.Trim(), version, region);
         // This overload turns every unavailable outcome (missing, disabled, unparsable) into an
         // exception. Load returns it as data instead.
         if (!d.Available)
@@ -513,6 +553,7 @@ public sealed class TemplateStore
                 Note = BuildNote(matchedRegion, missingVariantRegion, manifest?.Note),
                 Layout = parsed,
                 LayoutPath = layoutPath,
+                MatchedRegion = matchedRegion,
             };
         }
         catch (Exception ex) when (ex is JsonException or IOException or InvalidDataException)
