@@ -2,7 +2,9 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+#if WINDOWS
 using System.Windows.Forms;
+#endif
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -471,6 +473,7 @@ public class Program
 
         await app.StartAsync();
 
+#if WINDOWS
         // The tray needs an STA thread with its own message loop. As a background thread it does
         // not keep the process alive, and exiting from the tray stops the host.
         var trayThread = new Thread(() =>
@@ -485,6 +488,7 @@ public class Program
         };
         trayThread.SetApartmentState(ApartmentState.STA);
         trayThread.Start();
+#endif
 
         try
         {
@@ -507,6 +511,7 @@ public class Program
     {
         // MessageBox can throw when no interactive desktop is available, so the message falls back
         // to stderr.
+#if WINDOWS
         try
         {
             MessageBox.Show(message, "打印站", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -515,6 +520,9 @@ public class Program
         {
             Console.Error.WriteLine(message);
         }
+#else
+        Console.Error.WriteLine(message);
+#endif
     }
 
     internal static bool IsLoopback(IPAddress? address)

@@ -51,4 +51,7 @@ public sealed class AuditRecord
 
     /// <summary>记录时间 Unix 毫秒（PRD 4.8）。</summary>
     public long CreatedAt { get; set; }
+
+    /// <summary>任务来源（如 party-self-service）。</summary>
+    public string? Source { get; set; }
 }

@@ -76,6 +76,11 @@ public static class PrintBackendFactory
             Console.Error.WriteLine("windows-gdi 后端只能在 Windows 上使用，已改用 cups。");
             return new CupsPrintBackend();
         }
+#if WINDOWS
         return new WindowsGdiPrintBackend();
+#else
+        // The GDI backend is built only into the Windows build.
+        return new CupsPrintBackend();
+#endif
     }
 }

@@ -766,7 +766,7 @@ public sealed class PrintStationService
 
         // 指数退避：10s、20s、40s …
         var delay = (long)(10 * Math.Pow(2, retry - 1));
-        _db.Update(task.JobId, "pending", reason, retryCount: retry, nextAttemptAt: now + delay);
+        _db.Update(task.JobId, "pending", reason, retryCount: retry, nextRetryAt: now + delay);
         _log.Warn($"任务 {task.JobId} 暂缓打印（{reason}），{delay}s 后重试。");
     }
 
@@ -940,24 +940,4 @@ public sealed class PrintStationService
             StartedAt = task.StartedAt is { } s ? DateTimeOffset.FromUnixTimeSeconds(s) : null,
             FinishedAt = task.FinishedAt is { } f ? DateTimeOffset.FromUnixTimeSeconds(f) : null
         };
-}
-
-/// <summary>业务异常，映射为 HTTP 响应。</summary>
-public sealed class StationException : Exception
-{
-    /// <summary>
-    /// Code is the machine-readable error and HttpStatus is the response status. The message is
-    /// shown to users.
-    /// </summary>
-    public StationException(string code, string message, int httpStatus)
-        : base(message)
-    {
-        Code = code;
-        HttpStatus = httpStatus;
-    }
-
-    /// <summary>机器可读的错误码。</summary>
-    public string Code { get; }
-
-    public int HttpStatus { get; }
 }

@@ -82,4 +82,10 @@ public sealed class PrintTask
 
     /// <summary>完成时间 Unix 毫秒（PRD 4.2.1）。</summary>
     public long? FinishedAt { get; set; }
+
+    /// <summary>匹配的区划式样（6 位区划码）；公共式样为 null。</summary>
+    public string? RegionCode { get; set; }
+
+    /// <summary>任务来源（如 party-self-service），取自 PrintAuditInfo.Source。</summary>
+    public string? Source { get; set; }
 }

@@ -78,7 +78,9 @@ public sealed class StationDb
               error_message    TEXT,
               created_at       INTEGER NOT NULL,
               finished_at      INTEGER,
-              print_seq        INTEGER NOT NULL DEFAULT 1
+              print_seq        INTEGER NOT NULL DEFAULT 1,
+              region_code      TEXT,
+              source           TEXT
             );
 
             CREATE INDEX IF NOT EXISTS ix_tasks_status ON tasks(status, next_retry_at);
@@ -99,7 +101,8 @@ public sealed class StationDb
               result           TEXT,
               pdf_sha256       TEXT,
               detail           TEXT,
-              created_at       INTEGER
+              created_at       INTEGER,
+              source           TEXT
             );
 
             CREATE INDEX IF NOT EXISTS ix_audit_created ON print_audit(created_at);
@@ -139,12 +142,12 @@ public sealed class StationDb
               (job_id, batch_id, seq_in_batch, seq_total, template_id, template_version, content_hash,
                case_no, client_host, operator, printer, copies, payload_json, status,
                retry_count, max_retry, next_retry_at, started_at, expire_at, error_message,
-               created_at, finished_at, print_seq)
+               created_at, finished_at, print_seq, region_code, source)
             VALUES
               (@job_id, @batch_id, @seq_in_batch, @seq_total, @template_id, @template_version, @content_hash,
                @case_no, @client_host, @operator, @printer, @copies, @payload_json, @status,
                @retry_count, @max_retry, NULL, NULL, @expire_at, NULL,
-               @created_at, NULL, @print_seq);
+               @created_at, NULL, @print_seq, @region_code, @source);
             """;
         Bind(cmd, task);
         // INSERT OR IGNORE leaves an existing row with the same job_id untouched and changes zero
@@ -211,7 +214,7 @@ public sealed class StationDb
         return update.ExecuteNonQuery() == 1 ? Get(jobId) : null;
     }
 
-    public void Update(string jobId, string status, string? error = null, long? finishedAt = null,
+    public void Update(string jobId, string status, string? errorMessage = null, long? finishedAt = null,
         int? retryCount = null, long? nextRetryAt = null, long? startedAt = null, int? printSeq = null,
         string? printer = null)
     {
@@ -233,7 +236,7 @@ public sealed class StationDb
             WHERE job_id = @id
             """;
         cmd.Parameters.AddWithValue("@status", status);
-        cmd.Parameters.AddWithValue("@error", (object?)error ?? DBNull.Value);
+        cmd.Parameters.AddWithValue("@error", (object?)errorMessage ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@finished_at", (object?)finishedAt ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@retry_count", (object?)retryCount ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@next_retry_at", (object?)nextRetryAt ?? DBNull.Value);
@@ -407,10 +410,10 @@ public sealed class StationDb
         cmd.CommandText = """
             INSERT INTO print_audit
               (job_id, case_no, template_id, template_version, print_seq, operator, client_host,
-               station, printer, copies, result, pdf_sha256, detail, created_at)
+               station, printer, copies, result, pdf_sha256, detail, created_at, source)
             VALUES
               ($job_id, $case_no, $template_id, $template_version, $print_seq, $operator, $client_host,
-               $station, $printer, $copies, $result, $pdf_sha256, $detail, $created_at)
+               $station, $printer, $copies, $result, $pdf_sha256, $detail, $created_at, $source)
             """;
         cmd.Parameters.AddWithValue("$job_id", (object?)record.JobId ?? DBNull.Value);
         cmd.Parameters.AddWithValue("$case_no", (object?)record.CaseNo ?? DBNull.Value);
@@ -426,6 +429,7 @@ public sealed class StationDb
         cmd.Parameters.AddWithValue("$pdf_sha256", (object?)record.PdfSha256 ?? DBNull.Value);
         cmd.Parameters.AddWithValue("$detail", (object?)record.Detail ?? DBNull.Value);
         cmd.Parameters.AddWithValue("$created_at", record.CreatedAt);
+        cmd.Parameters.AddWithValue("$source", (object?)record.Source ?? DBNull.Value);
         cmd.ExecuteNonQuery();
     }
 
@@ -445,13 +449,14 @@ public sealed class StationDb
         return Convert.ToInt32(cmd.ExecuteScalar() ?? 0);
     }
 
-    public IReadOnlyList<AuditRecord> ListAudits(int limit, int offset, string? caseNo = null)
+    public IReadOnlyList<AuditRecord> ListAudits(int limit, int offset, string? caseNo = null, string? source = null)
     {
         using var conn = Open();
         using var cmd = conn.CreateCommand();
         cmd.CommandText = caseNo is null
-            ? "SELECT * FROM print_audit ORDER BY created_at DESC LIMIT $limit OFFSET $offset"
-            : "SELECT * FROM print_audit WHERE case_no LIKE $case ORDER BY created_at DESC LIMIT $limit OFFSET $offset";
+            ? "SELECT * FROM print_audit WHERE ($source IS NULL OR source = $source) ORDER BY created_at DESC LIMIT $limit OFFSET $offset"
+            : "SELECT * FROM print_audit WHERE case_no LIKE $case AND ($source IS NULL OR source = $source) ORDER BY created_at DESC LIMIT $limit OFFSET $offset";
+        cmd.Parameters.AddWithValue("$source", (object?)source ?? DBNull.Value);
         // Same bounds as List: limit 1 to 500, offset at least 0.
         cmd.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, 500));
         cmd.Parameters.AddWithValue("$offset", Math.Max(0, offset));
@@ -482,7 +487,8 @@ public sealed class StationDb
                 Result = reader.GetString(reader.GetOrdinal("result")),
                 PdfSha256 = NullableString(reader, "pdf_sha256"),
                 Detail = NullableString(reader, "detail"),
-                CreatedAt = reader.GetInt64(reader.GetOrdinal("created_at"))
+                CreatedAt = reader.GetInt64(reader.GetOrdinal("created_at")),
+                Source = NullableString(reader, "source")
             });
         }
 
@@ -655,6 +661,8 @@ public sealed class StationDb
         cmd.Parameters.AddWithValue("@expire_at", (object?)task.ExpireAt ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@created_at", task.CreatedAt);
         cmd.Parameters.AddWithValue("@print_seq", task.PrintSeq);
+        cmd.Parameters.AddWithValue("@region_code", (object?)task.RegionCode ?? DBNull.Value);
+        cmd.Parameters.AddWithValue("@source", (object?)task.Source ?? DBNull.Value);
     }
 
     /// <summary>
@@ -684,7 +692,9 @@ public sealed class StationDb
         ErrorMessage = NullableString(reader, "error_message"),
         CreatedAt = reader.GetInt64(reader.GetOrdinal("created_at")),
         FinishedAt = NullableLong(reader, "finished_at"),
-        PrintSeq = reader.GetInt32(reader.GetOrdinal("print_seq"))
+        PrintSeq = reader.GetInt32(reader.GetOrdinal("print_seq")),
+        RegionCode = NullableString(reader, "region_code"),
+        Source = NullableString(reader, "source")
     };
 
     private static string? NullableString(SqliteDataReader reader, string column)

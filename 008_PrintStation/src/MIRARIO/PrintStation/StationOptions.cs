@@ -56,6 +56,19 @@ namespace MIRARIO.PrintStation
 
         public int StyleSyncIntervalMinutes { get; set; } = 60;
 
+        // 文件打印（扫描件/照片）：≤0 时用服务里的缺省值，再按服务里的范围收紧。
+        public int MaxFilePages { get; set; } = 10;
+
+        public int MaxFilePageBytes { get; set; } = 8 * 1024 * 1024;
+
+        public int MaxFileRequestBytes { get; set; } = 32 * 1024 * 1024;
+
+        public int FilePrintDpi { get; set; } = 300;
+
+        public double FilePrintMaxScale { get; set; } = 1.0;
+
+        public double FilePrintSafeMarginMm { get; set; } = 5.0;
+
         // 留空时用 Environment.MachineName + "-print"。
         public string ResolveStationId()
         {
