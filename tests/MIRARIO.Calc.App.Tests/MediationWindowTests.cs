@@ -140,6 +140,47 @@ public class MediationWindowTests
         Assert.Contains("另：赵六于七日内付清。", text);
         Assert.Contains("西城区长安街口", text);
         window.Close();
+
+        // The case list's 「查看协议书」 opens the stored file; its documents menu reaches the vouchers too.
+        var id = caseVm.CurrentCaseId!;
+        var stored = new SavedMediationWindow();
+        stored.Initialize(id, "王五、赵六", CaseEditorViewModel.GetSavedMediationPath(id)!, caseVm.LoadRecordSnapshot(id));
+        stored.Show();
+        var preview = stored.FindControl<AgreementPreviewView>("Preview")!;
+        Assert.Contains(preview.GetLogicalDescendants().OfType<TextBlock>(),
+            t => string.Concat(t.Inlines?.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text) ?? [t.Text]).Contains("双方同意本段由调解员改写。"));
+        typeof(SavedMediationWindow).GetMethod("OnCaseFileDocumentSelected", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(stored, [new MenuItem { Tag = "paymentVoucher" }, new RoutedEventArgs()]);
+        (await DocWindows.DialogAsync<VoucherWindow>(stored)).Close();
+        stored.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Document_settings_change_title_number_and_body_template()
+    {
+        var before = MediationStore.LoadSettings();
+        var owner = new Window();
+        owner.Show();
+        var window = new MediationTemplateWindow();
+        window.Load();
+        var result = window.ShowDialog<bool>(owner);
+        window.FindControl<TextBox>("TitleBox")!.Text = "道路交通事故人民调解协议书";
+        window.FindControl<TextBox>("NumberTemplateBox")!.Text = "东调字{date:yyyy}第{auto:3-0}号";
+        Dispatcher.UIThread.RunJobs();
+        Assert.StartsWith("东调字" + DateTime.Today.Year + "第", window.FindControl<TextBlock>("NumberPreview")!.Text);
+        var editor = window.FindControl<TextBox>("TemplateEditor")!;
+        editor.Text += "\n[tjdw]（盖章）";
+        DocWindows.Click(window, "保存设置");
+        Assert.True(await result);
+
+        var saved = MediationStore.LoadSettings();
+        Assert.Equal("道路交通事故人民调解协议书", saved.Title);
+        Assert.Equal("东调字{date:yyyy}第{auto:3-0}号", saved.NumberTemplate);
+        Assert.EndsWith("[tjdw]（盖章）", MediationStore.LoadTemplate().TrimEnd());
+
+        MediationStore.SaveSettings(before);
+        MediationStore.ResetTemplate();
+        owner.Close();
     }
 
     [AvaloniaFact]
