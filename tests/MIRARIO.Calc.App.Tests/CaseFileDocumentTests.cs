@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using MIRARIO.Calc.App.Controls;
 using MIRARIO.Calc.App.Features.Documents;
+using MIRARIO.Calc.App.Services.Print;
 using Xunit;
 
 namespace MIRARIO.Calc.App.Tests;
@@ -85,5 +86,36 @@ public class CaseFileDocumentTests
         Assert.Equal("王五", stored.Entries[0].Payee);
         window.Close();
         agreement.Close();
+    }
+    [AvaloniaFact]
+    public async Task Agreement_and_every_case_file_document_print_at_the_station()
+    {
+        // What 「保存并打印」 runs behind the licence gate: preview at the station, then the print job.
+        var caseVm = await DocWindows.CalculatedCaseAsync("station-docs.db");
+        var id = caseVm.CurrentCaseId!;
+        var record = caseVm.BuildCurrentRecord();
+        await using var station = await PrintStationProcess.StartAsync();
+        using var service = StationPrintService.Create(station.Settings());
+
+        var agreement = new ResultsMarkdownPrintData { CaseNo = id, Content = caseVm.BuildPeopleMediationDocument(record).ToPrintMarkdown() };
+        var receipt = ReceiptPrintData.From(ReceiptStore.Render(ReceiptStore.Ensure(id, DateTime.Now), record), id);
+        var application = ApplicationPrintData.From(ApplicationStore.Render(ApplicationStore.Ensure(id, DateTime.Now), record), id);
+        var minutes = RecordPrintData.From(RecordStore.Render(RecordStore.Ensure(id, DateTime.Now), record), id);
+        var notice = RightsNoticePrintData.From(RightsNoticeStore.Render(RightsNoticeStore.Ensure(id, DateTime.Now), record), id);
+        var voucher = PaymentVoucherPrintData.From(VoucherStore.Render(VoucherStore.Ensure(id, DateTime.Now).Entries[0]), id);
+        var jobs = new Func<Task<StationPrintResult>>[]
+        {
+            async () => await service.PrintMarkdownAsync(agreement, await service.PreviewMarkdownAsync(agreement, false, "zh-mediation-agreement"), false, 1, "zh-mediation-agreement"),
+            async () => await service.PrintReceiptAsync(receipt, await service.PreviewReceiptAsync(receipt, false), false, 1),
+            async () => await service.PrintApplicationAsync(application, await service.PreviewApplicationAsync(application, false), false, 1),
+            async () => await service.PrintRecordAsync(minutes, await service.PreviewRecordAsync(minutes, false), false, 1),
+            async () => await service.PrintNoticeAsync(notice, await service.PreviewNoticeAsync(notice, false), false, 1),
+            async () => await service.PrintVoucherAsync(voucher, await service.PreviewVoucherAsync(voucher, false), false, 1),
+        };
+        foreach (var job in jobs)
+        {
+            var result = await job();
+            Assert.Equal("done", (await PrintFlowTests.WaitTerminalAsync(service, result.Accepted!.JobId)).Status);
+        }
     }
 }
