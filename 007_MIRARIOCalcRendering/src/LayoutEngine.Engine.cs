@@ -219,11 +219,10 @@ public sealed class LayoutEngine
         return Advance(lineHeight) + (next.SpacingBeforeMm ?? 0) * PtPerMm;
     }
 
-    private sealed record PreparedLine(TextLine Line, double Indent);
+    private sealed record PreparedLine(TextLine Line, double Indent, double SizePt, double Advance, string Align, bool Rule = false);
 
     private sealed record PreparedText(
-        List<PreparedLine> Lines, double SizePt, double LineHeight, string Align,
-        double Left, double Width, double Before, double After)
+        List<PreparedLine> Lines, double Left, double Width, double Before, double After)
     {
         public double Height { get; init; }
     }
@@ -273,20 +272,54 @@ public sealed class LayoutEngine
         var lines = new List<PreparedLine>();
         foreach (var piece in expanded.Replace("\r\n", "\n").Split('\n'))
         {
-            var wrapped = Wrap(piece, size, bold, _text.FontFamily, width - indent, width);
+            var (body, lineAlign, scale, lineBold, rule) = Markup(piece, align, bold);
+            var lineSize = size * scale;
+            var advance = Advance(lineSize * lineHeight / size);
+            if (rule)
+            {
+                lines.Add(new PreparedLine(new TextLine([], 0), 0, lineSize, advance, lineAlign, Rule: true));
+                continue;
+            }
+            var lineIndent = ReferenceEquals(body, piece) ? indent : 0;
+            var wrapped = Wrap(body, lineSize, lineBold, _text.FontFamily, width - lineIndent, width);
             if (wrapped.Count == 0)
             {
-                lines.Add(new PreparedLine(new TextLine([], 0), 0));
+                lines.Add(new PreparedLine(new TextLine([], 0), 0, lineSize, advance, lineAlign));
                 continue;
             }
             for (var i = 0; i < wrapped.Count; i++)
-                lines.Add(new PreparedLine(wrapped[i], i == 0 ? indent : 0));
+                lines.Add(new PreparedLine(wrapped[i], i == 0 ? lineIndent : 0, lineSize, advance, lineAlign));
         }
 
-        return new PreparedText(lines, size, lineHeight, align, left, width, before * PtPerMm, after * PtPerMm)
+        return new PreparedText(lines, left, width, before * PtPerMm, after * PtPerMm)
         {
-            Height = lines.Count * Advance(lineHeight) + (before + after) * PtPerMm,
+            Height = lines.Sum(l => l.Advance) + (before + after) * PtPerMm,
         };
+    }
+
+    /// <summary>
+    /// The line markup that 006 sends in its document text (zh-results-markdown and the agreement):
+    /// "# " title, "## " / "### " heading, "---" rule, whole-line [center]…[/center] and
+    /// [right]…[/right]. Any other line comes back as the same string.
+    /// </summary>
+    private static (string Text, string Align, double Scale, bool Bold, bool Rule) Markup(string line, string align, bool bold)
+    {
+        var trimmed = line.Trim();
+        if (trimmed.Length >= 3 && trimmed.All(c => c == '-'))
+            return (string.Empty, align, 1, bold, true);
+        if (trimmed.StartsWith("# ", StringComparison.Ordinal))
+            return (trimmed[2..].Trim(), "center", 1.4, true, false);
+        if (trimmed.StartsWith("## ", StringComparison.Ordinal))
+            return (trimmed[3..].Trim(), "left", 1.1, true, false);
+        if (trimmed.StartsWith("### ", StringComparison.Ordinal))
+            return (trimmed[4..].Trim(), "left", 1, true, false);
+        foreach (var tag in new[] { "center", "right" })
+        {
+            if (trimmed.StartsWith("[" + tag + "]", StringComparison.OrdinalIgnoreCase)
+                && trimmed.EndsWith("[/" + tag + "]", StringComparison.OrdinalIgnoreCase))
+                return (trimmed[(tag.Length + 2)..^(tag.Length + 3)], tag, 1, bold, false);
+        }
+        return (line, align, 1, bold, false);
     }
 
     /// <summary>
@@ -318,17 +351,21 @@ public sealed class LayoutEngine
     {
         if (!PageIsFresh) _y += text.Before;
         SnapY();
-        var advance = Advance(text.LineHeight);
-        foreach (var (line, indent) in text.Lines)
+        foreach (var (line, indent, size, advance, align, rule) in text.Lines)
         {
             if (_y + advance > _page.ContentLimit + 0.01 && !PageIsFresh)
             {
                 NewPage();
                 SnapY();
             }
-            var baseline = _y + advance / 2 + text.SizePt * 0.36;
-            var x = text.Left + indent + AlignOffset(text.Align, text.Width - indent, line.Width);
-            EmitLine(line, x, baseline, text.SizePt);
+            if (rule)
+            {
+                var middle = _y + advance / 2;
+                _page.Items.Add(new StrokeItem(text.Left, middle, text.Left + text.Width, middle, 0.75));
+            }
+            var baseline = _y + advance / 2 + size * 0.36;
+            var x = text.Left + indent + AlignOffset(align, text.Width - indent, line.Width);
+            EmitLine(line, x, baseline, size);
             _y += advance;
             MarkUsed(_y);
         }
