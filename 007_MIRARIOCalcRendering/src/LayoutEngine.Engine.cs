@@ -366,6 +366,12 @@ public sealed class LayoutEngine
             var baseline = _y + advance / 2 + size * 0.36;
             var x = text.Left + indent + AlignOffset(align, text.Width - indent, line.Width);
             EmitLine(line, x, baseline, size);
+            // A line taller than one band keeps the rulings out of its glyphs.
+            if (SnapToGrid && advance > _pitch + 0.01)
+            {
+                var band = (int)Math.Round((_y - _page.GridTop) / _pitch);
+                _page.MergedBands.Add((band, band + (int)Math.Round(advance / _pitch)));
+            }
             _y += advance;
             MarkUsed(_y);
         }
@@ -552,7 +558,7 @@ public sealed class LayoutEngine
         {
             var tableHeight = (header?.Height ?? 0) + rows.Sum(x => x.Height);
             var extra = _page.ContentLimit - _y - tableHeight - (block.SpacingAfterMm ?? 0) * PtPerMm
-                        - FollowingHeight(blocks, index + 1);
+                        - FollowingHeight(blocks, index + 1) - _pitch;
             if (extra > 0 && _y + tableHeight <= _page.ContentLimit)
                 rows[stretch].Height += extra;
         }
