@@ -44,8 +44,13 @@ public class MainWindowTests
         Assert.False(window.IsVisible);
     }
 
-    private static void Later(Window owner) =>
-        MainUi.Click(MainUi.Dialog<TrialOfferDialogWindow>(owner).FindControl<Button>("LaterButton")!);
+    /// <summary>The gate's refusal (with its reason) comes as the trial offer; "稍后再说" leaves it.</summary>
+    private static void Later(Window owner)
+    {
+        var offer = MainUi.Dialog<TrialOfferDialogWindow>(owner);
+        Assert.Contains("未授权", offer.FindControl<TextBlock>("MessageText")!.Text);
+        MainUi.Click(offer.FindControl<Button>("LaterButton")!);
+    }
 
     [AvaloniaFact]
     public async Task Case_editor_calculator_gates_and_case_list_are_driven_from_the_window()
