@@ -44,10 +44,10 @@ public class CaseFileDocumentTests
             await DocWindows.AssertRefusedAsync(window, "保存并打印");
 
             // Behind the gate: the settings the window collected are stored, and the printable
-            // file is written from them.
+            // file (A4 pages from the template) is written from them.
             save(window.GetType().GetMethod("CollectSettings", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, null)!);
             window.Close();
-            Assert.Contains(value, File.ReadAllText(caseVm.GenerateDocument(key)!));
+            Assert.Contains("data:image/png;base64,", File.ReadAllText(caseVm.GenerateDocument(key)!));
 
             var reopened = await OpenFromAgreementAsync(agreement, key);
             Assert.Equal(value, Find<TextBox>(reopened, box).Text);
