@@ -63,7 +63,7 @@ public class ResultsWindowTests
     [AvaloniaFact]
     public async Task Scan_check_posts_the_text_to_the_case_publish_stand_in_and_shows_its_code()
     {
-        var (app, url) = await CloudStub.CloudStubHost.StartAsync(Path.Combine(TestApp.DataRoot, "stub-publish"));
+        var (app, url) = await CloudStub.CloudStubHost.StartAsync(Path.Combine(TestApp.DataRoot, "stub-results-publish"));
         await using var host = app;
         MainUi.SaveSettings(s => { s.ProvideBaseUrl = url; s.QrScanNoticeAccepted = true; });
         try
@@ -80,7 +80,7 @@ public class ResultsWindowTests
             Assert.StartsWith("已上传", footer);
 
             // The stand-in serves back what was posted under the case id it issued.
-            var posted = Path.GetFileNameWithoutExtension(Assert.Single(Directory.GetFiles(Path.Combine(TestApp.DataRoot, "stub-publish", "cases"))));
+            var posted = Path.GetFileNameWithoutExtension(Assert.Single(Directory.GetFiles(Path.Combine(TestApp.DataRoot, "stub-results-publish", "cases"))));
             using var http = new HttpClient();
             Assert.Contains("张三应收", await http.GetStringAsync($"{url}/win/calc/case-access?id={posted}"));
             qr.Close();
