@@ -241,17 +241,22 @@ public class MainWindowTests
     [AvaloniaFact]
     public async Task Start_switches_open_the_licence_window_and_run_the_self_test_on_a_scratch_database()
     {
+        // --after-abort records the stopped update; the update line shows it.
+        Assert.True(new Services.Update.UpdateHealthCheck().RunAfterAbort("op-abort").Ok);
         MainWindow.StartupShowLicense = true;
         try
         {
             var (window, _, stub, _) = await StartAsync("main-license.db");
             await using var host = stub;
             MainUi.Dialog<LicenseWindow>(window).Close();
+            Assert.Equal("未升级", window.FindControl<TextBlock>("UpdateRowPillText")!.Text);
+            Assert.Contains("已中止", window.FindControl<TextBlock>("UpdateRowText")!.Text);
             Quit(window);
         }
         finally
         {
             MainWindow.StartupShowLicense = false;
+            new Services.Update.UpdateStateStore().TryWriteState(new Services.Update.UpdateState { Result = "none" });
         }
 
         var log = Path.Combine(Path.GetTempPath(), "zgcalc-selftest.json");
