@@ -1,28 +1,14 @@
 // STAND-IN for the licence server (always refuses): only the routes the code calls.
-// It never issues a licence code and holds no key. It keeps the sessions it has been polled with
-// and answers with the refusal codes the client handles (sid_invalid, sid_expired, too_many).
-using System.Collections.Concurrent;
+// It never issues a licence code and holds no key: every poll is answered "sid_invalid" (no phone has
+// claimed the session), every heartbeat "license_unknown". Each request is logged to <data>/license-requests.log.
 using System.Text.Json;
 
 namespace MIRARIO.CloudStub;
 
 public static class LicenseRoutes
 {
-    /// <summary>A session id is valid for 24 hours from its first poll (the QR hint says so).</summary>
-    private static readonly TimeSpan SessionLifetime = TimeSpan.FromHours(24);
-
-    /// <summary>More polls than this within one minute for one session get "too_many".</summary>
-    private const int PollsPerMinute = 30;
-
-    private sealed class Session
-    {
-        public DateTime FirstSeen { get; init; }
-        public Queue<DateTime> Recent { get; } = new();
-    }
-
     public static void Map(WebApplication app, string dataDir)
     {
-        var sessions = new ConcurrentDictionary<string, Session>(StringComparer.Ordinal);
         var logFile = Path.Combine(dataDir, "license-requests.log");
         var logLock = new object();
 
@@ -48,28 +34,6 @@ public static class LicenseRoutes
             if (string.IsNullOrWhiteSpace(mchid) || string.IsNullOrWhiteSpace(sid))
             {
                 return Results.Json(new { ok = false, code = "sid_invalid", msg = "缺少机器码或会话标识。" }, statusCode: 400);
-            }
-
-            var now = DateTime.UtcNow;
-            var session = sessions.GetOrAdd(sid, _ => new Session { FirstSeen = now });
-            lock (session)
-            {
-                if (now - session.FirstSeen > SessionLifetime)
-                {
-                    sessions.TryRemove(sid, out _);
-                    return Results.Json(new { ok = false, code = "sid_expired", msg = "会话已过期，请刷新二维码。" });
-                }
-
-                while (session.Recent.Count > 0 && now - session.Recent.Peek() > TimeSpan.FromMinutes(1))
-                {
-                    session.Recent.Dequeue();
-                }
-
-                session.Recent.Enqueue(now);
-                if (session.Recent.Count > PollsPerMinute)
-                {
-                    return Results.Json(new { ok = false, code = "too_many", msg = "请求过于频繁。" }, statusCode: 429);
-                }
             }
 
             // No phone ever claims a session here, so no code is ever issued.
