@@ -10,7 +10,7 @@ public class RenderingTests
     // Sample data shaped like 006 Services/Print/*PrintData.cs; "张三丰" is the marker each page set must show.
     [Theory]
     [InlineData("zh-calculation-statement", """{"title":"交通事故损害赔偿清单","caseNo":"A-1","calcDate":"2026-01-02","accidentTime":"2025-12-01","standardText":"现行标准","partySummary":"两方","total":"36000.00","totalCn":"叁万陆仟元整","insuranceTotal":"10000.00","remainingPool":"26000.00","statement":"说明","operator":"李四","parties":[{"caption":"甲","name":"张三丰","transport":"小型轿车","liability":"主要","ratio":"70%","injury":"受伤","lossTotal":"36000.00"}],"items":[{"party":"甲","name":"医疗费","formula":"30000","amount":"30000.00"}],"categories":[{"title":"医疗费","amount":"30000.00"}],"settlements":[{"party":"甲","share":"70%","insurance":"10000","totalBorne":"18200","settlement":"18200"}]}""")]
-    [InlineData("zh-results-markdown", """{"title":"计算结果","caseNo":"A-1","content":"当事人张三丰\n**合计** 36000 元"}""")]
+    [InlineData("zh-results-markdown", """{"title":"计算结果","caseNo":"A-1","content":"# 计算结果\n当事人张三丰\n**合计** 36000 元"}""")]
     [InlineData("zh-mediation-agreement", """{"caseNo":"A-1","content":"# 人民调解协议书\n[right]第001号[/right]\n甲方：张三丰\n---\n[center]以下无正文[/center]"}""")]
     [InlineData("zh-receipt-form", """{"title":"人民调解受理登记表","number":"(2026)001","acceptDate":"2026-01-02","facts":"交通事故","unit":"某调委会","opinion":"受理","handler":"王五","refuseLine":"","failedLine":"","partyNames":"张三丰","parties":[{"name":"张三丰","gender":"男","birth":"1980-01-01","address":"北京市","phone":"13800000000"}]}""")]
     [InlineData("zh-application-form", """{"title":"人民调解申请书","caseNo":"A-1","applicants":[{"name":"张三丰","gender":"男","nationality":"汉","age":"45","occupation":"职员","contact":"138","address":"北京市"}],"respondents":[{"name":"李四","gender":"男","nationality":"汉","age":"40","occupation":"司机","contact":"139","address":"天津市"}],"facts":"交通事故","request1":"赔偿损失","request2":"","request3":"","applyDate":"2026年1月2日","unit":"某调委会","declaration":"自愿申请调解。"}""")]
@@ -32,6 +32,8 @@ public class RenderingTests
         Assert.Contains("张三丰", string.Concat(texts.Select(t => t.Text)));
         Assert.DoesNotContain("{{", string.Concat(texts.Select(t => t.Text)));
         Assert.DoesNotContain("[center]", string.Concat(texts.Select(t => t.Text)));
+        // The title is printed once, also where the content brings its own "# " title line.
+        Assert.True(texts.Count(t => data.RootElement.TryGetProperty("title", out var title) && t.Text == title.GetString()) <= 1);
         // Chinese text is drawn with a face that has the glyphs (no tofu).
         Assert.All(texts.Where(t => t.Text.Contains('张')), t => Assert.True(t.Font.ContainsGlyph('张')));
     }
