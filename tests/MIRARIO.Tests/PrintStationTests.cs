@@ -274,6 +274,9 @@ public class PrintStationTests(CupsStationFixture fixture) : IClassFixture<CupsS
         Assert.True(first["ok"]!.GetValue<bool>(), first.ToJsonString());
         Assert.Equal(1, first["updated"]!.GetValue<int>());
         Assert.Equal(0, (await Station.JsonAsync(HttpMethod.Post, "/ops/style-sync"))["updated"]!.GetValue<int>());
+        // A restart syncs the bundled manifest (active v1) over the installed one: the next sync installs v2 again.
+        File.WriteAllText(Path.Combine(Station.Root, "templates", "zh-payment-voucher", "manifest.json"), """{"activeVersion":"v1","enabled":true}""");
+        Assert.Equal(1, (await Station.JsonAsync(HttpMethod.Post, "/ops/style-sync"))["updated"]!.GetValue<int>());
 
         var template = (await Station.JsonAsync(HttpMethod.Get, "/ops/templates")).AsArray().Single(t => t!["templateId"]!.GetValue<string>() == "zh-payment-voucher")!;
         Assert.Equal("v2", template["version"]!.GetValue<string>());

@@ -146,7 +146,7 @@ public sealed class StyleSyncService
             if (state.TryGetValue(id, out var installed)
                 && string.Equals(installed.Version, version, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(installed.Sha256, item.Sha256, StringComparison.OrdinalIgnoreCase)
-                && Directory.Exists(Path.Combine(_paths.TemplateDirectory, id)))
+                && string.Equals(LocalActiveVersion(id), version, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
@@ -197,6 +197,20 @@ public sealed class StyleSyncService
     }
 
     private static StyleSyncOutcome Failed(string error) => new(error, 0, error);
+
+    /// <summary>现场 manifest 的生效版本（与桌面端一样按它判断是否已是最新：重启时随包 manifest 会覆盖它）。</summary>
+    private string? LocalActiveVersion(string templateId)
+    {
+        var path = Path.Combine(_paths.TemplateDirectory, templateId, "manifest.json");
+        try
+        {
+            return File.Exists(path) ? JsonSerializer.Deserialize(File.ReadAllText(path), LayoutJsonContext.Default.TemplateManifest)?.ActiveVersion?.Trim() : null;
+        }
+        catch (Exception ex) when (ex is IOException or JsonException)
+        {
+            return null;
+        }
+    }
 
     private Dictionary<string, InstalledStyle> LoadState()
     {
