@@ -38,14 +38,11 @@ public static class StyleRoutes
                         templateId,
                         version,
                         sha256 = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(),
-                        bytes = bytes.LongLength,
-                        updatedAt = File.GetLastWriteTimeUtc(newest).ToString("s") + "Z",
-                        url = $"{BasePath}/{templateId}/{version}.zip",
                     });
                 }
             }
 
-            return Results.Json(new { ok = true, msg = (string?)null, items });
+            return Results.Json(new { items });
         });
 
         app.MapGet(BasePath + "/{templateId}/{file}", (string templateId, string file) =>

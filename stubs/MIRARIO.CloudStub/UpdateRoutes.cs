@@ -9,7 +9,7 @@ namespace MIRARIO.CloudStub;
 
 public static class UpdateRoutes
 {
-    private sealed record Release(string Version, string MinVersion, string Url, string Sha256, long Bytes, string PublishedAt, bool Mandatory, string Notes);
+    private sealed record Release(string Version, string Url, string Sha256, long Bytes, bool Mandatory, string Notes);
 
     public static void Map(WebApplication app, string dataDir)
     {
@@ -27,9 +27,8 @@ public static class UpdateRoutes
             var file = Path.Combine(dir, "package.zip");
             await using (var stream = File.Create(file)) await request.Body.CopyToAsync(stream);
             var bytes = await File.ReadAllBytesAsync(file);
-            var release = new Release(safe, "", $"{root}/packages/{safe}/package.zip",
-                Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), bytes.Length,
-                DateTimeOffset.Now.ToString("o"), mandatory ?? false, notes ?? "");
+            var release = new Release(safe, $"{root}/packages/{safe}/package.zip",
+                Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), bytes.Length, mandatory ?? false, notes ?? "");
             await File.WriteAllTextAsync(Path.Combine(dir, "release.json"), JsonSerializer.Serialize(release, jsonOptions));
             return Results.Json(new { ok = true, release });
         });
@@ -46,27 +45,15 @@ public static class UpdateRoutes
                     .FirstOrDefault()
                 : null;
             if (latest is null)
-                return Results.Json(new { ok = true, current = version, updateAvailable = false, reason = "no-release" });
+                return Results.Json(new { ok = true, updateAvailable = false, reason = "no-release" });
             if (ParseVersion(latest.Version) <= ParseVersion(version))
-                return Results.Json(new { ok = true, current = version, updateAvailable = false, reason = "up-to-date" });
+                return Results.Json(new { ok = true, updateAvailable = false, reason = "up-to-date" });
             return Results.Json(new
             {
                 ok = true,
-                current = version,
                 updateAvailable = true,
                 reason = latest.Mandatory ? "mandatory" : "newer-version",
-                latest = new
-                {
-                    version = latest.Version,
-                    minVersion = latest.MinVersion,
-                    url = latest.Url,
-                    sha256 = latest.Sha256,
-                    bytes = latest.Bytes,
-                    publishedAt = latest.PublishedAt,
-                    mandatory = latest.Mandatory,
-                    rolloutPercent = 100,
-                    notes = latest.Notes
-                }
+                latest
             });
         });
 
