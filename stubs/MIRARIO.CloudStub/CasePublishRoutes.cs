@@ -23,21 +23,18 @@ public static class CasePublishRoutes
             var content = body?["content"]?.GetValue<string>() ?? string.Empty;
             if (machine.Length == 0 || content.Length == 0)
                 return Results.Json(new { code = 1, msg = "id 与 content 不能为空" });
-            var caseType = body!["caseType"]?.GetValue<int>() ?? 0;
             var id = Guid.NewGuid();
             string caseCode;
             lock (gate)
             {
                 Directory.CreateDirectory(cases);
                 caseCode = "C" + (Directory.GetFiles(cases, "*.json").Length + 1).ToString("D6");
-                body["caseCode"] = caseCode;
-                body["postedAt"] = DateTime.UtcNow.ToString("O");
-                File.WriteAllText(Path.Combine(cases, id.ToString("D") + ".json"), body.ToJsonString());
+                File.WriteAllText(Path.Combine(cases, id.ToString("D") + ".json"), body!.ToJsonString());
             }
             return Results.Json(new
             {
                 code = 0,
-                data = new { caseId = id, caseType, caseCode, note = "已发布 " + caseCode + "，扫码查看" },
+                data = new { caseId = id, caseCode },
             });
         });
 
