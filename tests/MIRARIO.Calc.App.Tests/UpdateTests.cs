@@ -189,7 +189,7 @@ public class UpdateTests
         var configHome = Scratch("install-home");
         var database = CaseDatabase(Path.Combine(configHome, "MIRARIO.Calc"), 3);
         var installDir = Scratch("install-dir");
-        File.WriteAllText(Path.Combine(installDir, "MIRARIO.Calc.App.exe"), "app");
+        File.WriteAllText(Path.Combine(installDir, OperatingSystem.IsWindows() ? "MIRARIO.Calc.App.exe" : "MIRARIO.Calc.App"), "app");
 
         var (code, log) = RunApp(configHome, "--backup-for-install", installDir);
         Assert.Equal(0, code);

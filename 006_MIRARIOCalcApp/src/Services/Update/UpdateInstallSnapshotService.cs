@@ -193,7 +193,7 @@ public UpdateInstallSnapshotResult Create(string appRoot)
         CheckSettings(result, snapshotDir, manifest);
 
         // ⑥ 客户端主程序还在。
-        var appExe = Path.Combine(manifest.AppRoot, "MIRARIO.Calc.App.exe");
+        var appExe = Path.Combine(manifest.AppRoot, OperatingSystem.IsWindows() ? "MIRARIO.Calc.App.exe" : "MIRARIO.Calc.App");
         if (!File.Exists(appExe))
             result.Errors.Add("覆盖安装后客户端主程序不存在：" + appExe);
 
