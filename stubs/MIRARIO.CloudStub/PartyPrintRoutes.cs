@@ -86,11 +86,11 @@ public static class PartyPrintRoutes
         {
             if (!files.TryGetValue(S(body, "fileId"), out var f) || f.Mchid != S(body, "mchid"))
                 return Error(404, "not_found", "任务不存在");
-            if (f.Reported) return Results.Json(new { ok = true, alreadyDone = true });
+            if (f.Reported) return Results.Json(new { ok = true });
             f.Reported = true;
             f.Ok = B(body, "ok");
             f.Error = S(body, "error");
-            return Results.Json(new { ok = true, alreadyDone = false });
+            return Results.Json(new { ok = true });
         });
 
         app.MapPost(root + "/poster", (JsonElement body) =>
@@ -161,9 +161,7 @@ public static class PartyPrintRoutes
                 id = b.Id,
                 openIdMasked = Mask(b.OpenId),
                 reason = b.Reason,
-                created = b.Created,
-                expires = (string?)null,
-                expired = false
+                created = b.Created
             }).ToList()
         }));
 
