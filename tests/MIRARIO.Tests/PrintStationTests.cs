@@ -333,5 +333,10 @@ public class PrintStationTests(CupsStationFixture fixture) : IClassFixture<CupsS
         Assert.Equal(HttpStatusCode.Unauthorized, await Caps("wrong", "desk-1"));
         Assert.Equal(HttpStatusCode.Unauthorized, await Caps("wrong", "desk-1"));
         Assert.Equal(HttpStatusCode.TooManyRequests, await Caps(station.Token, "desk-1"));
+
+        // A second start of the same station, from another login session, exits with 2.
+        using var second = Process.Start(new ProcessStartInfo("setsid", ["--wait", "dotnet", Path.Combine(AppContext.BaseDirectory, "MIRARIO.PrintStation.dll"), "--root", station.Root, "--dry-run"]) { RedirectStandardError = true })!;
+        Assert.True(second.WaitForExit(60_000));
+        Assert.Equal(2, second.ExitCode);
     }
 }

@@ -23,8 +23,9 @@ namespace MIRARIO.PrintStation
         public static SingleInstance TryAcquire(string stationId)
         {
             // The mutex name includes the station id, so different station ids on one machine can
-            // run side by side.
-            var name = "MIRARIO.PrintStation." + stationId;
+            // run side by side. "Global\" makes it machine-wide: without it the name is per login
+            // session (Windows and .NET on Linux alike).
+            var name = @"Global\MIRARIO.PrintStation." + stationId;
             try
             {
                 var mutex = new Mutex(initiallyOwned: true, name, out var createdNew);
