@@ -734,7 +734,8 @@ public sealed class LayoutEngine
         {
             foreach (var row in block.Rows ?? [])
                 result.Add(Fit(row ?? [], null));
-            if (block.Cells is { Count: > 0 } flat)
+            // With a rowsSource the cells are its row template, never a literal row of their own.
+            if (block.Cells is { Count: > 0 } flat && string.IsNullOrWhiteSpace(block.RowsSource))
                 for (var i = 0; i < flat.Count; i += n)
                     result.Add(Fit(flat.Skip(i).Take(n).ToList(), null));
         }

@@ -62,6 +62,9 @@ public class RenderingTests
         Assert.Contains("项目80", string.Concat(doc.Pages[^1].Items.OfType<TextItem>().Select(t => t.Text)));
 
         var unnumbered = new LayoutEngine(fonts, new LayoutOptions { ShowPageNumbers = false }).Layout(layout, data.RootElement);
+        // An empty rows source leaves the body empty: its row template is not bound against the root.
+        using var empty = JsonDocument.Parse("""{"title":"清单","name":"根","rows":[]}""");
+        Assert.DoesNotContain("根", string.Concat(new LayoutEngine(fonts, new LayoutOptions()).Layout(layout, empty.RootElement).Pages[0].Items.OfType<TextItem>().Select(t => t.Text)));
         Assert.DoesNotContain("/", string.Concat(unnumbered.Pages[0].Items.OfType<TextItem>().Select(t => t.Text)));
     }
 
