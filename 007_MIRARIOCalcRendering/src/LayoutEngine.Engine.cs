@@ -440,6 +440,8 @@ public sealed class LayoutEngine
             throw new LayoutException($"第 {index + 1} 个区块是表格，但没有 columns。");
         if (columns.Any(c => c is null || c.Width <= 0))
             throw new LayoutException($"第 {index + 1} 个区块的列宽必须大于 0。");
+        if (!string.IsNullOrWhiteSpace(block.OmitIfEmpty) && IsOmitted(block.OmitIfEmpty!, string.Empty))
+            return;
 
         var n = columns.Count;
         var size = block.FontSizePt ?? block.SizePt ?? _text.SizePt;

@@ -65,6 +65,8 @@ public class RenderingTests
         // An empty rows source leaves the body empty: its row template is not bound against the root.
         using var empty = JsonDocument.Parse("""{"title":"清单","name":"根","rows":[]}""");
         Assert.DoesNotContain("根", string.Concat(new LayoutEngine(fonts, new LayoutOptions()).Layout(layout, empty.RootElement).Pages[0].Items.OfType<TextItem>().Select(t => t.Text)));
+        layout.Blocks[1].OmitIfEmpty = "rows.0";
+        Assert.DoesNotContain("序号", string.Concat(new LayoutEngine(fonts, new LayoutOptions()).Layout(layout, empty.RootElement).Pages[0].Items.OfType<TextItem>().Select(t => t.Text)));
         Assert.DoesNotContain("/", string.Concat(unnumbered.Pages[0].Items.OfType<TextItem>().Select(t => t.Text)));
     }
 
