@@ -247,17 +247,17 @@ public class PrintStationTests(CupsStationFixture fixture) : IClassFixture<CupsS
     [Fact]
     public async Task TemplatePackage_AddsRegionStyle_KeepsPublicStyle_AndRejectsNonPackages()
     {
-        using var content = new ByteArrayContent(StylePackage("zh-results-markdown", "v1", "110000"));
+        using var content = new ByteArrayContent(StylePackage("zh-results-markdown", "v1", "1101"));
         var response = await Station.Http.PostAsync("/v1/templates/package", content);
         var result = JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
         Assert.True(result["ok"]!.GetValue<bool>(), result.ToJsonString());
-        Assert.Equal("110000", result["regions"]![0]!.GetValue<string>());
+        Assert.Equal("1101", result["regions"]![0]!.GetValue<string>());
 
-        var regional = await PreviewAsync("REGION", "110000");
-        Assert.Equal("110000", regional["matchedRegion"]!.GetValue<string>());
+        var regional = await PreviewAsync("REGION", "1101");
+        Assert.Equal("1101", regional["matchedRegion"]!.GetValue<string>());
         var styles = (await Station.JsonAsync(HttpMethod.Get, "/ops/templates")).AsArray()
             .Single(t => t!["templateId"]!.GetValue<string>() == "zh-results-markdown")!["regions"]!.AsArray().Select(r => r!.GetValue<string>()).ToList();
-        Assert.Contains("110000@v1", styles);
+        Assert.Contains("1101@v1", styles);
         Assert.Contains(styles, s => s.StartsWith("000000@", StringComparison.Ordinal));
 
         using var junk = new ByteArrayContent(new byte[] { 1, 2, 3 });

@@ -102,7 +102,7 @@ public static class TemplateImporter
 
             var regions = files
                 .Select(f => f.Split('/'))
-                .Where(p => p.Length >= 3 && p[0].Length == 6 && p[0].All(char.IsAsciiDigit) && p[0] != TemplateStore.PublicRegionKey)
+                .Where(p => p.Length >= 3 && p[0].Length is 2 or 4 or 6 && p[0].All(char.IsAsciiDigit) && p[0] != TemplateStore.PublicRegionKey)
                 .Select(p => p[0])
                 .Distinct(StringComparer.Ordinal)
                 .OrderBy(r => r, StringComparer.Ordinal)
