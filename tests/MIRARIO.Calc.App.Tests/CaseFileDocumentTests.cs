@@ -17,7 +17,7 @@ public class CaseFileDocumentTests
     {
         typeof(PeopleMediationWindow).GetMethod("OnCaseFileDocumentSelected", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(agreement, [new MenuItem { Tag = key }, new RoutedEventArgs()]);
-        return await DocWindows.DialogAsync<Window>(agreement);
+        return await MainUi.DialogAsync<Window>(agreement);
     }
 
     private static T Find<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
@@ -38,7 +38,7 @@ public class CaseFileDocumentTests
         {
             var window = await OpenFromAgreementAsync(agreement, key);
             Find<TextBox>(window, box).Text = value;
-            await DocWindows.Until(() => Find<Image>(window, "PaperImage").Source is not null && Find<Button>(window, "SaveButton").IsEnabled,
+            await MainUi.UntilAsync(() => Find<Image>(window, "PaperImage").Source is not null && Find<Button>(window, "SaveButton").IsEnabled,
                 () => key + ": " + Find<TextBlock>(window, "PaperHint").Text + " " + Find<TextBlock>(window, "MissingText").Text);
             await DocWindows.AssertRefusedAsync(window, "Web打印");
             await DocWindows.AssertRefusedAsync(window, "保存并打印");
@@ -67,7 +67,7 @@ public class CaseFileDocumentTests
         Assert.Equal(["王五"], payee.Items.Cast<string>());
         payer.SelectedIndex = 0;
         payee.SelectedIndex = 0;
-        await DocWindows.Until(() => Find<TextBox>(window, "AmountBox").Text is { Length: > 0 } && Find<Image>(window, "PaperImage").Source is not null);
+        await MainUi.UntilAsync(() => Find<TextBox>(window, "AmountBox").Text is { Length: > 0 } && Find<Image>(window, "PaperImage").Source is not null);
 
         DocWindows.Click(window, "新增一张");
         DocWindows.Click(window, "新增一张");

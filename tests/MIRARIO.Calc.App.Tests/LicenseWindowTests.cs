@@ -23,7 +23,7 @@ public class LicenseWindowTests
 
         // Online fetch starts at once on an unlicensed machine; the stand-in refuses it.
         var net = window.FindControl<TextBlock>("NetText")!;
-        await MainUi.UntilAsync(() => net.Text!.Contains("请用手机扫描"), "the stand-in's refusal");
+        await MainUi.UntilAsync(() => net.Text!.Contains("请用手机扫描"), () => "the stand-in's refusal");
 
         // A typed code of the right shape is refused: no key is made.
         foreach (var (box, part) in new[] { "Group1", "Group2", "Group3", "Group4", "Group5" }.Zip(new[] { "0000", "0000", "0000", "0000", "0000" }))

@@ -21,12 +21,12 @@ internal static class MainUi
         Dispatcher.UIThread.RunJobs();
     }
 
-    public static async Task UntilAsync(Func<bool> condition, string what, int timeoutMs = 15000)
+    public static async Task UntilAsync(Func<bool> condition, Func<string>? what = null, int timeoutMs = 15000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!condition())
         {
-            Assert.True(DateTime.UtcNow < until, "timed out waiting for " + what);
+            if (DateTime.UtcNow >= until) Assert.Fail("timed out waiting for " + what?.Invoke());
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(25);
         }
@@ -42,7 +42,7 @@ internal static class MainUi
     }
 
     public static Task<T> DialogAsync<T>(Window owner) where T : Window =>
-        UntilAsync(() => owner.OwnedWindows.OfType<T>().Any(), typeof(T).Name)
+        UntilAsync(() => owner.OwnedWindows.OfType<T>().Any(), () => typeof(T).Name)
             .ContinueWith(_ => Dialog<T>(owner), TaskScheduler.FromCurrentSynchronizationContext());
 
     public static Button Button(Visual root, string content) =>

@@ -170,7 +170,7 @@ public class MainWindowTests
         var settingsWindow = MainUi.Dialog<PrintStationSettingsWindow>(window);
         settingsWindow.FindControl<TextBox>("PrimaryUrlBox")!.Text = "http://127.0.0.1:9";
         MainUi.Click(settingsWindow, "保存");
-        await MainUi.UntilAsync(() => window.FindControl<TextBlock>("PrintStationStateText")!.Text!.StartsWith("连接失败"), "station test");
+        await MainUi.UntilAsync(() => window.FindControl<TextBlock>("PrintStationStateText")!.Text!.StartsWith("连接失败"), () => "station test");
         Assert.Equal("连接异常", window.FindControl<TextBlock>("PrintStationPillText")!.Text);
         MainUi.Click(window, "模板…");
         MainUi.Dialog<PrintStationTemplatesWindow>(window).Close();
@@ -266,7 +266,7 @@ public class MainWindowTests
         {
             var (window, vm, stub, _) = await StartAsync("main-selftest.db");
             await using var host = stub;
-            await MainUi.UntilAsync(() => !window.IsVisible, "the self-test to close the window", 30000);
+            await MainUi.UntilAsync(() => !window.IsVisible, () => "the self-test to close the window", 30000);
             var text = File.ReadAllText(log);
             Assert.Contains("parties=2", text);
             Assert.Contains("persist=True", text);

@@ -46,27 +46,11 @@ internal static class DocWindows
         root.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, content))
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    public static async Task Until(Func<bool> done, Func<string>? why = null)
-    {
-        for (var i = 0; i < 400 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
-        Assert.True(done(), why?.Invoke());
-    }
-
-    public static async Task<T> DialogAsync<T>(Window owner) where T : Window
-    {
-        await Until(() => owner.OwnedWindows.OfType<T>().Any());
-        return owner.OwnedWindows.OfType<T>().First();
-    }
-
     /// <summary>A gated button answers with the licence message and nothing else happens.</summary>
     public static async Task AssertRefusedAsync(Window window, string button)
     {
         Click(window, button);
-        var dialog = await DialogAsync<MessageDialogWindow>(window);
+        var dialog = await MainUi.DialogAsync<MessageDialogWindow>(window);
         Assert.Contains("未授权", dialog.FindControl<TextBlock>("MessageText")!.Text);
         dialog.Close();
         Dispatcher.UIThread.RunJobs();
@@ -91,14 +75,14 @@ public class MediationWindowTests
         window.Initialize(caseVm);
         window.Show();
         var vm = (MediationWindowViewModel)window.DataContext!;
-        await DocWindows.Until(() => vm.Document is not null && !vm.IsInitializing);
+        await MainUi.UntilAsync(() => vm.Document is not null && !vm.IsInitializing);
         Assert.False(vm.HasInitError, vm.InitErrorText);
         var party = (PartyEditorViewModel)window.FindControl<PartyEditorSection>("PartyEditor")!.DataContext!;
         DocWindows.Fill(party, "contact", "1380000000");
         DocWindows.Fill(party, "address", "北京市东城区");
         vm.Unit = "东城区人民调解委员会";
         vm.AccidentAddress = "西城区长安街口";
-        await DocWindows.Until(() => !vm.HasMissingRequired && vm.Document!.PlainText.Contains("西城区长安街口"),
+        await MainUi.UntilAsync(() => !vm.HasMissingRequired && vm.Document!.PlainText.Contains("西城区长安街口"),
             () => string.Join("、", vm.MissingRequired) + " | " + vm.Document?.PlainText);
         return (window, vm, caseVm);
     }
@@ -124,7 +108,7 @@ public class MediationWindowTests
         Assert.DoesNotContain("再次手写。", vm.Document!.PlainText);
 
         DocWindows.Click(window, "复制正文");
-        await DocWindows.Until(() => window.FindControl<TextBlock>("FooterText")!.Text!.Contains("已复制"));
+        await MainUi.UntilAsync(() => window.FindControl<TextBlock>("FooterText")!.Text!.Contains("已复制"));
         Assert.Equal(vm.Document!.PlainText, await window.Clipboard!.TryGetTextAsync());
 
         await DocWindows.AssertRefusedAsync(window, "Web打印");
@@ -151,7 +135,7 @@ public class MediationWindowTests
             t => string.Concat(t.Inlines?.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text) ?? [t.Text]).Contains("双方同意本段由调解员改写。"));
         typeof(SavedMediationWindow).GetMethod("OnCaseFileDocumentSelected", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .Invoke(stored, [new MenuItem { Tag = "paymentVoucher" }, new RoutedEventArgs()]);
-        (await DocWindows.DialogAsync<VoucherWindow>(stored)).Close();
+        (await MainUi.DialogAsync<VoucherWindow>(stored)).Close();
         stored.Close();
     }
 
@@ -198,12 +182,12 @@ public class MediationWindowTests
 
         var (window, vm, _) = await OpenAsync("publish.db");
         DocWindows.Click(window, "文书云预览");
-        var notice = await DocWindows.DialogAsync<QrScanNoticeWindow>(window);
-        await DocWindows.Until(() => notice.FindControl<TextBlock>("NoticeText")!.Text!.Contains("上传后当事人可扫码查看本案协议"));
+        var notice = await MainUi.DialogAsync<QrScanNoticeWindow>(window);
+        await MainUi.UntilAsync(() => notice.FindControl<TextBlock>("NoticeText")!.Text!.Contains("上传后当事人可扫码查看本案协议"));
         notice.FindControl<Button>("AcceptButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-        var qr = await DocWindows.DialogAsync<CaseQrWindow>(window);
-        await DocWindows.Until(() => qr.FindControl<Image>("QrImage")!.Source is not null);
+        var qr = await MainUi.DialogAsync<CaseQrWindow>(window);
+        await MainUi.UntilAsync(() => qr.FindControl<Image>("QrImage")!.Source is not null);
         var posted = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(dataDir, "cases")))))!;
         Assert.Equal(vm.Case.CurrentCaseId, (string?)posted["docId"]);
         Assert.Contains("王五", (string?)posted["content"]);

@@ -75,8 +75,8 @@ public class PartyPrintTests
             var window = new PartyPrintAuthWindow(pending.Single(i => i.RequestId == requestId), settings, Mchid);
             window.Show();
             window.FindControl<TextBox>("ReasonBox")!.Text = "不是本案当事人";
-            Click(window, button);
-            await WaitUntil(() => window.ResultMessage is not null);
+            DocWindows.Click(window, button);
+            await MainUi.UntilAsync(() => window.ResultMessage is not null);
         }
         Assert.Contains("\"status\":\"allowed\"", await StatusAsync(http, "request-status?requestId=" + alice));
         Assert.Contains("\"status\":\"denied\"", await StatusAsync(http, "request-status?requestId=" + bob));
@@ -85,9 +85,9 @@ public class PartyPrintTests
         var blacklist = new PartyPrintBlacklistWindow(settings, Mchid);
         blacklist.Show();
         var rows = blacklist.FindControl<StackPanel>("ListPanel")!;
-        await WaitUntil(() => rows.Children.Count == 1);
-        Click(blacklist, "移除");
-        await WaitUntil(() => blacklist.FindControl<Control>("EmptyPanel")!.IsVisible);
+        await MainUi.UntilAsync(() => rows.Children.Count == 1);
+        DocWindows.Click(blacklist, "移除");
+        await MainUi.UntilAsync(() => blacklist.FindControl<Control>("EmptyPanel")!.IsVisible);
         await AskAsync("openid-bob-22");
 
         var rotated = await api.RevokePosterAsync(Mchid, poster.PosterId!, rotate: true);

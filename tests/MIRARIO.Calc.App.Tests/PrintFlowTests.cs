@@ -3,8 +3,6 @@ using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using MIRARIO.Calc.App.Controls;
 using MIRARIO.Calc.App.Services;
 using MIRARIO.Calc.App.Services.Print;
@@ -31,19 +29,6 @@ public class PrintFlowTests
         }
         throw new TimeoutException(jobId);
     }
-
-    internal static async Task WaitUntil(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-        Assert.True(done());
-    }
-
-    internal static void Click(Window window, string content) =>
-        window.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [Fact]
     public async Task Document_is_previewed_and_printed_to_a_finished_job()
@@ -84,9 +69,9 @@ public class PrintFlowTests
         var owner = new Window();
         owner.Show();
         var printed = SimpleResultPrintFlow.PrintVoucherAsync(owner, new PaymentVoucherPrintData { CaseNo = "PT-2" }, new AppSettings { PrintStationUrl = "http://127.0.0.1:9" });
-        await WaitUntil(() => owner.OwnedWindows.OfType<MessageDialogWindow>().Any());
+        await MainUi.UntilAsync(() => owner.OwnedWindows.OfType<MessageDialogWindow>().Any());
         owner.OwnedWindows.OfType<MessageDialogWindow>().Single().Close();
-        await WaitUntil(() => printed.IsCompleted);
+        await MainUi.UntilAsync(() => printed.IsCompleted);
 
         Assert.Contains("未授权", printed.Result);
         owner.Close();
@@ -98,21 +83,21 @@ public class PrintFlowTests
         await using var station = await PrintStationProcess.StartAsync();
         var settingsWindow = new PrintStationSettingsWindow(station.Settings());
         settingsWindow.Show();
-        Click(settingsWindow, "测试连接");
+        DocWindows.Click(settingsWindow, "测试连接");
         var status = settingsWindow.FindControl<TextBlock>("StatusText")!;
-        await WaitUntil(() => status.Text!.StartsWith("连接成功"));
+        await MainUi.UntilAsync(() => status.Text!.StartsWith("连接成功"));
         Assert.Contains("zh-results-markdown@", status.Text);
         settingsWindow.Close();
 
         var templates = new PrintStationTemplatesWindow(station.Settings());
         templates.Show();
         var summary = templates.FindControl<TextBlock>("SummaryText")!;
-        await WaitUntil(() => summary.Text!.StartsWith("共 "));
+        await MainUi.UntilAsync(() => summary.Text!.StartsWith("共 "));
         Assert.NotEmpty(templates.FindControl<StackPanel>("ListPanel")!.Children);
 
-        Click(templates, "推送式样");
+        DocWindows.Click(templates, "推送式样");
         var hint = templates.FindControl<TextBlock>("HintText")!;
-        await WaitUntil(() => hint.Text!.Contains("上次推送") && templates.FindControl<Button>("PushButton")!.IsEnabled);
+        await MainUi.UntilAsync(() => hint.Text!.Contains("上次推送") && templates.FindControl<Button>("PushButton")!.IsEnabled);
         Assert.Contains("已推送", hint.Text);
         templates.Close();
     }
@@ -175,7 +160,7 @@ public class PrintFlowTests
 
         window.FindControl<NumericUpDown>("CopiesBox")!.Value = 3;
         window.FindControl<TextBox>("PageRangeBox")!.Text = " 1-2 ";
-        Click(window, "确认打印");
+        DocWindows.Click(window, "确认打印");
 
         Assert.True(window.Confirmed);
         Assert.Equal((3, "1-2"), (window.Copies, window.PageRange));

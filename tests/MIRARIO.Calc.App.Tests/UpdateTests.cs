@@ -67,11 +67,11 @@ public class UpdateTests
         var window = new UpdateWindow(new AppSettings { ServerBaseUrl = url, RegionCode = "110000" }, string.Empty);
         window.Show();
         var pill = window.FindControl<TextBlock>("StatePillText")!;
-        await WaitUntil(() => pill.Text == "已是最新");
+        await MainUi.UntilAsync(() => pill.Text == "已是最新");
 
         await PublishAsync(url, "99.0.0", [4, 5, 6, 7]);
-        Click(window, "重新检查");
-        await WaitUntil(() => pill.Text == "有新版本");
+        DocWindows.Click(window, "重新检查");
+        await MainUi.UntilAsync(() => pill.Text == "有新版本");
         Assert.Contains("99.0.0", window.FindControl<TextBlock>("StatusText")!.Text);
         window.Close();
 
