@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -6,6 +7,7 @@ using Avalonia.Threading;
 using MIRARIO.Calc.App.Controls;
 using MIRARIO.Calc.App.Features.Documents;
 using MIRARIO.Calc.App.Services.Print;
+using MIRARIO.Tests;
 using Xunit;
 
 namespace MIRARIO.Calc.App.Tests;
@@ -94,7 +96,7 @@ public class CaseFileDocumentTests
         var caseVm = await DocWindows.CalculatedCaseAsync("station-docs.db");
         var id = caseVm.CurrentCaseId!;
         var record = caseVm.BuildCurrentRecord();
-        await using var station = await PrintStationProcess.StartAsync();
+        using var station = await StationProcess.StartAsync(new JsonObject(), "--dry-run");
         using var service = StationPrintService.Create(station.Settings());
 
         var agreement = new ResultsMarkdownPrintData { CaseNo = id, Content = caseVm.BuildPeopleMediationDocument(record).ToPrintMarkdown() };

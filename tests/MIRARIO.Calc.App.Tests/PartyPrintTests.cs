@@ -7,6 +7,7 @@ using MIRARIO.Calc.App.Licensing;
 using MIRARIO.Calc.App.Services;
 using MIRARIO.Calc.App.Services.Print;
 using MIRARIO.CloudStub;
+using MIRARIO.Tests;
 using Xunit;
 using static MIRARIO.Calc.App.Tests.PrintFlowTests;
 
@@ -30,7 +31,7 @@ public class PartyPrintTests
     [AvaloniaFact]
     public async Task Uploaded_file_is_printed_automatically_through_the_station()
     {
-        await using var station = await PrintStationProcess.StartAsync();
+        using var station = await StationProcess.StartAsync(new JsonObject(), "--dry-run");
         var (stub, url) = await CloudStubHost.StartAsync(Directory.CreateTempSubdirectory("party-stub-").FullName);
         await using var _ = stub;
         using var http = new HttpClient { BaseAddress = new Uri(url) };

@@ -8,6 +8,7 @@ using MIRARIO.Calc.App.Services;
 using MIRARIO.Calc.App.Services.Print;
 using MIRARIO.Calc.App.Services.Styles;
 using MIRARIO.Printing;
+using MIRARIO.Tests;
 using Xunit;
 
 namespace MIRARIO.Calc.App.Tests;
@@ -33,7 +34,7 @@ public class PrintFlowTests
     [Fact]
     public async Task Document_is_previewed_and_printed_to_a_finished_job()
     {
-        await using var station = await PrintStationProcess.StartAsync();
+        using var station = await StationProcess.StartAsync(new JsonObject(), "--dry-run");
         using var service = StationPrintService.Create(station.Settings());
 
         var preview = await service.PreviewMarkdownAsync(Markdown, false);
@@ -47,11 +48,11 @@ public class PrintFlowTests
     [Fact]
     public async Task Job_waits_in_the_outbox_while_the_station_is_down_and_is_flushed_when_it_is_up()
     {
-        await using var station = await PrintStationProcess.StartAsync();
+        using var station = await StationProcess.StartAsync(new JsonObject(), "--dry-run");
         using var live = StationPrintService.Create(station.Settings());
         var preview = await live.PreviewMarkdownAsync(Markdown, false);
 
-        using (var down = StationPrintService.Create(station.Settings($"http://127.0.0.1:{PrintStationProcess.FreePort()}")))
+        using (var down = StationPrintService.Create(station.Settings($"http://127.0.0.1:{StationProcess.FreePort()}")))
         {
             Assert.True((await down.PrintMarkdownAsync(Markdown, preview, false, 1)).Queued);
         }
@@ -80,7 +81,7 @@ public class PrintFlowTests
     [AvaloniaFact]
     public async Task Station_settings_test_shows_capabilities_and_templates_are_compared_and_pushed()
     {
-        await using var station = await PrintStationProcess.StartAsync();
+        using var station = await StationProcess.StartAsync(new JsonObject(), "--dry-run");
         var settingsWindow = new PrintStationSettingsWindow(station.Settings());
         settingsWindow.Show();
         DocWindows.Click(settingsWindow, "测试连接");
@@ -137,7 +138,7 @@ public class PrintFlowTests
             Assert.Equal(0, (await DocumentStyleSyncService.SyncAsync(stubUrl, "110000")).Updated);
         }
 
-        await using var station = await PrintStationProcess.StartAsync();
+        using var station = await StationProcess.StartAsync(new JsonObject(), "--dry-run");
         var pushed = await TemplatePushService.PushAllAsync(station.Settings());
         Assert.True(pushed.Pushed, pushed.Message);
         using var service = StationPrintService.Create(station.Settings());

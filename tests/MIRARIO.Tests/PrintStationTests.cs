@@ -2,97 +2,33 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using MIRARIO.CloudStub;
 
 namespace MIRARIO.Tests;
 
-/// <summary>The real print station (net10.0 build) started as a process on 127.0.0.1 over a temp --root.</summary>
-public sealed class StationProcess : IDisposable
+/// <summary>Requests to a started station, checked as the tests expect.</summary>
+public static class StationRequests
 {
-    private readonly Process _process;
-
-    private StationProcess(Process process, string root, HttpClient http)
-    {
-        _process = process;
-        Root = root;
-        Http = http;
-    }
-
-    public string Root { get; }
-
-    public HttpClient Http { get; }
-
-    public string Token => JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "station.json")))!["token"]!.GetValue<string>();
-
-    public static async Task<StationProcess> StartAsync(JsonObject settings, params string[] args)
-    {
-        var root = Directory.CreateTempSubdirectory("station-").FullName;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        settings["listenAddress"] = "127.0.0.1";
-        settings["port"] = port;
-        settings["stationId"] = "test-" + Guid.NewGuid().ToString("N")[..8];
-        File.WriteAllText(Path.Combine(root, "station.json"), settings.ToJsonString());
-
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "MIRARIO.PrintStation.dll"));
-        info.ArgumentList.Add("--root");
-        info.ArgumentList.Add(root);
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        var process = Process.Start(info)!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-
-        var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
-        for (var i = 0; i < 150; i++)
-        {
-            try
-            {
-                if ((await http.GetAsync("/ops/status")).IsSuccessStatusCode) return new StationProcess(process, root, http);
-            }
-            catch (HttpRequestException)
-            {
-            }
-            Assert.False(process.HasExited, "station exited with " + (process.HasExited ? process.ExitCode : 0));
-            await Task.Delay(200);
-        }
-        throw new TimeoutException("station did not start");
-    }
-
-    public async Task<JsonNode> JsonAsync(HttpMethod method, string url, object? body = null, HttpStatusCode expect = HttpStatusCode.OK)
+    public static async Task<JsonNode> JsonAsync(this StationProcess station, HttpMethod method, string url, object? body = null, HttpStatusCode expect = HttpStatusCode.OK)
     {
         using var request = new HttpRequestMessage(method, url) { Content = body is null ? null : JsonContent.Create(body) };
-        using var response = await Http.SendAsync(request);
+        using var response = await station.Http.SendAsync(request);
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(expect == response.StatusCode, $"{method} {url}: {(int)response.StatusCode} {text}");
         return JsonNode.Parse(text)!;
     }
 
-    public async Task<JsonNode> WaitJobAsync(string jobId, Func<JsonNode, bool> until)
+    public static async Task<JsonNode> WaitJobAsync(this StationProcess station, string jobId, Func<JsonNode, bool> until)
     {
         for (var i = 0; i < 100; i++)
         {
-            var status = await JsonAsync(HttpMethod.Get, "/v1/jobs/" + jobId);
+            var status = await station.JsonAsync(HttpMethod.Get, "/v1/jobs/" + jobId);
             if (until(status)) return status;
             await Task.Delay(200);
         }
         throw new TimeoutException("job " + jobId);
-    }
-
-    public void Dispose()
-    {
-        if (!_process.HasExited) _process.Kill(entireProcessTree: true);
-        _process.WaitForExit(5000);
-        _process.Dispose();
-        Http.Dispose();
-        try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }
 

@@ -2,60 +2,58 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
-using MIRARIO.Calc.App.Services;
 
-namespace MIRARIO.Calc.App.Tests;
+namespace MIRARIO.Tests;
 
-/// <summary>The real print station (008, net10.0 build, --dry-run) started as a process on 127.0.0.1 over a temp --root.</summary>
-public sealed class PrintStationProcess : IAsyncDisposable
+/// <summary>
+/// The real print station (net10.0 build) started as a process on 127.0.0.1 over a temp --root.
+/// Also compiled into the desktop app tests (linked file), so it uses no test framework.
+/// </summary>
+public sealed class StationProcess : IDisposable
 {
     private readonly Process _process;
 
-    private PrintStationProcess(Process process, string url, string root)
+    private StationProcess(Process process, string root, string url, HttpClient http)
     {
         _process = process;
-        Url = url;
         Root = root;
+        Url = url;
+        Http = http;
     }
-
-    public string Url { get; }
 
     public string Root { get; }
 
+    public string Url { get; }
+
+    public HttpClient Http { get; }
+
     public string Token => JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "station.json")))!["token"]!.GetValue<string>();
 
-    /// <summary>App settings pointing at this station.</summary>
-    public AppSettings Settings(string? primaryUrl = null) => new()
+    public static async Task<StationProcess> StartAsync(JsonObject settings, params string[] args)
     {
-        PrintStationUrl = primaryUrl ?? Url,
-        PrintStationToken = Token,
-        RegistrationCode = "app-tests",
-        PrintOperator = "测试员"
-    };
-
-    public static async Task<PrintStationProcess> StartAsync()
-    {
-        var root = Directory.CreateTempSubdirectory("app-station-").FullName;
+        var root = Directory.CreateTempSubdirectory("station-").FullName;
         var port = FreePort();
-        File.WriteAllText(Path.Combine(root, "station.json"), new JsonObject
-        {
-            ["listenAddress"] = "127.0.0.1",
-            ["port"] = port,
-            ["stationId"] = "app-" + Guid.NewGuid().ToString("N")[..8]
-        }.ToJsonString());
+        settings["listenAddress"] = "127.0.0.1";
+        settings["port"] = port;
+        settings["stationId"] = "test-" + Guid.NewGuid().ToString("N")[..8];
+        File.WriteAllText(Path.Combine(root, "station.json"), settings.ToJsonString());
+
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "MIRARIO.PrintStation.dll"), "--root", root, "--dry-run" })
-            info.ArgumentList.Add(arg);
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "MIRARIO.PrintStation.dll"));
+        info.ArgumentList.Add("--root");
+        info.ArgumentList.Add(root);
+        foreach (var arg in args) info.ArgumentList.Add(arg);
         var process = Process.Start(info)!;
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
+
         var url = $"http://127.0.0.1:{port}";
-        using var http = new HttpClient();
+        var http = new HttpClient { BaseAddress = new Uri(url) };
         for (var i = 0; i < 150; i++)
         {
             try
             {
-                if ((await http.GetAsync(url + "/ops/status")).IsSuccessStatusCode) return new PrintStationProcess(process, url, root);
+                if ((await http.GetAsync("/ops/status")).IsSuccessStatusCode) return new StationProcess(process, root, url, http);
             }
             catch (HttpRequestException)
             {
@@ -76,12 +74,12 @@ public sealed class PrintStationProcess : IAsyncDisposable
         return port;
     }
 
-    public ValueTask DisposeAsync()
+    public void Dispose()
     {
         if (!_process.HasExited) _process.Kill(entireProcessTree: true);
         _process.WaitForExit(5000);
         _process.Dispose();
+        Http.Dispose();
         try { Directory.Delete(Root, true); } catch (IOException) { }
-        return ValueTask.CompletedTask;
     }
 }
