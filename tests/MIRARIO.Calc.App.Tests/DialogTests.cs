@@ -11,32 +11,18 @@ namespace MIRARIO.Calc.App.Tests;
 
 public class DialogTests
 {
-    private static Window ShowOwner()
-    {
-        var owner = new Window();
-        owner.Show();
-        return owner;
-    }
-
-    /// <summary>The modal dialog the owner has open (ShowDialog sets the owner).</summary>
-    private static T OpenDialog<T>(Window owner) where T : Window
-    {
-        Dispatcher.UIThread.RunJobs();
-        return Assert.Single(owner.OwnedWindows.OfType<T>());
-    }
-
     [AvaloniaFact]
     public void Trial_offer_returns_the_button_chosen_and_later_when_closed()
     {
-        var owner = ShowOwner();
+        var owner = MainUi.ShowOwner();
         var chosen = MessageDialog.TrialOfferAsync(owner, "免费试用", "本机尚未授权", "免费领取试用", "购买授权", "稍后再说");
-        var dialog = OpenDialog<TrialOfferDialogWindow>(owner);
+        var dialog = MainUi.Dialog<TrialOfferDialogWindow>(owner);
         dialog.FindControl<Button>("TrialButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(TrialOfferResult.Trial, chosen.Result);
 
         var closed = MessageDialog.TrialOfferAsync(owner, "免费试用", "本机尚未授权", "免费领取试用", "购买授权", "稍后再说");
-        OpenDialog<TrialOfferDialogWindow>(owner).Close();
+        MainUi.Dialog<TrialOfferDialogWindow>(owner).Close();
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(TrialOfferResult.Later, closed.Result);
         owner.Close();
@@ -45,16 +31,16 @@ public class DialogTests
     [AvaloniaFact]
     public void Confirm_returns_yes_and_false_on_escape()
     {
-        var owner = ShowOwner();
+        var owner = MainUi.ShowOwner();
         var yes = MessageDialog.ConfirmAsync(owner, "删除案件", "确定删除？");
-        var dialog = OpenDialog<ConfirmDialogWindow>(owner);
+        var dialog = MainUi.Dialog<ConfirmDialogWindow>(owner);
         Assert.Equal("确定删除？", dialog.FindControl<TextBlock>("MessageText")!.Text);
         dialog.FindControl<Button>("YesButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
         Assert.True(yes.Result);
 
         var no = MessageDialog.ConfirmAsync(owner, "删除案件", "确定删除？");
-        OpenDialog<ConfirmDialogWindow>(owner).RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
+        MainUi.Dialog<ConfirmDialogWindow>(owner).RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
         Dispatcher.UIThread.RunJobs();
         Assert.False(no.Result);
         owner.Close();

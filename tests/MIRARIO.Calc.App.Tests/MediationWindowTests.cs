@@ -143,8 +143,7 @@ public class MediationWindowTests
     public async Task Document_settings_change_title_number_and_body_template()
     {
         var before = MediationStore.LoadSettings();
-        var owner = new Window();
-        owner.Show();
+        var owner = MainUi.ShowOwner();
         var window = new MediationTemplateWindow();
         window.Load();
         var result = window.ShowDialog<bool>(owner);

@@ -67,8 +67,7 @@ public class PrintFlowTests
     [AvaloniaFact]
     public async Task Print_flow_is_refused_by_the_licence_gate()
     {
-        var owner = new Window();
-        owner.Show();
+        var owner = MainUi.ShowOwner();
         var printed = SimpleResultPrintFlow.PrintVoucherAsync(owner, new PaymentVoucherPrintData { CaseNo = "PT-2" }, new AppSettings { PrintStationUrl = "http://127.0.0.1:9" });
         await MainUi.UntilAsync(() => owner.OwnedWindows.OfType<MessageDialogWindow>().Any());
         owner.OwnedWindows.OfType<MessageDialogWindow>().Single().Close();
