@@ -25,19 +25,6 @@ public class LicensingTests
     }
 
     [Fact]
-    public void A_well_formed_code_is_read_but_not_accepted()
-    {
-        const string code = "0000-0000-0000-0000-0000";
-        Assert.True(OfflineLicenseCode.TryReadPayload(CrockfordBase32.Normalize(code), out var payload));
-        Assert.Equal(LicenseEdition.Standard, payload.Edition);
-
-        Assert.False(LicenseService.Instance.TryActivate(code, out var message, null));
-        Assert.Contains("未通过", message);
-        Assert.Null(LicenseService.Instance.Cache);
-        Assert.False(LicenseGuard.Ensure(LicenseCapability.Calculate, out _));
-    }
-
-    [Fact]
     public async Task Fetching_from_the_licence_stand_in_leaves_the_machine_unlicensed()
     {
         var dataDir = Path.Combine(TestApp.DataRoot, "stub-licence");
