@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using MIRARIO.CloudStub;
+using MIRARIO.Printing;
 
 namespace MIRARIO.Tests;
 
@@ -162,6 +163,16 @@ public class PrintStationTests(CupsStationFixture fixture) : IClassFixture<CupsS
         await Station.JsonAsync(HttpMethod.Post, $"/ops/jobs/{jobId}/cancel");
         await Station.JsonAsync(HttpMethod.Get, "/v1/jobs/no-such-job", expect: HttpStatusCode.NotFound);
         await Station.JsonAsync(HttpMethod.Post, "/v1/print", new { jobId = "x1", templateId = "zh-results-markdown", templateVersion = "v1", contentHash = "sha256:00" }, HttpStatusCode.Conflict);
+    }
+
+    [Fact]
+    public async Task PrintingClient_TurnsAStationRefusalIntoATypedError()
+    {
+        using var client = new PrintStationClient(new PrintStationOptions { PrimaryUrl = Station.Url, Token = Station.Token, Operator = "李四" });
+
+        var error = await Assert.ThrowsAsync<PrintStationException>(() => client.PrintAsync(new PrintJob { JobId = "x2", TemplateId = "zh-results-markdown", TemplateVersion = "v1", ContentHash = "sha256:00" }));
+
+        Assert.Equal((PrintErrorCodes.HashMismatch, 409, false), (error.Code, error.StatusCode, error.IsTransport));
     }
 
     private static byte[] StylePackage(string templateId, string version, string? region)
