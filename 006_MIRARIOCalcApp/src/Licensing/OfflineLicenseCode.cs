@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
-
 namespace MIRARIO.Calc.App.Licensing;
 
 /// <summary>What a licence code says about itself (read before it is verified).</summary>
@@ -28,12 +25,6 @@ public static class OfflineLicenseCode
 {
     public const int Length = 20;
     private static readonly DateTime Epoch = new(2024, 1, 1);
-
-    /// <summary>
-    /// The issuer's verification key. It is not part of this source tree, so no code verifies and
-    /// no licence is accepted by this build.
-    /// </summary>
-    private static readonly byte[]? IssuerKey = null;
 
     /// <summary>Reads the fields of a normalised 20-character code; false when it is not one.</summary>
     public static bool TryReadPayload(string? code, out LicensePayload payload)
@@ -65,28 +56,10 @@ public static class OfflineLicenseCode
     }
 
     /// <summary>
-    /// True only when the tag of the code matches the issuer's tag for this machine. Without the
-    /// issuer key nothing matches.
+    /// True only when the tag of the code is the issuer's tag for this machine. The issuer's key is
+    /// not part of this source tree, so no code verifies and no licence is accepted by this build.
     /// </summary>
-    public static bool Verify(string code, string machineCode)
-    {
-        var bits = ToBits(code);
-        if (bits is null || IssuerKey is not { Length: > 0 } key)
-        {
-            return false;
-        }
-
-        var head = Take(bits, 0, 40);
-        var tag = Take(bits, 40, 60);
-        var mac = HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(machineCode + "|" + head.ToString("X10")));
-        ulong expected = 0;
-        for (var i = 0; i < 8; i++)
-        {
-            expected = (expected << 8) | mac[i];
-        }
-
-        return (expected >> 4) == tag;
-    }
+    public static bool Verify(string code, string machineCode) => false;
 
     public static string EditionName(LicenseEdition edition) => edition switch
     {
