@@ -3,9 +3,6 @@ namespace MIRARIO.Calc.App.Services;
 /// <summary>The kind of document published for "扫码核对" (the <c>caseType</c> of case-post).</summary>
 public static class CaseType
 {
-    /// <summary>The simple calculation report (results window).</summary>
-    public const int CalculationResult = 1;
-
     /// <summary>The people's mediation agreement.</summary>
     public const int MediationAgreement = 2;
 }
