@@ -117,12 +117,15 @@ public class MediationWindowTests
         // Behind the gate: what the two buttons run.
         var web = PrintService.WriteHtml(PeopleMediationHtml.ToPrintableHtml(vm.Document!), "人民调解协议书-" + vm.Document!.Number);
         Assert.Contains("双方同意本段由调解员改写。", File.ReadAllText(web));
+        // A title changed in the document settings after the number was taken reaches the file as it does the window.
+        MediationStore.SaveSettings(MediationStore.LoadSettings() with { Title = "道路交通事故人民调解协议书" });
         var saved = vm.Generate(out var message);
         Assert.True(saved is not null && File.Exists(saved), message);
         var text = File.ReadAllText(saved!);
         Assert.Contains("双方同意本段由调解员改写。", text);
         Assert.Contains("另：赵六于七日内付清。", text);
         Assert.Contains("西城区长安街口", text);
+        Assert.Contains("道路交通事故人民调解协议书", text);
         window.Close();
 
         // The case list's 「查看协议书」 opens the stored file; its documents menu reaches the vouchers too.

@@ -1050,6 +1050,8 @@ public sealed class MediationWindowViewModel : System.ComponentModel.INotifyProp
             saved.Date = _mediationDateIso;
             saved.DecisionNumber = string.IsNullOrWhiteSpace(_decisionNumber) ? null : _decisionNumber.Trim();
             saved.Unit = string.IsNullOrWhiteSpace(_unit) ? null : _unit.Trim();
+            // The title this window renders (the document settings' one), not the one noted when the number was taken.
+            saved.Title = MediationStore.LoadSettings().Title;
             // Facts are stored only when edited, so reopening an automatic draft regenerates it
             // from current data.
             saved.FactsText = _factsEdited ? _factsText : null;
