@@ -755,11 +755,11 @@ public sealed class LayoutEngine
                 if (item.ValueKind == JsonValueKind.Object && rowTemplate is not null)
                     result.Add(Fit(rowTemplate, item));
                 else if (item.ValueKind == JsonValueKind.Array)
-                    result.Add(Fit(item.EnumerateArray().Select(ValueText).Select(Literal).ToList(), null));
+                    result.Add(Fit(item.EnumerateArray().Select(TemplateBinder.ValueText).Select(Literal).ToList(), null));
                 else if (item.ValueKind == JsonValueKind.Object)
-                    result.Add(Fit(item.EnumerateObject().Take(n).Select(p => Literal(ValueText(p.Value))).ToList(), null));
+                    result.Add(Fit(item.EnumerateObject().Take(n).Select(p => Literal(TemplateBinder.ValueText(p.Value))).ToList(), null));
                 else
-                    result.Add(Fit([Literal(ValueText(item))], null));
+                    result.Add(Fit([Literal(TemplateBinder.ValueText(item))], null));
             }
         }
         return result;
@@ -767,16 +767,6 @@ public sealed class LayoutEngine
 
     /// <summary>Data values are text, never templates: braces in them are kept as they are.</summary>
     private static string Literal(string value) => value.Replace("{{", "{\u200B{");
-
-    private static string ValueText(JsonElement element) => element.ValueKind switch
-    {
-        JsonValueKind.String => element.GetString() ?? string.Empty,
-        JsonValueKind.Number => element.GetRawText(),
-        JsonValueKind.True => "是",
-        JsonValueKind.False => "否",
-        JsonValueKind.Null or JsonValueKind.Undefined => string.Empty,
-        _ => element.GetRawText(),
-    };
 
     /// <summary>rowsSource 路径：点分（parties.0）或 JSON Pointer（/parties）。</summary>
     private JsonElement? ResolveElement(string path)
@@ -790,16 +780,8 @@ public sealed class LayoutEngine
                 element = element[i];
                 continue;
             }
-            if (element.ValueKind != JsonValueKind.Object) return null;
-            var found = false;
-            foreach (var property in element.EnumerateObject())
-            {
-                if (!string.Equals(property.Name, name, StringComparison.OrdinalIgnoreCase)) continue;
-                element = property.Value;
-                found = true;
-                break;
-            }
-            if (!found) return null;
+            if (element.ValueKind != JsonValueKind.Object || !TemplateBinder.TryGetProperty(element, name, out var next)) return null;
+            element = next;
         }
         return element;
     }

@@ -100,19 +100,22 @@ public static partial class TemplateBinder
 
         // A resolved JSON null yields true with an empty string, unlike a missing field which
         // yields false, so a null row field does not fall back to root.
-        value = element.ValueKind switch
-        {
-            JsonValueKind.String => element.GetString() ?? string.Empty,
-            JsonValueKind.Number => element.GetRawText(),
-            JsonValueKind.True => "是",
-            JsonValueKind.False => "否",
-            JsonValueKind.Null or JsonValueKind.Undefined => string.Empty,
-            _ => element.GetRawText(),
-        };
+        value = ValueText(element);
         return true;
     }
 
-    private static bool TryGetProperty(JsonElement obj, string name, out JsonElement value)
+    /// <summary>A data value as printed text.</summary>
+    internal static string ValueText(JsonElement element) => element.ValueKind switch
+    {
+        JsonValueKind.String => element.GetString() ?? string.Empty,
+        JsonValueKind.Number => element.GetRawText(),
+        JsonValueKind.True => "是",
+        JsonValueKind.False => "否",
+        JsonValueKind.Null or JsonValueKind.Undefined => string.Empty,
+        _ => element.GetRawText(),
+    };
+
+    internal static bool TryGetProperty(JsonElement obj, string name, out JsonElement value)
     {
         // Case-insensitive linear scan; with duplicate names differing only in case, the first one
         // in document order wins.
