@@ -9,7 +9,7 @@ namespace MIRARIO.Calc.App.Tests;
 
 public class CaseFlowTests
 {
-    private static void Fill(PartyRow party, string name, string idCard, int transport, int liability, string ratio, int injury)
+    internal static void Fill(PartyRow party, string name, string idCard, int transport, int liability, string ratio, int injury)
     {
         party.Name = name;
         party.IdCard = idCard;
@@ -70,15 +70,7 @@ public class CaseFlowTests
     [AvaloniaFact]
     public async Task Every_document_is_generated_and_the_agreement_keeps_the_body_edits()
     {
-        var vm = new CaseEditorViewModel();
-        vm.OpenDatabase(Path.Combine(TestApp.DataRoot, "cases-docs.db"));
-        vm.StartNewCase();
-        Fill(vm.Parties[0], "王五", "110105199003071538", 1, 3, "50", 4);
-        vm.Parties[0].ItemRows.First(r => r.ItemId == 16).SetAmount(6000m);
-        Assert.True(vm.AddParty());
-        Fill(vm.Parties[1], "赵六", "440304198511200021", 1, 3, "50", 4);
-        Assert.True(vm.EnsureCasePersisted(), vm.StatusText);
-        Assert.True(await vm.RecalculateAsync(), vm.StatusText);
+        var vm = await DocWindows.CalculatedCaseAsync("cases-docs.db");
 
         var id = vm.CurrentCaseId!;
         var auto = vm.BuildPeopleMediationDocument(vm.BuildCurrentRecord());

@@ -21,25 +21,15 @@ internal static class DocWindows
         var vm = new CaseEditorViewModel();
         vm.OpenDatabase(Path.Combine(TestApp.DataRoot, database));
         vm.StartNewCase();
-        Fill(vm.Parties[0], "王五", "110105199003071538", "50");
+        CaseFlowTests.Fill(vm.Parties[0], "王五", "110105199003071538", 1, 3, "50", 4);
         vm.Parties[0].ItemRows.First(r => r.ItemId == 16).SetAmount(6000m);
         Assert.True(vm.AddParty());
-        Fill(vm.Parties[1], "赵六", "440304198511200021", "50");
+        CaseFlowTests.Fill(vm.Parties[1], "赵六", "440304198511200021", 1, 3, "50", 4);
         vm.AccidentTime = "2024-05-03 14:30:00";
         vm.AccidentAddress = "东城区人民路口";
         Assert.True(vm.EnsureCasePersisted(), vm.StatusText);
         Assert.True(await vm.RecalculateAsync(), vm.StatusText);
         return vm;
-    }
-
-    private static void Fill(PartyRow party, string name, string idCard, string ratio)
-    {
-        party.Name = name;
-        party.IdCard = idCard;
-        party.Transport = party.TransportOptions.First(o => o.Value == 1);
-        party.LiabilityChoices.First(c => c.Value == 3).IsChecked = true;
-        party.LiabilityRatioText = ratio;
-        party.InjuryChoices.First(c => c.Value == 4).IsChecked = true;
     }
 
     public static void Click(Control root, string content) =>
