@@ -7,7 +7,6 @@ using MIRARIO.Calc.App.Services.Styles;
 using MIRARIO.Calc.App.Services.Update;
 using MIRARIO.CloudStub;
 using Xunit;
-using static MIRARIO.Calc.App.Tests.PrintFlowTests;
 
 namespace MIRARIO.Calc.App.Tests;
 
