@@ -149,7 +149,7 @@ public partial class MainWindow
         // and 150 seconds shows 2.
         var minutes = Math.Max(1, response.RemainSeconds / 60);
         // Only the first 8 characters of the session id are shown as a hint.
-        var expire = $"会话码 {sid.Substring(0, 8)}… · {minutes} 分钟内有效 · 一码一用";
+        var expire = $"会话码 {sid[..Math.Min(8, sid.Length)]}… · {minutes} 分钟内有效 · 一码一用";
         var window = new CaseQrWindow(
             "https://party-print.example/win/calc/party-print?s=" + sid,
             expire,
