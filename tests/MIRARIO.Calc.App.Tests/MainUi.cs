@@ -88,20 +88,6 @@ internal static class MainUi
         settings.Save();
     }
 
-    /// <summary>A persisted two-party case with amounts, as the party page leaves it.</summary>
-    public static CaseEditorViewModel TwoPartyCase(string dbName)
-    {
-        var vm = new CaseEditorViewModel();
-        vm.OpenDatabase(Path.Combine(TestApp.DataRoot, dbName));
-        vm.StartNewCase();
-        Fill(vm.Parties[0], "张三", "110105199003071538", 1, "70", 12000m);
-        if (vm.Parties.Count < 2) Assert.True(vm.AddParty());
-        Fill(vm.Parties[1], "李四", "440304198511200021", 3, "30", 3000m);
-        Assert.True(vm.ValidateBeforeCalculate(), vm.StatusText);
-        Assert.True(vm.EnsureCasePersisted(), vm.StatusText);
-        return vm;
-    }
-
     public static void Fill(PartyRow party, string name, string idCard, int transport, string ratio, decimal medical)
     {
         party.Name = name;

@@ -11,9 +11,8 @@ public class ResultsWindowTests
     [AvaloniaFact]
     public async Task Latest_result_shows_report_and_checks_and_history_saves_edits_back()
     {
-        var vm = MainUi.TwoPartyCase("results-window.db");
-        // Behind the Calculate gate (the main window refuses it on this machine).
-        Assert.True(await vm.RecalculateAsync(), vm.StatusText);
+        // Calculated behind the Calculate gate (the main window refuses it on this machine).
+        var vm = await DocWindows.CalculatedCaseAsync("results-window.db");
         vm.RecordSimpleCalculation();
         var owner = MainUi.ShowOwner();
 
@@ -23,7 +22,7 @@ public class ResultsWindowTests
         MainUi.Pump(latest);
         var editor = latest.FindControl<TextBox>("ContentEditor")!;
         Assert.Contains("当事人基本信息", editor.Text);
-        Assert.Contains("张三", editor.Text);
+        Assert.Contains("王五", editor.Text);
         var checks = ((IEnumerable<ResultCheckRow>)latest.FindControl<ItemsControl>("CheckList")!.ItemsSource!).ToList();
         Assert.Contains(checks, c => c.Title == "各方损失总计" && c.Value == Core.Money.FormatGrouped(vm.LastSettlement!.TotalLoss));
         Assert.Contains(checks, c => c.Title == "收付抵平核对" && c.Ok);
@@ -41,12 +40,12 @@ public class ResultsWindowTests
         Assert.Contains("未授权", MainUi.AcceptMessage(latest));
         // Behind the gate, web print writes the printable page of the text.
         var html = PrintService.WritePrintableHtml(editor.Text!, "计算结果", "计算结果-test");
-        Assert.Contains("张三", File.ReadAllText(html));
+        Assert.Contains("王五", File.ReadAllText(html));
         latest.Close();
 
         var saved = SavedResultStore.Load(vm.CurrentCaseId!)!;
         var history = new ResultsWindow();
-        history.InitializeHistory(saved, "张三、李四");
+        history.InitializeHistory(saved, "王五、赵六");
         _ = history.ShowDialog(owner);
         MainUi.Pump(history);
         Assert.Contains("历史", history.Title);
