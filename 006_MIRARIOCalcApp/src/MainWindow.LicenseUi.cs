@@ -9,6 +9,7 @@ public partial class MainWindow : Window
     /// <summary>把授权状态写到标题、标题栏徽标与配置页的授权卡片。</summary>
     private void UpdateLicenseUi(LicenseState state)
     {
+        _viewModel.RefreshCalcEngine();
         Title = LicenseChannel.Title(state);
         if (EditionBadgeText is not null)
         {

@@ -71,8 +71,11 @@ public class MainWindowTests
         MainUi.Fill(vm.Parties[1], "李四", "440304198511200021", 3, "30", 3000m);
 
         // Calculator "=" fills the item row selected in the grid.
-        window.FindControl<ListBox>("PartyTabs")!.SelectedIndex = 0;
+        var tabs = window.FindControl<ListBox>("PartyTabs")!;
+        tabs.SelectedIndex = 0;
         MainUi.Pump(window);
+        // The tab headers follow the names as they are typed.
+        Assert.Contains(tabs.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "甲方（张三）");
         var grid = window.GetVisualDescendants().OfType<ListBox>().Single(l => l.Name == "ItemGrid");
         grid.SelectedItem = vm.Parties[0].ItemRows.First(r => r.ItemId == 1);
         MainUi.Pump(window);

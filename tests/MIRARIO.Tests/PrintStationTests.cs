@@ -115,17 +115,20 @@ public class PrintStationTests(CupsStationFixture fixture) : IClassFixture<CupsS
         var reprint = await Station.JsonAsync(HttpMethod.Post, $"/v1/jobs/{jobId}/reprint");
         Assert.Equal(jobId + "-r2", reprint["jobId"]!.GetValue<string>());
         Assert.Equal("done", (await Station.WaitJobAsync(jobId + "-r2", Terminal))["status"]!.GetValue<string>());
+        var second = await Station.JsonAsync(HttpMethod.Post, $"/v1/jobs/{jobId}/reprint");
+        Assert.Equal(jobId + "-r3", second["jobId"]!.GetValue<string>());
+        Assert.Equal("done", (await Station.WaitJobAsync(jobId + "-r3", Terminal))["status"]!.GetValue<string>());
 
         var audits = (await Station.JsonAsync(HttpMethod.Get, "/ops/audits?caseNo=" + caseNo)).AsArray();
-        Assert.Equal(2, audits.Count);
+        Assert.Equal(3, audits.Count);
         Assert.All(audits, a => Assert.Equal("success", a!["result"]!.GetValue<string>()));
-        Assert.Equal(new[] { 1, 2 }, audits.Select(a => a!["printSeq"]!.GetValue<int>()).Order());
+        Assert.Equal(new[] { 1, 2, 3 }, audits.Select(a => a!["printSeq"]!.GetValue<int>()).Order());
 
         // cups-pdf writes the job (titled with its id) to $HOME/PDF.
         var pdfDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
-        for (var i = 0; i < 50 && !(Directory.Exists(pdfDir) && Directory.EnumerateFiles(pdfDir, jobId + "*.pdf").Any()); i++) await Task.Delay(200);
+        for (var i = 0; i < 50 && !(Directory.Exists(pdfDir) && Directory.EnumerateFiles(pdfDir, jobId + "-r3*.pdf").Any()); i++) await Task.Delay(200);
+        Assert.NotEmpty(Directory.EnumerateFiles(pdfDir, jobId + "-r3*.pdf"));
         var pdfs = Directory.EnumerateFiles(pdfDir, jobId + "*.pdf").ToList();
-        Assert.NotEmpty(pdfs);
         pdfs.ForEach(File.Delete);
     }
 

@@ -413,6 +413,7 @@ public sealed class PartyRow : INotifyPropertyChanged
             OnPropertyChanged();
             OnPropertyChanged(nameof(LossTotalDisplay));
             OnPropertyChanged(nameof(DisplayTitle));
+            OnPropertyChanged(nameof(ResultTitle));
             NotifyPartyStats();
             _changed();
         }

@@ -612,8 +612,10 @@ public sealed class PrintStationService
             throw new StationException("hash_mismatch", "该文书的渲染产物已清理，无法直接重打。请重新预览后再打印。", 409);
 
         // For example, job "A" with one audit row becomes "A-r2". A repeated click before that
-        // task writes its audit finds "A-r2" and returns its status.
+        // task writes its audit finds "A-r2" and returns its status; once it has, "A-r3" follows.
         var seq = _db.CountAudits(jobId) + 1;
+        while (_db.CountAudits($"{jobId}-r{seq}") > 0)
+            seq++;
         var newJobId = $"{jobId}-r{seq}";
         if (_db.Exists(newJobId))
             return GetStatus(newJobId);
