@@ -136,6 +136,10 @@ public class CoreTests
         Assert.Contains("上述各方费用总计：36000.00元（大写：叁万陆仟元整）", agreement.PlainText);
         Assert.Contains("乙方无需承担损失，应向其他方收取28000.00元", agreement.PlainText);
         Assert.Contains("人民调解协议书", PeopleMediationHtml.ToPrintableHtml(agreement));
+        // A supplement follows the performance paragraph, so section three stays whole.
+        var supplemented = PeopleMediationAgreement.Render(new MediationDocumentInput(
+            record, outcome.Insurance, outcome.Settlement, new MediationSettings(), SupplementText: "另：七日内付清。")).PlainText;
+        Assert.True(supplemented.IndexOf("另：七日内付清。") > supplemented.IndexOf("并制作赔偿凭证"), supplemented);
 
         var receipt = PeopleMediationReceipt.Render(new ReceiptInput(record, Number: "受字1号"));
         Assert.Contains("李四", receipt.PlainText);

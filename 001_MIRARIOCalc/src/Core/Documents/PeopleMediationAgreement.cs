@@ -159,7 +159,7 @@ public static class PeopleMediationAgreement
         {
             [PlaceholderTitle] = string.IsNullOrWhiteSpace(settings.Title) ? DefaultTitle : settings.Title!,
             [PlaceholderNumber] = number,
-            [PlaceholderUnit] = settings.Unit!,
+            [PlaceholderUnit] = settings.Unit ?? DefaultUnit,
             [PlaceholderParties] = BuildPartySection(parties),
             [PlaceholderFacts] = facts,
             [PlaceholderItems] = BuildItemsSection(input, parties),
@@ -211,13 +211,14 @@ public static class PeopleMediationAgreement
                 inserted.Add(new AgreementBlock(AgreementBlockKind.Body, "\u3000\u3000" + trimmed, 2));
             }
         }
-        // Insertion follows the last block mentioning the payment voucher sentence. The fallbacks
-        // are the other voucher line, then the signature, then the footer, then the end of the
-        // document, so the supplement always stays before the signatures when they exist.
-        var at = IndexAfterMarker(blocks, "赔偿款的实际");
+        // Insertion follows the last block mentioning the payment voucher, which is the
+        // performance paragraph. The fallbacks are the payment delivery line, then the signature,
+        // then the footer, then the end of the document, so the supplement always stays before the
+        // signatures when they exist.
+        var at = IndexAfterMarker(blocks, "赔偿凭证");
         if (at < 0)
         {
-            at = IndexAfterMarker(blocks, "赔偿凭证");
+            at = IndexAfterMarker(blocks, "赔偿款的实际");
         }
         if (at < 0)
         {
