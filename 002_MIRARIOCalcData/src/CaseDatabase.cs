@@ -110,6 +110,8 @@ public static class CaseDatabase
             return;
         }
 
+        // All steps and the version stamp run in one transaction, so a failure leaves no step half done.
+        using var transaction = connection.BeginTransaction();
         if (version == 0)
         {
             // Fresh database: write the current shape directly.
@@ -184,6 +186,7 @@ public static class CaseDatabase
         // The version is stamped only after every step has run, so a step that throws leaves the
         // old number in place and the next Open starts again from that version.
         Execute(connection, $"PRAGMA user_version = {SchemaVersion};");
+        transaction.Commit();
     }
 
     private static int ReadUserVersion(SqliteConnection connection)
