@@ -131,8 +131,7 @@ public sealed class PrintStationClient : IDisposable
         {
             Uri endpoint = endpoints[(start + offset) % endpoints.Count];
             Uri target = new(
-                endpoint,
-                "/v1/templates/package");
+                endpoint.AbsoluteUri.TrimEnd('/') + "/v1/templates/package");
             try
             {
                 using HttpRequestMessage request = new(HttpMethod.Post, target);
@@ -159,7 +158,7 @@ public sealed class PrintStationClient : IDisposable
                     .ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
                 {
-                    MarkSuccess(offset, endpoints.Count);
+                    MarkSuccess(start + offset, endpoints.Count);
                     // A success body with no string "message", or one that is not JSON, yields an
                     // empty string rather than an error.
                     return ExtractMessage(payload);
@@ -233,9 +232,9 @@ public sealed class PrintStationClient : IDisposable
         for (int offset = 0; offset < endpoints.Count; offset++)
         {
             Uri endpoint = endpoints[(start + offset) % endpoints.Count];
-            // Because the path starts with '/', it replaces any path on the endpoint, so a prefix
-            // kept by ResolveEndpoints is not part of the target.
-            Uri target = new Uri(endpoint, path);
+            // The path is appended to the endpoint, so a prefix kept by ResolveEndpoints stays
+            // part of the target.
+            Uri target = new Uri(endpoint.AbsoluteUri.TrimEnd('/') + path);
             try
             {
                 using HttpRequestMessage request = new(method, target);
@@ -269,7 +268,7 @@ public sealed class PrintStationClient : IDisposable
                 {
                     // The endpoint is credited before deserialising, so a body that fails to parse
                     // still counts as a reachable endpoint.
-                    MarkSuccess(offset, endpoints.Count);
+                    MarkSuccess(start + offset, endpoints.Count);
                     TResponse? parsed = JsonSerializer.Deserialize(payload, responseInfo);
                     if (parsed is null)
                         throw new PrintStationException("station_error", "打印站返回了空响应。");
@@ -315,16 +314,16 @@ public sealed class PrintStationClient : IDisposable
             ?? new PrintStationException("transport", "所有打印站地址都不可用。");
     }
 
-    private void MarkSuccess(int offsetFromStart, int endpointCount)
+    private void MarkSuccess(int answeredIndex, int endpointCount)
     {
         _consecutiveFailures = 0;
-        if (offsetFromStart > 0 && endpointCount > 1)
+        if (answeredIndex > 0 && endpointCount > 1)
         {
             _endpointGate.Wait();
-            // The stored index is clamped before adding the offset, so the result always lands on
-            // the endpoint that actually answered. Example: with two endpoints, a stored 5 and an
+            // The call's start plus its offset is wrapped, so the result always lands on the
+            // endpoint that actually answered. Example: with two endpoints, a start of 1 and an
             // offset of 1, it becomes (1 + 1) % 2 = 0.
-            try { _preferredEndpoint = (Math.Min(_preferredEndpoint, endpointCount - 1) + offsetFromStart) % endpointCount; }
+            try { _preferredEndpoint = answeredIndex % endpointCount; }
             finally { _endpointGate.Release(); }
         }
     }

@@ -176,6 +176,14 @@ public class PrintStationTests(CupsStationFixture fixture) : IClassFixture<CupsS
         var error = await Assert.ThrowsAsync<PrintStationException>(() => client.PrintAsync(new PrintJob { JobId = "x2", TemplateId = "zh-results-markdown", TemplateVersion = "v1", ContentHash = "sha256:00" }));
 
         Assert.Equal((PrintErrorCodes.HashMismatch, 409, false), (error.Code, error.StatusCode, error.IsTransport));
+
+        // With the primary down, the standby that answered stays the preferred endpoint.
+        using var failover = new PrintStationClient(new PrintStationOptions
+        {
+            PrimaryUrl = $"http://127.0.0.1:{StationProcess.FreePort()}", StandbyUrl = Station.Url, Token = Station.Token, FailoverThreshold = 1
+        });
+        await failover.GetCapabilitiesAsync();
+        Assert.Equal(new Uri(Station.Url), failover.PreferredEndpoint);
     }
 
     private static byte[] StylePackage(string templateId, string version, string? region)
