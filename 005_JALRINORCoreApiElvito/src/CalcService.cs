@@ -389,8 +389,8 @@ namespace JALRINOR.Core.Api.Elvito
                     scswstartzrxe[i] = 0;
                 }
                 pcxm_jine = 0;
-                // A party with a null pcxms throws here.
-                foreach (var item in calcList[i].pcxms)
+                // A party with a null pcxms has no items and a zero total.
+                foreach (var item in calcList[i].pcxms ?? new List<CalcPcxmModel>())
                 {
                     pcdataArray[i, item.code, 1] = GetPcxmName(item.code);
                     pcdataArray[i, item.code, 2] = item.formula;
@@ -501,7 +501,7 @@ namespace JALRINOR.Core.Api.Elvito
             for (var i = 0; i < total; i++)
             {
                 names[i] = GetCnNumberArray()[i] + "方";
-                if (calcList[i].pcxms.Count() > 0)
+                if (calcList[i].pcxms != null && calcList[i].pcxms.Count() > 0)
                 {
                     foreach (var item in calcList[i].pcxms)
                     {
