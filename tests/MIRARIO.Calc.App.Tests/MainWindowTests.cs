@@ -81,7 +81,8 @@ public class MainWindowTests
         MainUi.Pump(window);
         Assert.Equal("写入：" + vm.Parties[0].ItemRows.First(r => r.ItemId == 1).Title, window.FindControl<TextBlock>("CalcTargetText")!.Text);
         var calc = window.FindControl<CalculatorView>("CalcView")!;
-        foreach (var key in new[] { "1", "2", "0", "0", "0", "=" })
+        // A digit typed after "=" starts a new calculation.
+        foreach (var key in new[] { "9", "=", "1", "2", "0", "0", "0", "=" })
         {
             MainUi.Click(calc, key);
         }

@@ -171,6 +171,11 @@ public partial class CalculatorView : UserControl
                 RequestPrint();
                 break;
             default:
+                // A digit right after '=' starts a new calculation instead of extending the result.
+                if (_evaluated && key.Length > 0 && char.IsDigit(key[0]))
+                {
+                    _expression.Clear();
+                }
                 if (TryAppend(key))
                 {
                     _evaluated = false;
