@@ -47,7 +47,7 @@ public sealed class DocumentService
         // This is needed on first run, when the folder does not exist yet. It does nothing if the
         // folder is already there.
         Directory.CreateDirectory(OutputFolder);
-        var path = Path.Combine(OutputFolder, result.FileName);
+        var path = Path.Combine(OutputFolder, string.Join("_", result.FileName.Split(Path.GetInvalidFileNameChars())));
         // The file name carries the case id, so generating again for the same case overwrites the
         // previous export.
         File.WriteAllBytes(path, result.Content);
