@@ -131,6 +131,9 @@ public static class MediationStore
     public static MediationCaseSettings EnsureCase(string caseId, DateTime now)
     {
         var existing = TryLoadCase(caseId);
+        if (existing == null && !string.IsNullOrWhiteSpace(caseId) && File.Exists(CasePath(caseId)))
+            existing = JsonSerializer.Deserialize(
+                File.ReadAllText(CasePath(caseId), Encoding.UTF8), AppJsonContext.Default.MediationCaseSettings);
         // A case that already has a number keeps it, so the counter only advances for cases that
         // have none.
         if (existing != null && !string.IsNullOrWhiteSpace(existing.Number)) return existing;

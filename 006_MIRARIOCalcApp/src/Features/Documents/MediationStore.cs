@@ -127,8 +127,8 @@ public static class MediationStore
         try
         {
             var path = CasePath(caseId);
-            // A corrupt or unreadable file is treated as absent. EnsureCase will then allocate a
-            // fresh number and overwrite it.
+            // A corrupt or unreadable file is treated as absent here. EnsureCase reads it again,
+            // so the error reaches its caller instead of a fresh number overwriting the file.
             return File.Exists(path)
                 ? JsonSerializer.Deserialize(File.ReadAllText(path, Encoding.UTF8), AppJsonContext.Default.MediationCaseSettings)
                 : null;
@@ -158,6 +158,11 @@ public static class MediationStore
         // A record without a number still keeps its other fields. Only the missing number is
         // filled in.
         MediationCaseSettings? existing = TryLoadCase(caseId);
+        if (existing is null && !string.IsNullOrWhiteSpace(caseId) && File.Exists(CasePath(caseId)))
+        {
+            existing = JsonSerializer.Deserialize(
+                File.ReadAllText(CasePath(caseId), Encoding.UTF8), AppJsonContext.Default.MediationCaseSettings);
+        }
         if (existing is not null && !string.IsNullOrWhiteSpace(existing.Number))
         {
             return existing;
