@@ -59,7 +59,9 @@ public partial class MainWindow : Window
         nameBox.Bind(TextBox.TextProperty, new Binding("Name", BindingMode.TwoWay));
         nameRow.Children.Add(nameBox);
 
-        nameRow.Children.Add(CreateLink("<< 匿名"));
+        var anonymousLink = CreateLink("<< 匿名");
+        anonymousLink.PointerPressed += OnAnonymousName;
+        nameRow.Children.Add(anonymousLink);
 
         var transportLabel = new TextBlock
         {
@@ -216,7 +218,6 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         link.Bind(TextBlock.ForegroundProperty, link.GetResourceObservable("PrimaryBrush"));
-        link.PointerPressed += OnAnonymousName;
         return link;
     }
 }
