@@ -449,12 +449,15 @@ public partial class MainWindow : Window
         var launched = applier.Launch(prepared, request.WorkingDirectory);
         if (!launched.Ok)
         {
-            // When launch fails, the gate is released and only the auto-save and outbox timers
+            // When launch fails, the gate is released and the timers and party-print watchers
             // restart. The outbox service is rebuilt on demand by GetOutboxService.
             _closeGate.AbortUpdateExit();
             applier.Abort("启动升级脚本失败");
             _autoSaveTimer.Start();
             _printOutboxTimer.Start();
+            _partyPrintLinkTimer.Start();
+            StartPartyPrintWatcher();
+            StartPartyPrintAuthWatcher();
             return launched.Message;
         }
 
