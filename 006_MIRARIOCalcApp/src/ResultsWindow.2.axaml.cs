@@ -186,11 +186,18 @@ public partial class ResultsWindow : Window
             return;
         }
 
-        await using var stream = await file.OpenWriteAsync();
-        // Written as UTF-8 without a byte-order mark.
-        await using var writer = new StreamWriter(stream, new UTF8Encoding(false));
-        await writer.WriteAsync(content);
-        FooterStatusText.Text = $"已另存为：{file.Path.LocalPath}";
+        try
+        {
+            await using var stream = await file.OpenWriteAsync();
+            // Written as UTF-8 without a byte-order mark.
+            await using var writer = new StreamWriter(stream, new UTF8Encoding(false));
+            await writer.WriteAsync(content);
+            FooterStatusText.Text = $"已另存为：{file.Path.LocalPath}";
+        }
+        catch (Exception ex)
+        {
+            FooterStatusText.Text = $"保存失败：{ex.Message}";
+        }
     }
 
     private async void OnCopyContent(object? sender, RoutedEventArgs e)

@@ -402,13 +402,20 @@ public partial class ResultsWindow : Window
             return;
         }
 
-        await using var stream = await file.OpenWriteAsync();
-        // Writes UTF-8 without a byte order mark. The writer is disposed before the stream
-        // (reverse declaration order), so buffered text is flushed into the file.
-        await using var writer = new System.IO.StreamWriter(stream, new System.Text.UTF8Encoding(false));
-        await writer.WriteAsync(text);
+        try
+        {
+            await using var stream = await file.OpenWriteAsync();
+            // Writes UTF-8 without a byte order mark. The writer is disposed before the stream
+            // (reverse declaration order), so buffered text is flushed into the file.
+            await using var writer = new System.IO.StreamWriter(stream, new System.Text.UTF8Encoding(false));
+            await writer.WriteAsync(text);
 
-        FooterStatusText.Text = $"已另存为：{file.Path.LocalPath}";
+            FooterStatusText.Text = $"已另存为：{file.Path.LocalPath}";
+        }
+        catch (Exception ex)
+        {
+            FooterStatusText.Text = $"保存失败：{ex.Message}";
+        }
     }
 
     private async void OnCopyContent(object? sender, RoutedEventArgs e)
