@@ -150,7 +150,8 @@ public sealed class PartyPrintAuthWatcher : IDisposable
             // IsRunning is true only while a round is in progress, not merely while the timer is
             // enabled.
             IsRunning = false;
-            _gate.Release();
+            try { _gate.Release(); }
+            catch (ObjectDisposedException) { }
         }
     }
 
