@@ -245,7 +245,14 @@ public sealed class PartyPrintWatcher : IDisposable
             // always refreshed.
             IsRunning = false;
             RaiseStatusChanged();
-            _gate.Release();
+            try
+            {
+                _gate.Release();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The watcher was disposed while this run was still going.
+            }
         }
     }
 
