@@ -159,7 +159,7 @@ public static class RegionStyleService
             var templateId = root.Length == 0
                 ? Path.GetFileNameWithoutExtension(zipPath)
                 : root.TrimEnd('/').Split('/').Last();
-            if (string.IsNullOrWhiteSpace(templateId))
+            if (string.IsNullOrWhiteSpace(templateId) || templateId.Trim() == "." || templateId.Trim() == "..")
             {
                 message = "无法确定模板 ID（压缩包内既没有子目录，文件名也是空的）。";
                 return false;
