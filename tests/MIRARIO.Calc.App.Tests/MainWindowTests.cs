@@ -133,10 +133,13 @@ public class MainWindowTests
         MainUi.Pump(window);
         menu.ShowAt(MainUi.Button(window, "查看 ▾"));
         MainUi.Pump(window);
+        // An unsaved edit of the open case does not bring the deleted case back.
+        vm.AccidentAddress = "长安街口";
         Item("删除记录").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         MainUi.Click(MainUi.Dialog<ConfirmDialogWindow>(window).FindControl<Button>("YesButton")!);
         MainUi.AcceptMessage(window);
         Assert.DoesNotContain(vm.Cases, c => c.CaseId == id);
+        Assert.Null(new MIRARIO.Calc.Data.CaseRepository(vm.DatabasePath).Load(id));
         Assert.Null(SavedResultStore.Load(id));
 
         Quit(window);

@@ -144,7 +144,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
     {
         ArgumentNullException.ThrowIfNull(record);
         // This document needs a prior calculation; no amounts are computed here.
-        if (_lastInsurance == null || _lastSettlement == null)
+        if (_lastInsurance == null || _lastSettlement == null || _resultStale)
             throw new InvalidOperationException("请先在当事人页点「简单计算」——协议里的金额必须来自已算好的结果。");
         var caseSettings = MediationStore.EnsureCase(record.CaseId, DateTime.Now);
         var defaults = MediationStore.LoadSettings();
@@ -374,6 +374,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
             _repository.Save(BuildRecord());
             _isPersisted = true;
             _dirty = false;
+            SaveMemo();
         }
         catch (Exception ex)
         {
@@ -493,6 +494,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
 
             if (wasCurrent)
             {
+                _dirty = false;
                 StartNewCase();
                 message = "已删除案件 " + caseId + "，当事人模块已回到新建草稿。";
             }
@@ -1063,7 +1065,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
         foreach (var r in CategoryRows)
             doc.Categories.Add(new MIRARIO.Calc.App.Services.Print.StatementCategoryRow { Title = r.Title, Amount = r.Amount });
 
-        if (_lastSettlement is { } s)
+        if (_lastSettlement is { } s && !_resultStale)
         {
             foreach (var st in s.Parties)
             {
@@ -1131,7 +1133,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
             sb.AppendLine($"<tr><td>{p.Caption}（{p.Name}）</td><td class='n'>{p.PayableText}</td></tr>");
         sb.AppendLine("</table>");
 
-        if (_lastSettlement is { } s)
+        if (_lastSettlement is { } s && !_resultStale)
         {
             sb.AppendLine("<h2>超出交强险部分的责任分担</h2>");
             sb.AppendLine($"<p>各方损失总计：{Money.Format(s.TotalLoss)}元；交强险赔付总计：{Money.Format(s.TotalInsurance)}元；" +
