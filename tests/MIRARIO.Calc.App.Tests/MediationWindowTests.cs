@@ -116,7 +116,18 @@ public class MediationWindowTests
         Assert.Contains("另：赵六于七日内付清。", text);
         Assert.Contains("西城区长安街口", text);
         Assert.Contains("道路交通事故人民调解协议书", text);
+        // Facts written by hand and saved are still the manual draft when the window opens again.
+        vm.FactsText = "手写的纠纷事实。";
+        Assert.True(vm.Generate(out message) is not null, message);
         window.Close();
+        var reopened = new PeopleMediationWindow();
+        reopened.Initialize(caseVm);
+        reopened.Show();
+        var reopenedVm = (MediationWindowViewModel)reopened.DataContext!;
+        await MainUi.UntilAsync(() => reopenedVm.Document is not null && !reopenedVm.IsInitializing);
+        Assert.True(reopenedVm.IsFactsEdited);
+        Assert.Contains("手写的纠纷事实。", reopenedVm.Document!.PlainText);
+        reopened.Close();
 
         // The case list's 「查看协议书」 opens the stored file; its documents menu reaches the vouchers too.
         var id = caseVm.CurrentCaseId!;

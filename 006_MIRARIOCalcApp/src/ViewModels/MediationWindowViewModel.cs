@@ -99,6 +99,8 @@ public sealed class MediationWindowViewModel : System.ComponentModel.INotifyProp
         // A blank saved unit falls back to the settings unit.
         _unit = string.IsNullOrWhiteSpace(saved?.Unit) ? settings.Unit : saved!.Unit!;
         _factsText = saved?.FactsText ?? string.Empty;
+        // Facts are stored only as a manual draft, so a saved text restores the manual state.
+        _factsEdited = !string.IsNullOrEmpty(saved?.FactsText);
         _supplementText = saved?.SupplementText ?? string.Empty;
         // 表格行里没有事故时间单独字段时，沿用主界面的事故时间；无效则默认今天。
         _accidentTimeText = FormatAccidentTimeText(
