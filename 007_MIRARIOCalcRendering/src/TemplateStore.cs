@@ -469,10 +469,11 @@ public sealed class TemplateStore
         if (string.IsNullOrWhiteSpace(version))
         {
             // The manifest's pinned activeVersion takes priority over the newest version found
-            // across all roots.
+            // across all roots that resolves without a region.
             version = !string.IsNullOrWhiteSpace(manifest?.ActiveVersion)
                 ? manifest!.ActiveVersion
-                : PickNewestVersion(tplDirs.SelectMany(EnumerateVersions));
+                : PickNewestVersion(tplDirs.SelectMany(EnumerateVersions)
+                    .Where(v => FindVersionDirectory(tplDirs, null, v) is not null));
         }
 
         if (string.IsNullOrWhiteSpace(version))
