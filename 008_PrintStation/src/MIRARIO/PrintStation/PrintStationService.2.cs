@@ -371,8 +371,14 @@ public sealed class PrintStationService
 
         var printSeq = _db.CountAudits(jobId) + 1;
         // Reprint ids add "-r" and the next print sequence, so job "A1" with one audit row becomes
-        // "A1-r2". Calling this again before a new audit row exists returns that same task.
+        // "A1-r2". Calling this again while that task is unfinished returns that same task; once it
+        // has finished, the next free sequence is used.
         var newJobId = $"{jobId}-r{printSeq}";
+        while (_db.Get(newJobId) is { } prior && PrintStates.IsTerminal(prior.Status))
+        {
+            printSeq++;
+            newJobId = $"{jobId}-r{printSeq}";
+        }
         if (_db.Exists(newJobId))
         {
             return GetStatus(newJobId);
