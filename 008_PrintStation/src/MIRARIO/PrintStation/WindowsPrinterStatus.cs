@@ -30,8 +30,9 @@ internal static class WindowsPrinterStatus
                 return (0, "OpenPrinter 失败");
 
             // 先问所需缓冲大小，避免硬编码一个永远够用的值。
-            if (!GetPrinter(handle, 6, nint.Zero, 0, out var needed) && needed <= 0)
-                return (0, null);
+            if (!GetPrinter(handle, 6, nint.Zero, 0, out var needed)
+                && (Marshal.GetLastWin32Error() != ErrorInsufficientBuffer || needed <= 0))
+                return (0, "GetPrinter 失败");
 
             // Level 6 asks only for the status word. The size comes from the probe call above, so
             // the buffer matches what the driver reports.
@@ -97,11 +98,11 @@ internal static class WindowsPrinterStatus
         Error = 0x00000002,
         PaperJam = 0x00000008,
         PaperOut = 0x00000010,
-        PaperProblem = 0x00000020,
+        PaperProblem = 0x00000040,
         Offline = 0x00000080,
-        TonerLow = 0x00000800,
+        TonerLow = 0x00020000,
         DoorOpen = 0x00400000,
-        NoToner = 0x00100000,
-        UserIntervention = 0x00040000,
+        NoToner = 0x00040000,
+        UserIntervention = 0x00100000,
     }
 }
