@@ -83,7 +83,7 @@ public class Program
         var authGuard = new AuthGuard(options.AuthFailureLimitPerMinute);
         // Only paths under /v1 and /ops are checked here. Ops paths are always open to loopback
         // callers. Other callers need OpsLanEnabled and the station token, and their failures are
-        // not counted by authGuard.
+        // counted by authGuard.
         app.Use(async (context, next) =>
         {
             var path = context.Request.Path.Value ?? string.Empty;
@@ -107,8 +107,15 @@ public class Program
                         return;
                     }
 
+                    if (authGuard.IsLimited(remoteIp))
+                    {
+                        await Fail(context, 429, "rate_limited", "认证失败次数过多，请稍后再试。");
+                        return;
+                    }
+
                     if (!HasToken(context, options.Token))
                     {
+                        authGuard.RegisterFailure(remoteIp);
                         await Fail(context, 401, "unauthorized", "运维接口需要站点令牌。");
                         return;
                     }
