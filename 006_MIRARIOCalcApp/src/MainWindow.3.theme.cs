@@ -1,4 +1,4 @@
-// Left out of the build (see README): the rest of MainWindow.3.axaml.cs; its BuildRadioButtonTemplate exists nowhere.
+// Left out of the build (see README): the rest of MainWindow.SelfTest.cs; its BuildRadioButtonTemplate exists nowhere.
 using System;
 using System.Linq;
 using System.Text;

@@ -1,4 +1,4 @@
-// Left out of the build: the other version's part of ReceiptWindow.2.axaml.cs (a second constructor,
+// Left out of the build: the other version's part of ReceiptWindow.Layout.cs (a second constructor,
 // OnLoaded over AccidentCaseContext and its helpers), moved here so no line is lost. See README.
 using System.Globalization;
 using System.Text.RegularExpressions;

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace MIRARIO.Calc.App;
-
-public partial class VoucherWindow : Window
-{
-}
