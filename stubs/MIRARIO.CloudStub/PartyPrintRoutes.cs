@@ -47,15 +47,15 @@ public static class PartyPrintRoutes
         static string NewId() => Guid.NewGuid().ToString("N");
         static string Mask(string openId) => openId.Length <= 6 ? "***" : openId[..3] + "***" + openId[^3..];
         static IResult Error(int status, string code, string msg) => Results.Json(new { ok = false, code, msg }, statusCode: status);
-        static string S(JsonElement body, string name) =>
+        static string ReadString(JsonElement body, string name) =>
             body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-        static bool B(JsonElement body, string name) => body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
+        static bool IsTrue(JsonElement body, string name) => body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
         string PosterUrl(string posterId) => "https://party-print.example/win/calc/party-print?p=" + posterId;
 
         // ---- desk side (the app) ----
         app.MapPost(root + "/session", (JsonElement body) =>
         {
-            var mchid = S(body, "mchid");
+            var mchid = ReadString(body, "mchid");
             if (mchid.Length == 0) return Error(400, "bad_request", "缺少 mchid");
             var sid = NewId();
             sessions[sid] = mchid;
@@ -84,30 +84,30 @@ public static class PartyPrintRoutes
 
         app.MapPost(root + "/result", (JsonElement body) =>
         {
-            if (!files.TryGetValue(S(body, "fileId"), out var f) || f.Mchid != S(body, "mchid"))
+            if (!files.TryGetValue(ReadString(body, "fileId"), out var f) || f.Mchid != ReadString(body, "mchid"))
                 return Error(404, "not_found", "任务不存在");
             if (f.Reported) return Results.Json(new { ok = true });
             f.Reported = true;
-            f.Ok = B(body, "ok");
-            f.Error = S(body, "error");
+            f.Ok = IsTrue(body, "ok");
+            f.Error = ReadString(body, "error");
             return Results.Json(new { ok = true });
         });
 
         app.MapPost(root + "/poster", (JsonElement body) =>
         {
-            var mchid = S(body, "mchid");
+            var mchid = ReadString(body, "mchid");
             if (mchid.Length == 0) return Error(400, "bad_request", "缺少 mchid");
             var live = posters.Values.FirstOrDefault(p => p.Mchid == mchid && !p.Revoked);
             if (live is not null)
                 return Results.Json(new { ok = true, posterId = live.PosterId, url = PosterUrl(live.PosterId), createdNow = false });
-            var poster = new Poster { PosterId = NewId(), Mchid = mchid, Title = S(body, "title") };
+            var poster = new Poster { PosterId = NewId(), Mchid = mchid, Title = ReadString(body, "title") };
             posters[poster.PosterId] = poster;
             return Results.Json(new { ok = true, posterId = poster.PosterId, url = PosterUrl(poster.PosterId), createdNow = true });
         });
 
         app.MapPost(root + "/poster-revoke", (JsonElement body) =>
         {
-            if (!posters.TryGetValue(S(body, "posterId"), out var poster) || poster.Mchid != S(body, "mchid") || poster.Revoked)
+            if (!posters.TryGetValue(ReadString(body, "posterId"), out var poster) || poster.Mchid != ReadString(body, "mchid") || poster.Revoked)
                 return Error(404, "not_found", "张贴码不存在或已失效");
             poster.Revoked = true;
             var revoked = 0;
@@ -117,7 +117,7 @@ public static class PartyPrintRoutes
                 revoked++;
             }
             string? newUrl = null;
-            if (S(body, "mode") == "rotate")
+            if (ReadString(body, "mode") == "rotate")
             {
                 var next = new Poster { PosterId = NewId(), Mchid = poster.Mchid, Title = poster.Title };
                 posters[next.PosterId] = next;
@@ -138,14 +138,14 @@ public static class PartyPrintRoutes
 
         app.MapPost(root + "/decide", (JsonElement body) =>
         {
-            if (!requests.TryGetValue(S(body, "requestId"), out var r) || r.Mchid != S(body, "mchid"))
+            if (!requests.TryGetValue(ReadString(body, "requestId"), out var r) || r.Mchid != ReadString(body, "mchid"))
                 return Error(404, "not_found", "请求不存在");
             if (r.Status != "pending" || r.ExpiresAt <= DateTimeOffset.Now)
                 return Error(410, "expired", "请求已失效");
-            r.Status = B(body, "allow") ? "allowed" : "denied";
-            r.Reason = S(body, "reason");
-            r.OperatorName = S(body, "operatorName");
-            if (!B(body, "allow") && B(body, "blacklist"))
+            r.Status = IsTrue(body, "allow") ? "allowed" : "denied";
+            r.Reason = ReadString(body, "reason");
+            r.OperatorName = ReadString(body, "operatorName");
+            if (!IsTrue(body, "allow") && IsTrue(body, "blacklist"))
             {
                 var entry = new BlacklistEntry { Id = NewId(), Mchid = r.Mchid, OpenId = r.OpenId, Reason = r.Reason ?? "", Created = Now() };
                 blacklist[entry.Id] = entry;
@@ -167,7 +167,7 @@ public static class PartyPrintRoutes
 
         app.MapPost(root + "/blacklist-remove", (JsonElement body) =>
         {
-            var removed = blacklist.TryGetValue(S(body, "id"), out var b) && b.Mchid == S(body, "mchid") && blacklist.TryRemove(b.Id, out _) ? 1 : 0;
+            var removed = blacklist.TryGetValue(ReadString(body, "id"), out var b) && b.Mchid == ReadString(body, "mchid") && blacklist.TryRemove(b.Id, out _) ? 1 : 0;
             return Results.Json(new { ok = true, removed });
         });
 
@@ -175,8 +175,8 @@ public static class PartyPrintRoutes
         // Upload one file as page images: {sid, fileName, pages:[base64…]}.
         app.MapPost(root + "/upload", (JsonElement body) =>
         {
-            if (!sessions.TryGetValue(S(body, "sid"), out var mchid)) return Error(410, "sid_expired", "二维码已过期");
-            var f = new PartyFile { FileId = NewId(), Mchid = mchid, Sid = S(body, "sid"), FileName = S(body, "fileName"), Created = Now() };
+            if (!sessions.TryGetValue(ReadString(body, "sid"), out var mchid)) return Error(410, "sid_expired", "二维码已过期");
+            var f = new PartyFile { FileId = NewId(), Mchid = mchid, Sid = ReadString(body, "sid"), FileName = ReadString(body, "fileName"), Created = Now() };
             if (body.TryGetProperty("pages", out var pages) && pages.ValueKind == JsonValueKind.Array)
                 foreach (var page in pages.EnumerateArray()) f.Pages.Add(Convert.FromBase64String(page.GetString() ?? ""));
             files[f.FileId] = f;
@@ -191,9 +191,9 @@ public static class PartyPrintRoutes
         // Scan a poster code and ask the desk for permission: {posterId, openId}.
         app.MapPost(root + "/request", (JsonElement body) =>
         {
-            if (!posters.TryGetValue(S(body, "posterId"), out var poster) || poster.Revoked)
+            if (!posters.TryGetValue(ReadString(body, "posterId"), out var poster) || poster.Revoked)
                 return Error(410, "poster_revoked", "张贴码已失效");
-            var openId = S(body, "openId");
+            var openId = ReadString(body, "openId");
             if (blacklist.Values.Any(b => b.Mchid == poster.Mchid && b.OpenId == openId))
                 return Error(403, "blacklisted", "已被拒绝打印");
             var r = new AuthRequest { RequestId = NewId(), Mchid = poster.Mchid, PosterId = poster.PosterId, OpenId = openId, Created = Now(), ExpiresAt = DateTimeOffset.Now.AddMinutes(2) };

@@ -49,7 +49,7 @@ public sealed class AuditRecord
     /// <summary>失败原因 / 备注（PRD 4.8）。</summary>
     public string? Detail { get; set; }
 
-    /// <summary>记录时间 Unix 毫秒（PRD 4.8）。</summary>
+    /// <summary>记录时间 Unix 秒（PRD 4.8）。</summary>
     public long CreatedAt { get; set; }
 
     /// <summary>任务来源（如 party-self-service）。</summary>

@@ -27,6 +27,6 @@ public sealed class CalibrationRecord
     /// <summary>双面打印（PRD 子文档 A.3.1）。</summary>
     public string Duplex { get; set; } = "none";
 
-    /// <summary>更新时间 Unix 毫秒（PRD 子文档 A.3.1）。</summary>
+    /// <summary>更新时间 Unix 秒（PRD 子文档 A.3.1）。</summary>
     public long UpdatedAt { get; set; }
 }

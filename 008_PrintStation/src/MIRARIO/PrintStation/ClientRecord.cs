@@ -15,7 +15,7 @@ public sealed class ClientRecord
     /// <summary>客户端 IP（PRD 4.9）。</summary>
     public string? Ip { get; set; }
 
-    /// <summary>最近一次 check 时间 Unix 毫秒（PRD 4.9）。在线列表按此判定。</summary>
+    /// <summary>最近一次 check 时间 Unix 秒（PRD 4.9）。在线列表按此判定。</summary>
     public long? LastSeenAt { get; set; }
 
     /// <summary>是否允许（PRD 4.9）。管理页可禁用某客户端。</summary>

@@ -60,8 +60,8 @@ public static class FilePrintPipeline
 
         var renderDpi = dpi <= 0 ? 300 : dpi;
         // At 300 dpi the page is 2480 x 3508 px (595.276 x 841.89 pt at 72 pt per inch).
-        var pageW = (int)Math.Round(595.276f / 72.0 * renderDpi);
-        var pageH = (int)Math.Round(841.89f / 72.0 * renderDpi);
+        var pageW = (int)Math.Round(A4WidthPt / 72.0 * renderDpi);
+        var pageH = (int)Math.Round(A4HeightPt / 72.0 * renderDpi);
 
         // Margins of 0.05 mm or less count as none, and margins are capped at 25 mm. For example,
         // 5 mm at 300 dpi is 59 px per side.
@@ -81,8 +81,8 @@ public static class FilePrintPipeline
         var fit = Math.Min(areaW / (double)source.Width, areaH / (double)source.Height);
         // NaN or values up to 0.05 mean no reduction, and values above 1 are capped. The fit
         // itself can still enlarge small images.
-        var maxS = double.IsNaN(maxScale) || maxScale <= 0.05 ? 1.0 : Math.Min(maxScale, 1.0);
-        var scale = fit * maxS;
+        var scaleCap = double.IsNaN(maxScale) || maxScale <= 0.05 ? 1.0 : Math.Min(maxScale, 1.0);
+        var scale = fit * scaleCap;
         // At least 1 px, so a tiny scale never yields an empty rectangle.
         var drawW = Math.Max(1, (int)Math.Round(source.Width * scale));
         var drawH = Math.Max(1, (int)Math.Round(source.Height * scale));

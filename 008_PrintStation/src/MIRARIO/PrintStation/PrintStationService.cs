@@ -419,8 +419,8 @@ public sealed class PrintStationService
                 PdfSha256 = DocumentRenderer.Sha256(pdf),
                 CreatedAt = DateTimeOffset.Now,
                 Warnings = new List<string>(),
-                PageWidthPt = 595.276f,
-                PageHeightPt = 841.89f
+                PageWidthPt = FilePrintPipeline.A4WidthPt,
+                PageHeightPt = FilePrintPipeline.A4HeightPt
             };
             _artifacts.WriteManifest(hash, manifest);
             _log.Info($"文件打印产物已生成（{SafeName(request.FileName)}，{pageBytes.Length} 页，{printDpi}dpi，哈希 {ShortHash(hash)}）");
@@ -620,12 +620,12 @@ public sealed class PrintStationService
         if (_db.Exists(newJobId))
             return GetStatus(newJobId);
 
-        var template = JsonSerializer.Deserialize(task.PayloadJson, PrintApiJsonContext.Default.PrintJob) ?? new PrintJob();
-        template.JobId = newJobId;
-        template.ExpireAt = DateTimeOffset.Now.AddMinutes(Math.Max(1, _options.DefaultExpireMinutes));
+        var reprintJob = JsonSerializer.Deserialize(task.PayloadJson, PrintApiJsonContext.Default.PrintJob) ?? new PrintJob();
+        reprintJob.JobId = newJobId;
+        reprintJob.ExpireAt = DateTimeOffset.Now.AddMinutes(Math.Max(1, _options.DefaultExpireMinutes));
         // The new task takes the payload's options but reuses the original task's printer, copies,
         // hash and case number. Its expiry starts again from now.
-        var newTask = CreateTask(template, task.ClientHost ?? string.Empty, task.Operator ?? string.Empty, seq, template.ExpireAt.Value);
+        var newTask = CreateTask(reprintJob, task.ClientHost ?? string.Empty, task.Operator ?? string.Empty, seq, reprintJob.ExpireAt.Value);
         newTask.CaseNo = task.CaseNo;
         newTask.Printer = task.Printer;
         newTask.Copies = task.Copies;

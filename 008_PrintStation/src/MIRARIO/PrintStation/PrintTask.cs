@@ -52,7 +52,7 @@ public sealed class PrintTask
     /// <summary>任务状态（PRD 4.2.1）：pending / printing / done / failed。</summary>
     public string Status { get; set; } = "pending";
 
-    /// <summary>打印全流程超时截止时间 Unix 毫秒（PRD 4.2.1 / 6.5.3）。</summary>
+    /// <summary>打印全流程超时截止时间 Unix 秒（PRD 4.2.1 / 6.5.3）。</summary>
     public long? ExpireAt { get; set; }
 
     /// <summary>入队重试次数（PRD 6.5.2）。重启恢复后 pending 任务按 RetryCount 自然续走重试计数。</summary>
@@ -64,23 +64,23 @@ public sealed class PrintTask
     /// <summary>最大重试次数（PRD 6.5.2 / 8.4）。</summary>
     public int MaxRetry { get; set; } = 3;
 
-    /// <summary>下次允许重试时间 Unix 毫秒（PRD 6.5.2）。null 表示可立即取出。</summary>
+    /// <summary>下次允许重试时间 Unix 秒（PRD 6.5.2）。null 表示可立即取出。</summary>
     public long? NextRetryAt { get; set; }
 
     /// <summary>本份任务在批量中的序号（PRD 4.3.1）。审计记录按此区分同 BatchId 下的多份任务，
     /// 避免唯一键冲突（PRD 4.8）。</summary>
     public int PrintSeq { get; set; } = 1;
 
-    /// <summary>开始打印 Unix 毫秒（PRD 3.6.1 / 4.2.1）。到此阶段才点数（PRD 6.5.1）。</summary>
+    /// <summary>开始打印 Unix 秒（PRD 3.6.1 / 4.2.1）。到此阶段才点数（PRD 6.5.1）。</summary>
     public long? StartedAt { get; set; }
 
     /// <summary>失败原因（PRD 8.4）。</summary>
     public string? ErrorMessage { get; set; }
 
-    /// <summary>创建时间 Unix 毫秒（PRD 4.2.1）。</summary>
+    /// <summary>创建时间 Unix 秒（PRD 4.2.1）。</summary>
     public long CreatedAt { get; set; }
 
-    /// <summary>完成时间 Unix 毫秒（PRD 4.2.1）。</summary>
+    /// <summary>完成时间 Unix 秒（PRD 4.2.1）。</summary>
     public long? FinishedAt { get; set; }
 
     /// <summary>匹配的区划式样（6 位区划码）；公共式样为 null。</summary>

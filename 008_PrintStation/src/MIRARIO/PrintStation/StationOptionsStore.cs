@@ -15,7 +15,7 @@ namespace MIRARIO.PrintStation
         /// </summary>
         public static StationOptions LoadOrCreate(StationPaths paths, string[] args)
         {
-            var created = false;
+            var needsSave = false;
             var configMissing = !File.Exists(paths.ConfigPath);
             var options = new StationOptions();
 
@@ -49,33 +49,32 @@ namespace MIRARIO.PrintStation
                 }
             }
 
-            created = configMissing;
+            needsSave = configMissing;
 
             // A token or station id that was filled in forces a save, so the generated values stay
             // stable across restarts.
             if (string.IsNullOrWhiteSpace(options.Token))
             {
                 options.Token = NewToken();
-                created = true;
+                needsSave = true;
             }
 
             if (string.IsNullOrWhiteSpace(options.StationId))
             {
                 options.StationId = Environment.MachineName + "-print";
-                created = true;
+                needsSave = true;
             }
 
             // With --readonly nothing is written, so a generated token changes on every start.
             var readOnly = args.Any(arg =>
                 string.Equals(arg, "--readonly", StringComparison.OrdinalIgnoreCase));
 
-            if (created && !readOnly)
+            if (needsSave && !readOnly)
             {
                 try
                 {
                     Directory.CreateDirectory(paths.Root);
-                    var writeJson = JsonSerializer.Serialize(options, StationJsonContext.Default.StationOptions);
-                    File.WriteAllText(paths.ConfigPath, writeJson);
+                    File.WriteAllText(paths.ConfigPath, JsonSerializer.Serialize(options, StationJsonContext.Default.StationOptions));
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
@@ -317,12 +316,12 @@ namespace MIRARIO.PrintStation
             {
                 // Falls back to the activeVersion already on disk when the bundled one is not
                 // present, so the template stays printable.
-                var bundledPersisted = (existing?.ActiveVersion ?? string.Empty).Trim();
-                if (bundledPersisted.Length > 0 &&
-                    TemplateStore.HasVersion(targetDir, null, bundledPersisted))
+                var existingActiveVersion = (existing?.ActiveVersion ?? string.Empty).Trim();
+                if (existingActiveVersion.Length > 0 &&
+                    TemplateStore.HasVersion(targetDir, null, existingActiveVersion))
                 {
-                    log.Warn($"模板 {templateId} 随包版本 {activeVersion} 未就位，继续用 {bundledPersisted}");
-                    activeVersion = bundledPersisted;
+                    log.Warn($"模板 {templateId} 随包版本 {activeVersion} 未就位，继续用 {existingActiveVersion}");
+                    activeVersion = existingActiveVersion;
                 }
                 else
                 {
@@ -339,19 +338,19 @@ namespace MIRARIO.PrintStation
             // (case-insensitive) the bundled variant wins, and on-site-only regions are kept.
             foreach (var variant in existing?.Variants ?? new System.Collections.Generic.List<TemplateVariantSpec>())
             {
-                var region0 = (variant.Region ?? string.Empty).Trim();
-                if (region0.Length > 0)
+                var region = (variant.Region ?? string.Empty).Trim();
+                if (region.Length > 0)
                 {
-                    byRegion[region0] = variant;
+                    byRegion[region] = variant;
                 }
             }
 
             foreach (var variant in bundled.Variants ?? new System.Collections.Generic.List<TemplateVariantSpec>())
             {
-                var region0 = (variant.Region ?? string.Empty).Trim();
-                if (region0.Length > 0)
+                var region = (variant.Region ?? string.Empty).Trim();
+                if (region.Length > 0)
                 {
-                    byRegion[region0] = variant;
+                    byRegion[region] = variant;
                 }
             }
 
@@ -363,15 +362,15 @@ namespace MIRARIO.PrintStation
                          System.Collections.Generic.Comparer<string>.Create((left, right) =>
                              string.Compare(left, right, StringComparison.Ordinal))))
             {
-                var region = (variant.Version ?? string.Empty).Trim();
-                if (region.Length == 0)
+                var version = (variant.Version ?? string.Empty).Trim();
+                if (version.Length == 0)
                 {
                     continue;
                 }
 
-                if (!TemplateStore.HasVersion(targetDir, variant.Region, region))
+                if (!TemplateStore.HasVersion(targetDir, variant.Region, version))
                 {
-                    log.Warn($"模板 {templateId} 的地区 {variant.Region} 指向版本 {region}，但数据目录里没有，已忽略");
+                    log.Warn($"模板 {templateId} 的地区 {variant.Region} 指向版本 {version}，但数据目录里没有，已忽略");
                     continue;
                 }
 
@@ -379,7 +378,7 @@ namespace MIRARIO.PrintStation
                 {
                     Region = variant.Region,
                     RegionName = variant.RegionName,
-                    Version = region,
+                    Version = version,
                     Note = variant.Note,
                 });
             }
