@@ -7,8 +7,8 @@ using Microsoft.Data.Sqlite;
 namespace MIRARIO.Calc.Data;
 
 /// <summary>
-/// 案情持久化（M5 / 决策 5.7）：整体替换式保存与读取。
-/// 保存 = 清空该 case_id 已有的行后批量重插（M5 设计 §3.2，不搞字段级 diff）。
+/// 案情持久化：整体替换式保存与读取。
+/// 保存 = 清空该 case_id 已有的行后批量重插（不搞字段级 diff）。
 /// 金额落库使用 INTEGER 分（读取时 cents / 100m）。
 /// </summary>
 public sealed class CaseRepository
@@ -24,7 +24,7 @@ public sealed class CaseRepository
         _databasePath = databasePath;
     }
 
-    /// <summary>保存案情：清空 case_id 已有行，批量重插（M5 设计 §3.2）。</summary>
+    /// <summary>保存案情：清空 case_id 已有行，批量重插。</summary>
     public void Save(CaseRecord record)
     {
         using var connection = CaseDatabase.Open(_databasePath);
@@ -45,7 +45,7 @@ public sealed class CaseRepository
         // the uncommitted transaction and the previous version of the case stays intact.
         using var tx = connection.BeginTransaction();
 
-        // M5 设计 §3.2 保存流程：先删该 case_id 原有行（INSERT OR REPLACE 不足以
+        // 保存流程：先删该 case_id 原有行（INSERT OR REPLACE 不足以
         // 清理残留旧方），再批量重插。
         using (var del = connection.CreateCommand())
         {
@@ -169,7 +169,7 @@ public sealed class CaseRepository
             using var reader = cmd.ExecuteReader();
             // A missing case ends the read here, before the party and item queries run.
             if (!reader.Read())
-                return null; // M5 设计 §3.3 不存在返回 null
+                return null; // 不存在返回 null
 
             accidentTime = reader.IsDBNull(0) ? null : reader.GetString(0);
             regionCode = reader.IsDBNull(1) ? null : reader.GetString(1);
@@ -287,7 +287,7 @@ public sealed class CaseRepository
             Description: description);
     }
 
-    /// <summary>列出全部 caseId，按 updated_at DESC 排序（M5 设计 §3.3）。</summary>
+    /// <summary>列出全部 caseId，按 updated_at DESC 排序。</summary>
     public IReadOnlyList<string> ListCaseIds()
     {
         using var connection = CaseDatabase.Open(_databasePath);
@@ -378,7 +378,7 @@ public sealed class CaseRepository
         return parsed.ToLocalTime();
     }
 
-    /// <summary>删除案情（case_party / case_item 靠 CASCADE 外键连带删除，M5 设计 §2.5）。</summary>
+    /// <summary>删除案情（case_party / case_item 靠 CASCADE 外键连带删除）。</summary>
     public bool Delete(string caseId)
     {
         using var connection = CaseDatabase.Open(_databasePath);

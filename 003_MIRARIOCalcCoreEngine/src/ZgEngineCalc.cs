@@ -27,10 +27,9 @@ public static class ZgEngineCalc
 
         foreach (var p in record.Parties)
         {
-            var tm = p.TransportMode;
             // Transport mode has a lower bound of 1 and no upper bound here, unlike liability and
             // injury grade.
-            if (tm < 1)
+            if (p.TransportMode < 1)
             {
                 return false;
             }
@@ -42,7 +41,7 @@ public static class ZgEngineCalc
             }
             // A missing injury grade is accepted. Only a grade that is present must fall within 1
             // to 5.
-            if (p.InjuryStatus is int bzy && (bzy < 1 || bzy > 5))
+            if (p.InjuryStatus is int injuryStatus && (injuryStatus < 1 || injuryStatus > 5))
             {
                 return false;
             }
@@ -62,7 +61,7 @@ public static class ZgEngineCalc
         // The Legacy standard uses the service's default constructor, and every other standard passes
         // "v2". Changing this condition changes which service variant computes the figures.
         var svc = record.Standard != TrafficInsuranceStandard.Legacy
-            ? new CalcService("v2")
+            ? new CalcService(EngineCalcRequest.VersionCurrent)
             : new CalcService();
         // The insurance and settlement mappings both read this same converted numbers object, and
         // the outcome also keeps it alongside them.

@@ -126,7 +126,7 @@ public sealed class PrintStationClient : IDisposable
         // This uses the same start, rotation and failover rules as SendCoreAsync, but sends raw
         // zip bytes and returns only the message text.
         int start = Math.Min(_preferredEndpoint, endpoints.Count - 1);
-        Exception? lastTransport = null;
+        PrintStationException? lastError = null;
         for (int offset = 0; offset < endpoints.Count; offset++)
         {
             Uri endpoint = endpoints[(start + offset) % endpoints.Count];
@@ -166,7 +166,7 @@ public sealed class PrintStationClient : IDisposable
                 PrintApiError error = TryParseError(payload, response.StatusCode);
                 if ((int)response.StatusCode >= 500 && offset + 1 < endpoints.Count)
                 {
-                    lastTransport = new PrintStationException(error.Code, error.Message, (int)response.StatusCode);
+                    lastError = new PrintStationException(error.Code, error.Message, (int)response.StatusCode);
                     MarkFailure();
                     continue;
                 }
@@ -178,21 +178,21 @@ public sealed class PrintStationClient : IDisposable
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
-                lastTransport = new PrintStationException(
+                lastError = new PrintStationException(
                     "transport",
                     $"打印站 {endpoint} 响应超时。");
                 MarkFailure();
             }
             catch (Exception ex) when (ex is HttpRequestException or IOException)
             {
-                lastTransport = new PrintStationException(
+                lastError = new PrintStationException(
                     "transport",
                     $"无法连接打印站 {endpoint}：{ex.Message}",
                     inner: ex);
                 MarkFailure();
             }
         }
-        throw lastTransport as PrintStationException
+        throw lastError
             ?? new PrintStationException("transport", "所有打印站地址都不可用。");
     }
 
@@ -227,7 +227,7 @@ public sealed class PrintStationClient : IDisposable
         // Each call starts at the preferred endpoint and tries each endpoint once, wrapping
         // around. Example: with start 1 and two endpoints, the order is 1, then 0.
         int start = Math.Min(_preferredEndpoint, endpoints.Count - 1);
-        Exception? lastTransport = null;
+        PrintStationException? lastError = null;
 
         for (int offset = 0; offset < endpoints.Count; offset++)
         {
@@ -271,7 +271,7 @@ public sealed class PrintStationClient : IDisposable
                     MarkSuccess(start + offset, endpoints.Count);
                     TResponse? parsed = JsonSerializer.Deserialize(payload, responseInfo);
                     if (parsed is null)
-                        throw new PrintStationException("station_error", "打印站返回了空响应。");
+                        throw new PrintStationException(PrintErrorCodes.StationError, "打印站返回了空响应。");
                     return parsed;
                 }
 
@@ -280,7 +280,7 @@ public sealed class PrintStationClient : IDisposable
                 // on the last endpoint, is thrown right away with the station's code.
                 if ((int)response.StatusCode >= 500 && offset + 1 < endpoints.Count)
                 {
-                    lastTransport = new PrintStationException(
+                    lastError = new PrintStationException(
                         error.Code,
                         error.Message,
                         (int)response.StatusCode);
@@ -295,12 +295,12 @@ public sealed class PrintStationClient : IDisposable
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
-                lastTransport = new PrintStationException("transport", $"打印站 {endpoint} 响应超时。");
+                lastError = new PrintStationException("transport", $"打印站 {endpoint} 响应超时。");
                 MarkFailure();
             }
             catch (Exception ex) when (ex is HttpRequestException or IOException)
             {
-                lastTransport = new PrintStationException(
+                lastError = new PrintStationException(
                     "transport",
                     $"无法连接打印站 {endpoint}：{ex.Message}",
                     inner: ex);
@@ -308,9 +308,9 @@ public sealed class PrintStationClient : IDisposable
             }
         }
 
-        // lastTransport is always set when the loop ends, because the 5xx path only continues
+        // lastError is always set when the loop ends, because the 5xx path only continues
         // while another endpoint remains. The fallback message covers any other exit.
-        throw lastTransport as PrintStationException
+        throw lastError
             ?? new PrintStationException("transport", "所有打印站地址都不可用。");
     }
 

@@ -124,19 +124,19 @@ public static class Money
 
     private static void PushFraction(int num, Stack<char> stack)
     {
-        // The quotient is the jiao digit and firstDigit is the fen digit: 45 gives 4 and 5, which
+        // The quotient is the jiao digit and fenDigit is the fen digit: 45 gives 4 and 5, which
         // read 肆角伍分. A zero fen adds nothing, so 40 reads 肆角.
-        var remainder = Math.DivRem(num, 10, out var firstDigit);
-        if (firstDigit != 0)
+        var jiaoDigit = Math.DivRem(num, 10, out var fenDigit);
+        if (fenDigit != 0)
         {
             stack.Push(OtherText[0]); // 分
-            stack.Push(DigitText[firstDigit]);
+            stack.Push(DigitText[fenDigit]);
         }
 
-        if (remainder != 0)
+        if (jiaoDigit != 0)
         {
             stack.Push(OtherText[1]); // 角
-            stack.Push(DigitText[remainder]);
+            stack.Push(DigitText[jiaoDigit]);
         }
     }
 

@@ -86,15 +86,15 @@ public static class EngineCalcSections
     public static string ToParagraph(List<string> lines, string indent = "    ")
     {
         var text = new StringBuilder();
-        var splitAfter = false;
+        var indentFollowing = false;
         foreach (var line in lines)
         {
             if (text.Length > 0) text.Append('\n');
-            if (splitAfter) text.Append(indent);
+            if (indentFollowing) text.Append(indent);
             text.Append(line);
             // The lead line itself is not indented. Every line after it is indented until the end
             // of the list.
-            if (line.EndsWith(LiabilityShareLead, StringComparison.Ordinal)) splitAfter = true;
+            if (line.EndsWith(LiabilityShareLead, StringComparison.Ordinal)) indentFollowing = true;
         }
 
         return text.ToString();

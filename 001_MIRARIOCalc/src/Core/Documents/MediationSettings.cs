@@ -10,7 +10,7 @@ namespace MIRARIO.Calc.Core.Documents;
 /// <param name="Unit">人民调解委员会名称。</param>
 /// <param name="PoliceUnit">交警大队名称。</param>
 public sealed record MediationSettings(
-    string Title = "人民调解协议书",
-    string NumberTemplate = "xxx调字{date:yyyyMM}{auto:3-0}号",
-    string Unit = "xxx人民调解委员会",
-    string PoliceUnit = "xxx交警大队");
+    string Title = PeopleMediationAgreement.DefaultTitle,
+    string NumberTemplate = PeopleMediationAgreement.DefaultNumberTemplate,
+    string Unit = PeopleMediationAgreement.DefaultUnit,
+    string PoliceUnit = PeopleMediationAgreement.DefaultPoliceUnit);

@@ -205,10 +205,10 @@ public static class PaymentVoucher
         // The invariant culture is tried first, so "1,234.50" reads as 1234.50 on any machine. The
         // current culture then covers local separators. NumberStyles.Number also allows a sign and
         // thousands separators.
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var invariant)
-            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out invariant))
+        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed)
+            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out parsed))
         {
-            return Money.Round(invariant);
+            return Money.Round(parsed);
         }
 
         return null;

@@ -464,10 +464,10 @@ public static class PeopleMediationAgreement
         }
         return transportMode switch
         {
-            1 => "驾驶机动车",
-            2 => "驾驶非机动车",
-            3 => "步行",
-            5 => "通行",
+            TransportModes.MotorVehicle => "驾驶机动车",
+            TransportModes.NonMotorVehicle => "驾驶非机动车",
+            TransportModes.Pedestrian => "步行",
+            TransportModes.Other => "通行",
             _ => "通行",
         };
     }
@@ -583,8 +583,8 @@ public static class PeopleMediationAgreement
             }
             // Footer lines drop all indentation so the date sits at its own position regardless of
             // the template indent.
-            var prefix = kind == AgreementBlockKind.Footer ? line.TrimStart() : indent + line;
-            blocks.Add(new AgreementBlock(kind, prefix, kind == AgreementBlockKind.Footer ? 0 : IndentWidth(indent)) { Source = AgreementBlockSource.Linked });
+            var blockText = kind == AgreementBlockKind.Footer ? line.TrimStart() : indent + line;
+            blocks.Add(new AgreementBlock(kind, blockText, kind == AgreementBlockKind.Footer ? 0 : IndentWidth(indent)) { Source = AgreementBlockSource.Linked });
         }
     }
 
@@ -846,7 +846,7 @@ public static class PeopleMediationAgreement
             {
                 // Shares are joined with "；" and each starts on a line with the fixed ASCII
                 // indent. The last share ends with "。".
-                sb.Append('\n').Append(ContinuationIndent).Append(string.Join("；\n    ", shares)).Append('。');
+                sb.Append('\n').Append(ContinuationIndent).Append(string.Join("；\n" + ContinuationIndent, shares)).Append('。');
             }
         }
         return sb.ToString();

@@ -166,11 +166,11 @@ public static class PeopleMediationApplication
         var applicants = new List<ApplicationPartyRow>(1);
         var respondents = new List<ApplicationPartyRow>(parties.Length);
         int primaryIndex = 0;
-        if (parties.Length > 1 && input.ApplicantSeq is int actSeq)
+        if (parties.Length > 1 && input.ApplicantSeq is int applicantSeq)
         {
             // When ApplicantSeq matches no party, or only one party exists, the first party by Seq
             // stays the sole applicant.
-            int found = Array.FindIndex(parties, p => p.Seq == actSeq);
+            int found = Array.FindIndex(parties, p => p.Seq == applicantSeq);
             if (found >= 0)
             {
                 primaryIndex = found;
@@ -237,11 +237,10 @@ public static class PeopleMediationApplication
         string gender = (party.Gender ?? string.Empty).Trim();
         string nationality = (party.Nation ?? string.Empty).Trim();
         string age = ResolveAge(party, today);
-        string occ = occupation.Trim();
         string contact = (@override?.Contact ?? party.Phone ?? string.Empty).Trim();
         string address = (@override?.Address ?? party.Address ?? string.Empty).Trim();
 
-        return new ApplicationPartyRow(name, gender, nationality, age, occ, contact, address);
+        return new ApplicationPartyRow(name, gender, nationality, age, occupation.Trim(), contact, address);
     }
 
     /// <summary>

@@ -119,11 +119,11 @@ public static class PeopleMediationApplicationHtml
             // only the shorter one gets a full-width space. This keeps the two roles' "姓名" labels
             // starting at the same column. A role of any other 3-character length would also be
             // padded.
-            var roleTitle = role.Length == "申请人".Length ? "\u3000" : string.Empty;
+            var rolePadding = role.Length == "申请人".Length ? "\u3000" : string.Empty;
             body.AppendLine("<div class=\"party\">");
 
             // 第一行：姓名 + 性别 + 民族 + 年龄
-            body.Append("<p>").Append(role).Append(roleTitle).Append("姓名")
+            body.Append("<p>").Append(role).Append(rolePadding).Append("姓名")
                 .Append("<span class=\"u\">").Append(Escape(row.Name)).Append("</span>")
                 .Append("性别")
                 .Append("<span class=\"u w1\">").Append(Escape(row.Gender)).Append("</span>")

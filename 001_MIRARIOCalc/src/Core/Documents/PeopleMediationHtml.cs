@@ -68,7 +68,7 @@ public static class PeopleMediationHtml
 
         // Whitespace-only or null titles fall back to the default document name for the page
         // title. The body still renders the blocks as they are.
-        var title = string.IsNullOrWhiteSpace(document.Title) ? "人民调解协议书" : document.Title;
+        var title = string.IsNullOrWhiteSpace(document.Title) ? PeopleMediationAgreement.DefaultTitle : document.Title;
         return $@"<!DOCTYPE html>
 <html lang=""zh-CN"">
 <head>

@@ -33,7 +33,7 @@ public static class PeopleMediationReceipt
             {
                 // An override replaces a field only when that field is non-null; an empty string
                 // override still wins and clears the value after Trim.
-                var ov = PartyFieldOverride.Read(overrides, p.Seq);
+                var partyOverride = PartyFieldOverride.Read(overrides, p.Seq);
                 return new ReceiptPartyRow(
                     PeopleMediationAgreement.ShortOrdinal(index),
                     p.Name ?? string.Empty,
@@ -41,8 +41,8 @@ public static class PeopleMediationReceipt
                     string.IsNullOrWhiteSpace(p.BirthDate)
                         ? string.Empty
                         : PeopleMediationAgreement.FormatBirthDate(p.BirthDate),
-                    (ov?.Address ?? p.Address ?? string.Empty).Trim(),
-                    (ov?.Contact ?? p.Phone ?? string.Empty).Trim());
+                    (partyOverride?.Address ?? p.Address ?? string.Empty).Trim(),
+                    (partyOverride?.Contact ?? p.Phone ?? string.Empty).Trim());
             })
             .ToArray();
     }
@@ -70,8 +70,7 @@ public static class PeopleMediationReceipt
         sb.Append(date).Append("，在").Append(place).Append("地方，因")
           .Append(names).Append("发生交通事故，导致");
 
-        var loss = BuildLossPhrase(parties);
-        sb.Append(loss).Append('。');
+        sb.Append(BuildLossPhrase(parties)).Append('。');
         return sb.ToString();
     }
 
@@ -87,10 +86,10 @@ public static class PeopleMediationReceipt
         var phrases = new List<string>(parties.Count);
         for (var i = 0; i < parties.Count; i++)
         {
-            var st = parties[i].InjuryStatus;
-            if (st is null || st.Value == 0)
+            var injuryStatus = parties[i].InjuryStatus;
+            if (injuryStatus is null || injuryStatus.Value == 0)
                 continue;
-            phrases.Add(PeopleMediationAgreement.ShortOrdinal(i) + PeopleMediationAgreement.InjuryPhrase(st));
+            phrases.Add(PeopleMediationAgreement.ShortOrdinal(i) + PeopleMediationAgreement.InjuryPhrase(injuryStatus));
         }
         return phrases.Count > 0 ? string.Join("、", phrases) : "各方不同程度受损";
     }
@@ -101,11 +100,11 @@ public static class PeopleMediationReceipt
     /// </summary>
     private static string NormalizePlace(string? address)
     {
-        var p = (address ?? string.Empty).Trim();
-        if (p.Length == 0)
+        var place = (address ?? string.Empty).Trim();
+        if (place.Length == 0)
             return "（纠纷地点未填）";
         // 避免“地方”重复。
-        return p.EndsWith("地方", StringComparison.Ordinal) ? p[..^2] : p;
+        return place.EndsWith("地方", StringComparison.Ordinal) ? place[..^2] : place;
     }
 
     /// <summary>

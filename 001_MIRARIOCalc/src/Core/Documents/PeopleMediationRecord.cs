@@ -5,7 +5,7 @@ using MIRARIO.Calc.Core.Rules;
 
 namespace MIRARIO.Calc.Core.Documents;
 
-/// <summary>人民调解笔录完整构造器（锁 #27783/#27783b — 第一轮 #33）。
+/// <summary>人民调解笔录完整构造器。
 /// 形态与 <see cref="PeopleMediationApplication"/>、<see cref="PeopleMediationAgreement"/>
 /// 同源。它渲染以下几部分：
 ///   • “调 解 笔 录”抬头区；
@@ -13,26 +13,26 @@ namespace MIRARIO.Calc.Core.Documents;
 ///   • 调解过程问答正文；
 ///   • 确认条款、当事人签名区和见证人行。
 /// 正文不含协议书抬头，直接以调解员陈述开头；调用方可用 BodyOverride 整体替换正文。
-/// 当事人身份段不加“本案简称”后缀（用户裁决 Q3）。
+/// 当事人身份段不加“本案简称”后缀。
 /// </summary>
 public static class PeopleMediationRecord
 {
-    /// <summary>笔录抬头（用户裁决 Q2：直接是 调 解 笔 录）。</summary>
+    /// <summary>笔录抬头（直接是 调 解 笔 录）。</summary>
     public const string DefaultTitle = "调 解 笔 录";
 
-    /// <summary>签名块前的确认条款（#27783 单据原文）。</summary>
+    /// <summary>签名块前的确认条款（单据原文）。</summary>
     public const string DefaultConfirmLine = "对以上调解笔录内容是否同意，同意请签名确认。";
 
-    /// <summary>当事人签名区的开头提示（#27783 单据原文）。</summary>
+    /// <summary>当事人签名区的开头提示（单据原文）。</summary>
     public const string DefaultSignIntro = "当事人或代理人（签字或捺印）：";
 
-    /// <summary>签名区下方的"其他见证人签名"行（#27783 单据原文）。</summary>
+    /// <summary>签名区下方的"其他见证人签名"行（单据原文）。</summary>
     public const string DefaultWitnessLine = "其他见证人签名：";
 
-    /// <summary>签名块每行的当事人数（用户裁决 Q5）。</summary>
+    /// <summary>签名块每行的当事人数。</summary>
     public const int SignaturePerRow = 3;
 
-    /// <summary>签名下划线段（用户裁决 Q7）。</summary>
+    /// <summary>签名下划线段。</summary>
     private const string SignatureBlank = "＿＿＿＿＿＿＿＿";
 
     /// <summary>场景编辑器输入的渲染入口。Time 为空时取当前时间；能解析时归一为
@@ -67,10 +67,10 @@ public static class PeopleMediationRecord
         );
     }
 
-    /// <summary>当事人身份段（用户裁决 Q3：**禁止**"本案简称"后缀）。每行的格式如下：
+    /// <summary>当事人身份段（**禁止**"本案简称"后缀）。每行的格式如下：
     /// 当事人某某（简称甲），性别，年龄岁，民族，出生日期生，职业：职业，身份证号号码，住地址，
     /// 联系电话号码，代理人姓名，其他。
-    /// 空字段整段略去。overrides 按当事人 Seq 覆写字段（#32）。</summary>
+    /// 空字段整段略去。overrides 按当事人 Seq 覆写字段。</summary>
     public static IReadOnlyList<RecordPartyLine> BuildPartyLines(
         CaseRecord record, IReadOnlyDictionary<int, PartyFieldOverride>? overrides)
     {
@@ -115,8 +115,8 @@ public static class PeopleMediationRecord
         return list;
     }
 
-    /// <summary>调解过程正文段（用户裁决 Q1：**去掉抬头**——<see cref="PeopleMediationRecordDocument"/>
-    /// 已含"调 解 笔 录"抬头，本段直接以调解员陈述开头）。模板（用 #27783 原文）：
+    /// <summary>调解过程正文段（**去掉抬头**——<see cref="PeopleMediationRecordDocument"/>
+    /// 已含"调 解 笔 录"抬头，本段直接以调解员陈述开头）。模板（用单据原文）：
     /// <code>
     /// 调解员：我委接受你们申请，调解[AccidentTime "许发生的交通事故"]，事先已向你们告知了权利和义务，现就本案开始进入调解，你们对此有何意见？
     /// 甲：同意调解。（逐简称一行）
@@ -197,7 +197,7 @@ public static class PeopleMediationRecord
         return sb.ToString();
     }
 
-    /// <summary>笔录时间文本（用户裁决 Q6）。<br/>
+    /// <summary>笔录时间文本。<br/>
     /// 如果文本能被 <c>DateTime.TryParse</c>（InvariantCulture / CurrentCulture）解析，或符合 `yyyyMMddHHmm` 格式，
     /// 就归一到 <c>yyyy年MM月dd日HH时mm分</c>。<br/>
     /// 空 / null：取当前年月日时分。其他形态的字符串（如"上午10时"、"调解当日"）
@@ -218,7 +218,7 @@ public static class PeopleMediationRecord
         return text;
     }
 
-    /// <summary>签名块（用户裁决 Q5/Q7）。每个当事人一段，格式为“简称：＿＿＿＿＿＿＿＿”。
+    /// <summary>签名块。每个当事人一段，格式为“简称：＿＿＿＿＿＿＿＿”。
     /// 每行 3 段，超出时换行。</summary>
     public static string BuildSignatureBlock(int partyCount)
     {

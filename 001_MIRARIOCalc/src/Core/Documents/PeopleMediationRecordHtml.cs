@@ -3,7 +3,7 @@ using System.Text;
 namespace MIRARIO.Calc.Core.Documents;
 
 /// <summary>离线转换：<see cref="PeopleMediationRecordDocument"/> → 打印用 HTML。
-/// 形态与 <see cref="PeopleMediationApplicationHtml"/> / <see cref="PeopleMediationAgreementHtml"/>
+/// 形态与 <see cref="PeopleMediationApplicationHtml"/> / <see cref="PeopleMediationHtml"/>
 /// 保持同源（@page A4、SimSun 12pt、line-height 2，仿单据原貌）。</summary>
 public static class PeopleMediationRecordHtml
 {

@@ -4,10 +4,10 @@ using MIRARIO.Calc.Core.Model;
 
 namespace MIRARIO.Calc.Core.Documents;
 
-/// <summary>《权利义务告知书》渲染输入（锁 #44227 / #44227-r）。
-/// 单据风格与 #27783 一致，依次包含以下部分：权利义务条款、告知单位、告知时间、确认条款、
+/// <summary>《权利义务告知书》渲染输入。
+/// 单据风格与其他调解单据一致，依次包含以下部分：权利义务条款、告知单位、告知时间、确认条款、
 /// 当事人签名、年月日栏。<br/>
-/// 内容结构（#44227 截图同款）：
+/// 内容结构：
 /// <list type="number">
 /// <item>抬头：权利义务告知书</item>
 /// <item>前置条款（可裁剪）：根据有关法律、规章要求，现将人民调解委员会的性质、调解
@@ -74,8 +74,8 @@ public sealed class PeopleMediationRightsNoticeDocument
     }
 }
 
-/// <summary>《权利义务告知书》制品构造器（锁 #44227）。
-/// 默认前言文本（#27783 单据原文）：<br/>
+/// <summary>《权利义务告知书》制品构造器。
+/// 默认前言文本（单据原文）：<br/>
 /// <code>
 /// 权利义务告知书
 ///
@@ -105,19 +105,19 @@ public sealed class PeopleMediationRightsNoticeDocument
 /// 末尾为确认条款、当事人签名和年月日栏。</summary>
 public static class PeopleMediationRightsNotice
 {
-    /// <summary>《权利义务告知书》标题（#44227 截图）。</summary>
+    /// <summary>《权利义务告知书》标题。</summary>
     public const string DefaultTitle = "权利义务告知书";
 
-    /// <summary>确认条款（#27783 单据原文）。</summary>
+    /// <summary>确认条款（单据原文）。</summary>
     public const string DefaultConfirmLine = "以上内容已经告知我们，并明确表示愿意自觉遵守。";
 
-    /// <summary>签名前置（#27783 单据原文）。</summary>
+    /// <summary>签名前置（单据原文）。</summary>
     public const string DefaultSignIntro = "当事人或代理人签名：";
 
-    /// <summary>年月日栏占位行（四组"年 月 日"，#44227 截图）。</summary>
+    /// <summary>年月日栏占位行（四组"年 月 日"）。</summary>
     public const string DefaultDateLine = "\u3000\u3000年\u3000月\u3000日\u3000\u3000\u3000年\u3000月\u3000日\u3000\u3000\u3000年\u3000月\u3000日\u3000\u3000\u3000年\u3000月\u3000日";
 
-    /// <summary>默认条款正文（#44227 截图）。每个 '\n' 分隔一段，渲染时逐段首行缩进。</summary>
+    /// <summary>默认条款正文。每个 '\n' 分隔一段，渲染时逐段首行缩进。</summary>
     public const string DefaultContent =
         "根据有关法律、规章要求，现将人民调解委员会的性质、调解原则和法律效果，以及在调解中各方当事人享有的权利和应当承担的义务告知如下：\n" +
         "一、人民调解委员会是调解民间纠纷的群众性组织。人民调解委员会调解民间纠纷不收费。经人民调解委员会调解达成的、有民事权利义务内容，并由各方当事人签字或盖章的调解协议，具有民事合同性质。其调解结果受到法律保护，当事人应当按照约定履行自己的义务，不得擅自变更或者解除调解协议。\n" +
@@ -136,7 +136,7 @@ public static class PeopleMediationRightsNotice
         "（三）不得加剧纠纷、激化矛盾；\n" +
         "（四）自觉履行人民调解协议。";
 
-    /// <summary>渲染入口（锁 #44227）。<paramref name="input"/> 为 null 时抛 ArgumentNullException。
+    /// <summary>渲染入口。<paramref name="input"/> 为 null 时抛 ArgumentNullException。
     /// 告知时间为空时取当天；内容为空时使用 <see cref="DefaultContent"/>；单位为空时留空。</summary>
     public static PeopleMediationRightsNoticeDocument Render(RightsNoticeInput input)
     {

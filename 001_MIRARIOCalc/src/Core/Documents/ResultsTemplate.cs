@@ -45,8 +45,8 @@ public static class ResultsTemplate
             // Indentation is ignored for the marker, so an indented "--region" line still cuts
             // everything from there on, including the "--endregion" line.
             var trimmed = line.TrimEnd();
-            var indent = trimmed.TrimStart();
-            if (indent.StartsWith(RegionMarker, StringComparison.Ordinal))
+            var unindented = trimmed.TrimStart();
+            if (unindented.StartsWith(RegionMarker, StringComparison.Ordinal))
             {
                 break; // region 之后为说明文字，不纳入正文
             }

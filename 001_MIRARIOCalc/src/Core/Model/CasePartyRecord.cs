@@ -33,13 +33,13 @@ public sealed record CasePartyRecord(
     /// </summary>
     public string FormulaOf(int itemId)
     {
-        var d = this.Formulas;
+        var formulas = this.Formulas;
         // A null or empty formula map gives string.Empty for every item, the same as a missing
         // key.
-        if (d is null || d.Count == 0) return string.Empty;
+        if (formulas is null || formulas.Count == 0) return string.Empty;
         // A missing key or a null value also gives string.Empty, and trimming means a
         // whitespace-only formula comes back empty too.
-        return d.TryGetValue(itemId, out var v) && v is not null ? v.Trim() : string.Empty;
+        return formulas.TryGetValue(itemId, out var formula) && formula is not null ? formula.Trim() : string.Empty;
     }
 
     /// <summary>转换为计算模型 PartyLoss。</summary>

@@ -31,7 +31,7 @@ public static class TransportModes
     public const int NoPassengerCar = 9999;
 
     /// <summary>乘坐第 <paramref name="carTransportMode"/> 类运输的第 <paramref name="carNo"/> 辆时的当事人编码，等于 <c>int.Parse($"4{carTransportMode}{carNo}")</c>。</summary>
-    public static int PassengerCode(int carTransportMode, int carNo) => int.Parse($"4{carTransportMode}{carNo}", CultureInfo.InvariantCulture);
+    public static int PassengerCode(int carTransportMode, int carNo) => int.Parse($"{PassengerCodePrefix}{carTransportMode}{carNo}", CultureInfo.InvariantCulture);
 
     /// <summary>是否为乘客编码（运输方式 &gt; 5）。</summary>
     public static bool IsPassenger(int mode) => mode > Other;
