@@ -137,7 +137,6 @@ namespace JALRINOR.Core.Api.Elvito
             var zrpcText = GetFormatZRPC();
             var tjpcText = GetFormatPCJS();
 
-            var moneyText = ToMoney(pczj);
             var result = new CalcNumberResult
             {
                 dsrs = new List<CalcPartyResult>(),
@@ -151,7 +150,7 @@ namespace JALRINOR.Core.Api.Elvito
                 jqpcText = jqpcText,
                 zrpcText = zrpcText,
                 tjpcText = tjpcText,
-                pczjText = new[] { moneyText, ConvertRMB.DecimalFormatter(Convert.ToDecimal(pczj)) },
+                pczjText = new[] { ToMoney(pczj), ConvertRMB.DecimalFormatter(Convert.ToDecimal(pczj)) },
                 pczjCn = ConvertRMB.DecimalFormatter(Convert.ToDecimal(pczj))
             };
 
@@ -325,7 +324,7 @@ namespace JALRINOR.Core.Api.Elvito
             }
             // Returns the original pcnx values but keeps the fee and steps from the working
             // copies. Matching is on xh, so xh values must be unique, or rows would multiply.
-            fyf.bfyrs = fyf.bfyrs.Join(bfyrs.ToList(), a => a.xh, b => b.xh, (a, b) => new BfyrModel
+            fyf.bfyrs = fyf.bfyrs.Join(bfyrs, a => a.xh, b => b.xh, (a, b) => new BfyrModel
             {
                 xh = a.xh,
                 xm = a.xm,
@@ -346,9 +345,9 @@ namespace JALRINOR.Core.Api.Elvito
             sypcje = 0;     //重置为零
             int total = calcList.Count();
             string[] cnnum = new string[total];
-            double[] ylfzrxe = new double[total];
-            double[] scswzrxe = new double[total];
-            double[] cszrxe = new double[total];
+            double[] ylfze = new double[total];
+            double[] scswze = new double[total];
+            double[] csze = new double[total];
             int[] jtfs = new int[total];
             int[] sgzr = new int[total];
             double[] ylfstartzrxe = new double[total];
@@ -410,27 +409,27 @@ namespace JALRINOR.Core.Api.Elvito
                     // toward pczj only.
                     if ((j > 0 && j < 4) || j == 15)
                     {
-                        ylfzrxe[i] += pcxm_jine;
+                        ylfze[i] += pcxm_jine;
                     }
                     if (j > 3 && j < 15)
                     {
-                        scswzrxe[i] += pcxm_jine;
+                        scswze[i] += pcxm_jine;
                     }
                     if (j > 15 && j < 19)
                     {
-                        cszrxe[i] += pcxm_jine;
+                        csze[i] += pcxm_jine;
                     }
                     pczj = pczj + pcxm_jine;
                 }
-                calcList[i].ylfze = ylfzrxe[i];
-                calcList[i].scswze = scswzrxe[i];
-                calcList[i].csze = cszrxe[i];
+                calcList[i].ylfze = ylfze[i];
+                calcList[i].scswze = scswze[i];
+                calcList[i].csze = csze[i];
             }
             // Each head is settled separately against its own limits. Non-motor parties (jtfs
             // other than 1) carry a zero limit.
-            var ylfjqx = GetJQXCalcResultNumbers(cnnum, jtfs, ylfzrxe, ylfstartzrxe);
-            var scswjqx = GetJQXCalcResultNumbers(cnnum, jtfs, scswzrxe, scswstartzrxe);
-            var csjqx = GetJQXCalcResultNumbers(cnnum, jtfs, cszrxe, csstartzrxe);
+            var ylfjqx = GetJQXCalcResultNumbers(cnnum, jtfs, ylfze, ylfstartzrxe);
+            var scswjqx = GetJQXCalcResultNumbers(cnnum, jtfs, scswze, scswstartzrxe);
+            var csjqx = GetJQXCalcResultNumbers(cnnum, jtfs, csze, csstartzrxe);
             jqpcList = GetFormatJQXPC(total, ylfjqx, scswjqx, csjqx);
         }
             
@@ -438,7 +437,7 @@ namespace JALRINOR.Core.Api.Elvito
             List<CalcBasis.JqxRow> ylfjqx, List<CalcBasis.JqxRow> scswjqx, List<CalcBasis.JqxRow> csjqx)
         {
             List<string> JQPCList = new List<string>();
-            double cur = 0;
+            double rowTotal = 0;
  
             // Assumes the three head lists come back aligned row for row with the same payer and
             // payee. Names are read from the property row only.
@@ -447,29 +446,29 @@ namespace JALRINOR.Core.Api.Elvito
                 var jqx_ylf_curRow = ylfjqx[i];
                 var jqx_sw_curRow = scswjqx[i];
                 var jqx_cs_curRow = csjqx[i];
-                cur = jqx_ylf_curRow.Amount + jqx_sw_curRow.Amount + jqx_cs_curRow.Amount;
+                rowTotal = jqx_ylf_curRow.Amount + jqx_sw_curRow.Amount + jqx_cs_curRow.Amount;
                 for (int c = 0; c < count; c++)
                 {
                     if (jqx_cs_curRow.PayerName == GetCnNumberArray()[c])
                     {
-                        calcList[c].jqpcje += cur;
+                        calcList[c].jqpcje += rowTotal;
                     }
                     if (jqx_cs_curRow.PayeeName == GetCnNumberArray()[c])
                     {
-                        calcList[c].sufferjqpcje += cur;
+                        calcList[c].sufferjqpcje += rowTotal;
                     }
                 }
-                if (cur > 0)
+                if (rowTotal > 0)
                 {
                     // The line lists death/disability first and medical second, while the item
                     // categories use 1 for medical and 2 for death/disability.
-                    JQPCList.Add( jqx_cs_curRow.PayerName + "交强险对" + jqx_cs_curRow.PayeeName + "赔偿：第一项" + ToMoney(jqx_sw_curRow.Amount) + "元，第二项" + ToMoney(jqx_ylf_curRow.Amount) + "元，第三项" + ToMoney(jqx_cs_curRow.Amount) + "元，合计：" + ToMoney(cur) + "元");
+                    JQPCList.Add( jqx_cs_curRow.PayerName + "交强险对" + jqx_cs_curRow.PayeeName + "赔偿：第一项" + ToMoney(jqx_sw_curRow.Amount) + "元，第二项" + ToMoney(jqx_ylf_curRow.Amount) + "元，第三项" + ToMoney(jqx_cs_curRow.Amount) + "元，合计：" + ToMoney(rowTotal) + "元");
                     AddJqpcItem(jqx_cs_curRow, 1, jqx_ylf_curRow.Amount);
                     AddJqpcItem(jqx_cs_curRow, 2, jqx_sw_curRow.Amount);
                     AddJqpcItem(jqx_cs_curRow, 3, jqx_cs_curRow.Amount);
                 }
 
-                jqpczj += cur;
+                jqpczj += rowTotal;
             }
             return JQPCList;
         }
@@ -497,36 +496,35 @@ namespace JALRINOR.Core.Api.Elvito
         {
             List<string> reList = new List<string>();
             int total = calcList.Count();
-            string[] names = new string[total];
+            string[] lines = new string[total];
             for (var i = 0; i < total; i++)
             {
-                names[i] = GetCnNumberArray()[i] + "方";
+                lines[i] = GetCnNumberArray()[i] + "方";
                 if (calcList[i].pcxms != null && calcList[i].pcxms.Count() > 0)
                 {
                     foreach (var item in calcList[i].pcxms)
                     {
-                        string formula = ""; string temmStr = "";
+                        string formula = "";
                         if (!string.IsNullOrEmpty(item.formula))
                         {
                             if (IsFormula(item.formula))
                             {
-                                temmStr = item.formula + "=";
-                                formula = temmStr.Replace("*", "×").Replace("/", "÷");
+                                formula = (item.formula + "=").Replace("*", "×").Replace("/", "÷");
                             }
                             else
                             {
                                 formula = "（" + item.formula + "）";
                             }
                         }
-                        names[i] += GetPcxmName(item.code) + formula + ToMoney(item.costs) + "元，";
+                        lines[i] += GetPcxmName(item.code) + formula + ToMoney(item.costs) + "元，";
                     }
-                    names[i] += "合计：" + ToMoney(calcList[i].pcxmje) + "元";
+                    lines[i] += "合计：" + ToMoney(calcList[i].pcxmje) + "元";
                 }
                 else
                 {
-                    names[i] += "无损失";
+                    lines[i] += "无损失";
                 }
-                reList.Add(names[i]);
+                reList.Add(lines[i]);
             }
             return reList;
         }
@@ -564,13 +562,13 @@ namespace JALRINOR.Core.Api.Elvito
                 if (cur.isSelf && cur.pcbl > 0)
                 {
                     //自身 && 有份额（有责任赔偿）
-                    double pak = cur.pcxmje - cur.sufferjqpcje;
-                    if (pak > 0)
+                    double ownLoss = cur.pcxmje - cur.sufferjqpcje;
+                    if (ownLoss > 0)
                     {
-                        var n = cur.pcbl * 0.01 * pak;
+                        var n = cur.pcbl * 0.01 * ownLoss;
                         calcList[i].selfpcje = n;
                         selfpcje += n;
-                        selfpc.Add(GetCnNumberArray()[i] + "方承担自身损失的责任赔偿：" + ToMoney(pak) + "×" + cur.pcbl.ToString() + "%＝" + ToMoney(n) + "元");
+                        selfpc.Add(GetCnNumberArray()[i] + "方承担自身损失的责任赔偿：" + ToMoney(ownLoss) + "×" + cur.pcbl.ToString() + "%＝" + ToMoney(n) + "元");
                     }
                 }
             }

@@ -9,7 +9,7 @@ public sealed class RenderOptions
 {
     public bool ShowPageNumbers { get; set; } = true;
 
-    /// <summary>打印底稿水印（CN-4c）：预览也带水印，防止底稿流出单位。</summary>
+    /// <summary>打印底稿水印：预览也带水印，防止底稿流出单位。</summary>
     public bool DraftWatermark { get; set; }
 
     /// <summary>预览分辨率：200 DPI。</summary>
@@ -31,7 +31,7 @@ public sealed class RenderedDocument
 
 /// <summary>
 /// 一份排好版的文档既可以渲染成预览分辨率的位图，也可以渲染成高分辨率 PDF。
-/// 预览与打印底稿来自同一套排版结果，因此一定是同一份文档（CN-4b）。
+/// 预览与打印底稿来自同一套排版结果，因此一定是同一份文档。
 /// </summary>
 public sealed class DocumentRenderer : IDisposable
 {
@@ -133,7 +133,7 @@ public sealed class DocumentRenderer : IDisposable
         }
     }
 
-    /// <summary>水印、页脚、正文的位置顺序：此处顺序表达"先画水印再画文本"（CN-4c）。</summary>
+    /// <summary>水印、页脚、正文的位置顺序：此处顺序表达"先画水印再画文本"。</summary>
     private void DrawPage(SkiaSharp.SKCanvas canvas, LaidOutDocument document, LayoutPage page, RenderOptions options, float scale)
     {
         // Clearing again here gives PDF pages an opaque white background too, and it must come
@@ -209,7 +209,7 @@ public sealed class DocumentRenderer : IDisposable
 }
 
 /// <summary>
-/// 紧凑链图条目（SSOT §5 L1, CN-4b D5）。
+/// 紧凑链图条目。
 /// 对象键排序后 JSON 的 SHA-256，指纹另以 "sha256:" 前缀记录。
 /// </summary>
 public static class ContentHash

@@ -342,7 +342,7 @@ public sealed class LayoutEngine
     private List<TextLine> Wrap(string text, double size, bool bold, string? family, double firstWidth, double otherWidth)
     {
         var runs = TemplateBinder.SplitInline(text)
-            .Select(r => (r.Text, bold || r.Bold, r.Italic))
+            .Select(r => (r.Text, bold || r.Bold, r.Underline))
             .ToList();
         return TextFlow.Wrap(_fonts, runs, size, family ?? string.Empty, firstWidth, otherWidth);
     }

@@ -133,7 +133,7 @@ public static partial class TemplateBinder
     }
 
     /// <summary>
-    /// 按 **…** 切段，返回 (文本, 是否粗体)；**…** 里面的内容整体加粗（保留旧的重载以兼容不感知斜体的调用者）。
+    /// 按 **…** 切段，返回 (文本, 是否粗体)；**…** 里面的内容整体加粗（保留旧的重载以兼容不感知下划线的调用者）。
     /// </summary>
     public static IReadOnlyList<(string Text, bool Bold)> SplitBold(string? text)
     {
@@ -141,12 +141,12 @@ public static partial class TemplateBinder
     }
 
     /// <summary>
-    /// 按 **…** 与 __…__ 切段，返回 (文本, 是否粗体, 是否斜体)。嵌套/混合很少见，
-    /// 就采用两个独立的开关（粗体状态与斜体状态互不干扰）。
+    /// 按 **…** 与 __…__ 切段，返回 (文本, 是否粗体, 是否下划线)。嵌套/混合很少见，
+    /// 就采用两个独立的开关（粗体状态与下划线状态互不干扰）。
     /// </summary>
-    public static IReadOnlyList<(string Text, bool Bold, bool Italic)> SplitInline(string? text)
+    public static IReadOnlyList<(string Text, bool Bold, bool Underline)> SplitInline(string? text)
     {
-        var runs = new List<(string Text, bool Bold, bool Italic)>();
+        var runs = new List<(string Text, bool Bold, bool Underline)>();
         if (string.IsNullOrEmpty(text))
         {
             return runs;
@@ -154,7 +154,7 @@ public static partial class TemplateBinder
 
         var idx = 0;
         var bold = false;
-        var italic = false;
+        var underline = false;
         var current = new StringBuilder();
 
         while (idx < text.Length)
@@ -165,7 +165,7 @@ public static partial class TemplateBinder
             {
                 if (current.Length > 0)
                 {
-                    runs.Add((current.ToString(), bold, italic));
+                    runs.Add((current.ToString(), bold, underline));
                     current.Clear();
                 }
 
@@ -174,17 +174,17 @@ public static partial class TemplateBinder
                 continue;
             }
 
-            // "__" toggles italic independently, so "**a__b**c__" gives a(bold), b(bold italic),
-            // c(italic).
+            // "__" toggles underline independently, so "**a__b**c__" gives a(bold), b(bold underline),
+            // c(underline).
             if (idx + 1 < text.Length && text[idx] == '_' && text[idx + 1] == '_')
             {
                 if (current.Length > 0)
                 {
-                    runs.Add((current.ToString(), bold, italic));
+                    runs.Add((current.ToString(), bold, underline));
                     current.Clear();
                 }
 
-                italic = !italic;
+                underline = !underline;
                 idx += 2;
                 continue;
             }
@@ -196,7 +196,7 @@ public static partial class TemplateBinder
 
         if (current.Length > 0)
         {
-            runs.Add((current.ToString(), bold, italic));
+            runs.Add((current.ToString(), bold, underline));
         }
 
         return runs;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace MIRARIO.Calc.Rendering;
 
 /// <summary>
-/// 模板目录里的 template.json：模板清单 + 生效版本（真正的版本目录是 v1/p4 这类）。
+/// 模板目录里的 manifest.json：模板清单 + 生效版本（真正的版本目录是 v1/p4 这类）。
 /// </summary>
 public sealed class TemplateManifest
 {

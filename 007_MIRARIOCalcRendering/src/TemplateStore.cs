@@ -149,9 +149,9 @@ public sealed class TemplateStore
         // 区划树：<区划>/<版本>
         if (norm.Length > 0)
         {
-            var rootPath = Path.Combine(templateDir, norm, ver);
-            if (Directory.Exists(rootPath))
-                return rootPath;
+            var regionTreePath = Path.Combine(templateDir, norm, ver);
+            if (Directory.Exists(regionTreePath))
+                return regionTreePath;
         }
 
         // 公共式样：000000/<版本>
@@ -185,9 +185,9 @@ public sealed class TemplateStore
         // Roots are tried in priority order. The first root holding region/version wins.
         foreach (var d in dirs)
         {
-            var rootPath = Path.Combine(d, region, version);
-            if (Directory.Exists(rootPath))
-                return rootPath;
+            var regionTreePath = Path.Combine(d, region, version);
+            if (Directory.Exists(regionTreePath))
+                return regionTreePath;
         }
 
         return null;
@@ -324,7 +324,7 @@ public sealed class TemplateStore
     public TemplateDescriptor Resolve(string? templateId, string? version)
         => Resolve(templateId, version, null);
 
-    /// <summary>带区划提示的解析：按 manifest <c>regionVariants</c> 选取该区划的渲染版本；
+    /// <summary>带区划提示的解析：按 manifest <c>variants</c> 选取该区划的渲染版本；
     /// 模板不可用时抛出 <see cref="TemplateUnavailableException"/>。</summary>
     public TemplateDescriptor Resolve(string? templateId, string? version = null, string? region = null)
     {
@@ -427,7 +427,7 @@ public sealed class TemplateStore
         string? regionLookup = null;
         var missingVariantRegion = string.Empty;
 
-        // 区划命中：manifest.regionVariants 锁定渲染版本，按 6/4/2 位区划前缀逐级查找。
+        // 区划命中：manifest.variants 锁定渲染版本，按 6/4/2 位区划前缀逐级查找。
         // 命中版本的区划目录缺失时记下该区划并继续收窄；仍未命中则回退 manifest 固定版本或最新版本。
         var variants = manifest?.Variants;
         // Region variants apply only when no version was requested. An explicit version always

@@ -101,33 +101,32 @@ internal static class TextFlow
     {
         // 行尾悬挂空白：末尾的空白不计入行宽
         while (end > start && IsSpace(units[end - 1].Text)) end--;
-        var builder = new List<TextRun>(end - start);
+        var runs = new List<TextRun>(end - start);
         for (int i = start; i < end; i++)
         {
             var u = units[i];
             // Units merge only when they share the same SKFont instance and underline, which
             // assumes GetFontForRune returns cached font objects.
-            if (builder.Count > 0
-                && ReferenceEquals(builder[^1].Font, u.Font)
-                && builder[^1].Underline == u.Underline)
+            if (runs.Count > 0
+                && ReferenceEquals(runs[^1].Font, u.Font)
+                && runs[^1].Underline == u.Underline)
             {
-                var last = builder[^1];
-                builder[^1] = last with { Text = last.Text + u.Text };
+                var last = runs[^1];
+                runs[^1] = last with { Text = last.Text + u.Text };
             }
             else
             {
-                builder.Add(new TextRun(u.Text, u.Font, 0, u.Underline));
+                runs.Add(new TextRun(u.Text, u.Font, 0, u.Underline));
             }
         }
         // 校准每段宽度（合并后重新测量，规避字形边界的累积误差）
-        for (int i = 0; i < builder.Count; i++)
+        for (int i = 0; i < runs.Count; i++)
         {
             // The merged text is remeasured as a whole because the sum of per-glyph widths can
             // drift from the width of the joined string.
-            builder[i] = builder[i] with { Width = builder[i].Font.MeasureText(builder[i].Text) };
+            runs[i] = runs[i] with { Width = runs[i].Font.MeasureText(runs[i].Text) };
         }
-        double total = builder.Sum(r => r.Width);
-        return new TextLine(builder, total);
+        return new TextLine(runs, runs.Sum(r => r.Width));
     }
 
     private readonly record struct Unit(string Text, SKFont Font, double Width, bool BreakBefore, bool Underline = false);

@@ -54,7 +54,7 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
 
                             // Sum of all limits except those of party j and its linked party; if
                             // that is zero the division below yields infinity or NaN.
-                            hs = GetArray(zrxeS, j, cr);
+                            hs = SumExcept(zrxeS, j, cr);
                             res = zeS[j] * hdsscd[i] / hs;
                             hsc[i, j] = res;
                         }
@@ -69,12 +69,12 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
                         if (i != j && i != cr)
                         {
                             hdsscd[i] = zrxeS[i];
-                            res = GetArray2(hsc, i, j);
+                            res = GetCell(hsc, i, j);
                             // Caps the row: with limit 100 and first-pass shares 80 and 40 (sum
                             // 120), the shares become 66.67 and 33.33.
-                            if (GetArray1(hsc, i) > hdsscd[i])
+                            if (SumRow(hsc, i) > hdsscd[i])
                             {
-                                res = hdsscd[i] * res / GetArray1(hsc, i);
+                                res = hdsscd[i] * res / SumRow(hsc, i);
                             }
                             syhdsscd[i, j] = res;
                         }
@@ -91,10 +91,10 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
                 {
                     for (int j = 0; j < cnxhS.Length; j++)
                     {
-                        double AR = 0;
+                        double unmet = 0;
                         double sycd = 0;   //剩余债务
-                        double about = 0;   //本次可偿
-                        double res1 = 0;    //结果记录
+                        double extra = 0;   //本次可偿
+                        double unmetSum = 0;    //各受偿方未获赔合计
                         int cr = 9999;
                         if (jtfsS[j] > 5)
                         {
@@ -102,27 +102,27 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
                         }
                         if (i != j && i != cr)
                         {
-                            res = GetArray2(syhdsscd, i, j);
+                            res = GetCell(syhdsscd, i, j);
                             // Third pass: any limit left after the capped shares is spread over
                             // the others' unmet totals.
-                            if (hdsscd[i] > GetArray1(syhdsscd, i))
+                            if (hdsscd[i] > SumRow(syhdsscd, i))
                             {
-                                sycd = hdsscd[i] - GetArray1(syhdsscd, i);
-                                AR = zeS[j] - GetArray4(syhdsscd, j);
-                                res1 = GetArray5(syhdsscd, i, zeS);
-                                if (sycd < res1)
+                                sycd = hdsscd[i] - SumRow(syhdsscd, i);
+                                unmet = zeS[j] - SumColumn(syhdsscd, j);
+                                unmetSum = SumUnmetOfPayees(syhdsscd, i, zeS);
+                                if (sycd < unmetSum)
                                 {
                                     // With 20 left, an unmet total of 30 for j and 60 for all
                                     // eligible parties, j gets 20 * 30 / 60 = 10.
-                                    about = sycd * AR / res1;
+                                    extra = sycd * unmet / unmetSum;
                                 }
                                 else
                                 {
                                     // Enough remains to cover everything, so j receives its whole
                                     // unmet total.
-                                    about = AR;
+                                    extra = unmet;
                                 }
-                                res += about;
+                                res += extra;
                             }
 
                             // A row is emitted for every eligible pair, including pairs whose
@@ -163,7 +163,7 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
                 rValue[i, 1] = rList[i].PayeeName;
                 // Formatted with the current culture and without rounding.
                 rValue[i, 2] = rList[i].Amount.ToString();
-                rValue[i, 3] = rList[i].PayerIndex.ToString() ?? "";
+                rValue[i, 3] = rList[i].PayerIndex.ToString();
             }
 
             return rValue;
@@ -177,7 +177,7 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
         /// <param name="id"></param>
         /// <param name="id2"></param>
         /// <returns></returns>
-        protected double GetArray(double[] pcArray, int id, int id2)
+        protected double SumExcept(double[] pcArray, int id, int id2)
         {
             double rval = 0;
             for (int i = 0; i < pcArray.Length; i++)
@@ -196,7 +196,7 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
         /// <param name="hdsscdjeArray"></param>
         /// <param name="id"></param>
         /// <returns></returns>
-        protected double GetArray1(double[,] hdsscdjeArray, int id)
+        protected double SumRow(double[,] hdsscdjeArray, int id)
         {
             double rval = 0;
             // Uses the first dimension's length as the column count, so arrays passed here must be
@@ -211,7 +211,7 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
         /// <summary>
         /// 读取数组内固定位置数值
         /// </summary>
-        protected double GetArray2(double[,] pcArray, int id, int id2)
+        protected double GetCell(double[,] pcArray, int id, int id2)
         {
             return pcArray[id, id2];
         }
@@ -222,7 +222,7 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
         /// <param name="pcArray"></param>
         /// <param name="id"></param>
         /// <returns></returns>
-        protected double GetArray4(double[,] pcArray, int id)
+        protected double SumColumn(double[,] pcArray, int id)
         {
             double rval = 0;
             for (int i = 0; i < pcArray.GetLength(0); i++)
@@ -235,12 +235,12 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
         /// <summary>
         /// 求总额对应正数的和
         /// </summary>
-        protected double GetArray5(double[,] pcArray, int id, double[] pcArray2)
+        protected double SumUnmetOfPayees(double[,] pcArray, int id, double[] totals)
         {
             // Returns the totals of parties that party id already pays into, minus what party id's
             // row has already paid them.
             double rval = 0;
-            double count = 0;
+            double payeeTotals = 0;
 
             for (int i = 0; i < pcArray.GetLength(0); i++)
             {
@@ -250,7 +250,7 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
                     {
                         if (j != id && pcArray[i, j] > 0)
                         {
-                            count += pcArray2[j];
+                            payeeTotals += totals[j];
                         }
                     }
                 }
@@ -265,7 +265,7 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
                     }
                 }
             }
-            rval = count - rval;
+            rval = payeeTotals - rval;
 
             return rval;
         }

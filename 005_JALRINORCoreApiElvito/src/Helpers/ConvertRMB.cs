@@ -29,18 +29,18 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
         {
             // Splits cents into jiao (tens digit) and fen (ones digit); pushed in reverse because
             // the stack reads back LIFO.
-            var digit = Math.DivRem(num, 10, out int position);
+            var jiao = Math.DivRem(num, 10, out int fen);
                     
-            if (position != 0)
+            if (fen != 0)
             {
                 stack.Push(OtherText[0]);
-                stack.Push(DigitText[position]);
+                stack.Push(DigitText[fen]);
             }
 
-            if (digit != 0)
+            if (jiao != 0)
             {
                 stack.Push(OtherText[1]);
-                stack.Push(DigitText[digit]);
+                stack.Push(DigitText[jiao]);
             }
         }
 
@@ -111,9 +111,9 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
         public static string DecimalFormatter(decimal input)
         {
             Stack<char> stack = new Stack<char>(60);
-            bool isNagativeInt = input < 0;
+            bool isNegative = input < 0;
             // Adding 0.005 rounds half up to the cent: 1.235 becomes 1.24.
-            input = (isNagativeInt ? -input : input) + 0.005m;
+            input = (isNegative ? -input : input) + 0.005m;
             decimal integer = decimal.Truncate(input);
             // Two decimal places as an integer 0–99; 12.34 gives 34.
             int fraction = decimal.ToInt32((input - integer) * 100);
@@ -141,7 +141,7 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
                 stack.Push(PositionText[0]);
                 stack.Push(DigitText[0]);
             }
-            if (isNagativeInt)
+            if (isNegative)
             {
                 stack.Push(OtherText[3]);
             }

@@ -19,9 +19,9 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
         /// Deep copy by a JSON round trip: only members Json.NET serializes are copied, and the
         /// type must deserialize back.
         /// </summary>
-        public static T Clone<T> (this T RealObject)
+        public static T Clone<T> (this T source)
         {
-            string json = JsonConvert.SerializeObject(RealObject);
+            string json = JsonConvert.SerializeObject(source);
             return JsonConvert.DeserializeObject<T>(json);
         }
 

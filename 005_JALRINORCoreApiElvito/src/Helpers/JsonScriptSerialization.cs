@@ -94,8 +94,7 @@ namespace JALRINOR.Core.Api.Elvito.Helpers
             // Json.NET's parsed form.
             Dictionary<string, object> entity = DeserializeObject(json);
             entity.Remove(key);
-            json = Serialize(entity);
-            return json;
+            return Serialize(entity);
         }
     }
 }
