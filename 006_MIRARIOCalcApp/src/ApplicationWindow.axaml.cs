@@ -328,7 +328,7 @@ public partial class ApplicationWindow : Window
 
         var data = ApplicationPrintData.From(document, _caseId);
         var region = _record?.RegionCode ?? AppSettings.Load().RegionCode;
-        var png = _paperPreview.RenderFirstPage("zh-application-form", data, region, out var reason, 300);
+        var png = _paperPreview.RenderFirstPage("zh-application-form", data, region, out var reason, DocumentPaperHtml.PrintDpi);
         // A null or empty PNG is treated as a render failure. The reason falls back to a generic
         // text.
         if (png is null || png.Length == 0)

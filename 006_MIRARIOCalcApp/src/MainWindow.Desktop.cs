@@ -100,14 +100,14 @@ public partial class MainWindow : Window
             return;
         }
 
-        var machine = LicenseService.Instance.Hardware.MachineCode;
+        var machineCode = LicenseService.Instance.Hardware.MachineCode;
         // The machine code is embedded in both QR URLs. The second image is optional.
         MiniProgramQrImage.Source =
-            RenderQrImage(MiniProgramQrService.BuildCalcUrl("https://miniprogram.example/calc/multi/index", machine));
+            RenderQrImage(MiniProgramQrService.BuildCalcUrl("https://miniprogram.example/calc/multi/index", machineCode));
         if (FyfQrImage is not null)
         {
             FyfQrImage.Source =
-                RenderQrImage(MiniProgramQrService.BuildCalcUrl("https://miniprogram.example/calc/fyf/index", machine));
+                RenderQrImage(MiniProgramQrService.BuildCalcUrl("https://miniprogram.example/calc/fyf/index", machineCode));
         }
     }
 
@@ -848,8 +848,8 @@ public partial class MainWindow : Window
                 var next = _authQueue.Dequeue();
                 RefreshAuthWaitingSummary();
 
-                var machine = LicenseService.Instance.Hardware.MachineCode ?? string.Empty;
-                var dialog = new PartyPrintAuthWindow(next, _settings, machine);
+                var machineCode = LicenseService.Instance.Hardware.MachineCode ?? string.Empty;
+                var dialog = new PartyPrintAuthWindow(next, _settings, machineCode);
                 await dialog.ShowDialog(this);
 
                 if (PartyPrintStatusText is not null && !string.IsNullOrWhiteSpace(dialog.ResultMessage))
@@ -904,7 +904,7 @@ public partial class MainWindow : Window
         // state set 50 s ago no longer counts as active.
         var pipelineActive = _pipelineLink is not null
                              && (_pipelineLink.IsBusy || (_pipelineLink.Stage is PartyPrintLinkStage.Sent or PartyPrintLinkStage.Acknowledged
-                                                         && (DateTime.Now - _pipelineLinkAt).TotalSeconds < 45));
+                                                         && (DateTime.Now - _pipelineLinkAt).TotalSeconds < PipelineLinkHoldSeconds));
         if (pipelineActive)
         {
             link = _pipelineLink;

@@ -541,16 +541,16 @@ public partial class MainWindow : Window
             }
 
             // 提示条：标准名 + 恒定限额
-            var current2 = _viewModel.UseCurrentStandard;
-            if (StdStateText != null) StdStateText.Text = current2 ? "现行标准" : "历史标准";
+            var isCurrentStandard = _viewModel.UseCurrentStandard;
+            if (StdStateText != null) StdStateText.Text = isCurrentStandard ? "现行标准" : "历史标准";
             // The property limit is 2000 under both standards, so only the first two figures
             // change.
-            if (StdLimitText != null) StdLimitText.Text = current2 ? "18 万 / 1.8 万 / 2000" : "11 万 / 1 万 / 2000";
+            if (StdLimitText != null) StdLimitText.Text = isCurrentStandard ? "18 万 / 1.8 万 / 2000" : "11 万 / 1 万 / 2000";
 
             // 状态 LED：现行=绿，历史=琥珀
             if (StdStateLed != null)
             {
-                StdStateLed.Fill = current2
+                StdStateLed.Fill = isCurrentStandard
                     ? CfgOkBrushStatic
                     : CfgAmberBrushStatic;
             }

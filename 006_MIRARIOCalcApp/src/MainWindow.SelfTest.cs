@@ -87,13 +87,13 @@ public partial class MainWindow : Window
             log.AppendLine("selfOnly: requestJson=" + _viewModel.BuildSelfTestRequestJson());
             await _viewModel.RecalculateAsync();
             var share = _viewModel.SimpleReport;
-            var s3 = share.IndexOf("## 三、", StringComparison.Ordinal);
-            var s4 = share.IndexOf("## 四、", StringComparison.Ordinal);
+            var section3Start = share.IndexOf("## 三、", StringComparison.Ordinal);
+            var section4Start = share.IndexOf("## 四、", StringComparison.Ordinal);
             // Cuts out the text between the two section headings. If either heading is absent or
             // they are out of order, the log says MISSING. Line breaks become ⏎ so the section
             // stays on one log line.
-            if (s3 >= 0 && s4 > s3)
-                log.AppendLine("shareSection=" + share.Substring(s3, s4 - s3).Replace("\r", "").Replace("\n", "⏎"));
+            if (section3Start >= 0 && section4Start > section3Start)
+                log.AppendLine("shareSection=" + share.Substring(section3Start, section4Start - section3Start).Replace("\r", "").Replace("\n", "⏎"));
             else
                 log.AppendLine("shareSection=MISSING");
             var tabs = this.FindControl<ListBox>("PartyTabs");
@@ -105,11 +105,11 @@ public partial class MainWindow : Window
                 // reads or sets state.
                 await Task.Delay(300);
                 // The checkbox is found by its visible label and only among controls currently in
-                // the visual tree. If the label is renamed, cb stays null and the round-trip line
+                // the visual tree. If the label is renamed, selfOnlyCheckBox stays null and the round-trip line
                 // reports null.
-                var cb = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(this)
+                var selfOnlyCheckBox = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(this)
                     .OfType<CheckBox>().FirstOrDefault(c => c.Content as string == "仅针对自身的损失");
-                cb?.IsChecked = true;
+                selfOnlyCheckBox?.IsChecked = true;
                 await Task.Delay(200);
                 log.AppendLine("tabSwitch: checked=" + b.RatioSelfOnly);
                 // Leaves the tab and comes back, to check that the box and the flag still agree
@@ -118,7 +118,7 @@ public partial class MainWindow : Window
                 await Task.Delay(250);
                 tabs.SelectedIndex = 1;
                 await Task.Delay(250);
-                log.AppendLine("tabSwitch: afterRoundTrip boxChecked=" + (cb?.IsChecked?.ToString() ?? "null") +
+                log.AppendLine("tabSwitch: afterRoundTrip boxChecked=" + (selfOnlyCheckBox?.IsChecked?.ToString() ?? "null") +
                                " flag=" + b.RatioSelfOnly + " effective=" + b.RatioSelfOnlyEffective +
                                " transport=" + b.Transport.Value +
                                " selfOnlySum=" + _viewModel.LiabilityRatioSelfOnlySum +

@@ -416,7 +416,7 @@ public MainWindow()
         }
     }
 
-    // ---- 自绘窗口缩放拖拽（avalonia SystemDecorations="None" 时关掉系统缩放手柄）----
+    // ---- 自绘窗口缩放拖拽（avalonia WindowDecorations="None" 时关掉系统缩放手柄）----
 
     private void OnResizeNorth(object? sender, PointerPressedEventArgs e) => BeginResizeDrag(WindowEdge.North, e);
     private void OnResizeSouth(object? sender, PointerPressedEventArgs e) => BeginResizeDrag(WindowEdge.South, e);

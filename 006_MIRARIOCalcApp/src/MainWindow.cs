@@ -492,12 +492,12 @@ public partial class MainWindow
     private void OnRegionStylePicked(object? sender, SelectionChangedEventArgs e)
     {
         if (_syncingRegionStyle) return;
-        var item = RegionStylePicker.SelectedIndex;
+        var selectedIndex = RegionStylePicker.SelectedIndex;
         // No selection (-1), as left for a region outside the catalog, is ignored rather than
         // treated as baseline.
-        if (item < 0) return;
+        if (selectedIndex < 0) return;
         // Position 0 is the fixed baseline entry — that, and only that, means no style.
-        var region = item == 0 ? string.Empty : _regionOptions[item - 1].Region;
+        var region = selectedIndex == 0 ? string.Empty : _regionOptions[selectedIndex - 1].Region;
         // The box is set under the flag so OnRegionStyleTyped does not re-apply the same region.
         _syncingRegionStyle = true;
         try { RegionStyleBox.Text = region; } finally { _syncingRegionStyle = false; }

@@ -15,7 +15,7 @@ public partial class PartyPrintAuthWindow : Window
 {
     private readonly PartyPrintAuthItem _item;
     private readonly AppSettings _settings;
-    private readonly string _mchid;
+    private readonly string _machineCode;
     private readonly PartyPrintApiClient _api;
     private readonly DispatcherTimer _countdown;
     private int _remain;
@@ -31,7 +31,7 @@ public partial class PartyPrintAuthWindow : Window
         InitializeComponent();
         _item = item;
         _settings = settings;
-        _mchid = machineCode ?? string.Empty;
+        _machineCode = machineCode ?? string.Empty;
         _api = new PartyPrintApiClient(settings);
         _remain = item.RemainSeconds;
 
@@ -72,7 +72,7 @@ public partial class PartyPrintAuthWindow : Window
         try
         {
             var response = await _api.DecideAsync(
-                _item.RequestId, _mchid, allow, blacklist, allow ? null : ReasonBox.Text, _settings.PrintOperator);
+                _item.RequestId, _machineCode, allow, blacklist, allow ? null : ReasonBox.Text, _settings.PrintOperator);
             if (!response.Ok)
             {
                 ShowError(string.IsNullOrWhiteSpace(response.Msg) ? "服务端未受理这次决定。" : response.Msg);

@@ -23,7 +23,7 @@ namespace MIRARIO.Calc.App
     public partial class PartyPrintBlacklistWindow : Window
     {
         private readonly AppSettings _settings;
-        private readonly string _mchid;
+        private readonly string _machineCode;
         private readonly PartyPrintApiClient _api;
         private bool _loading;
 
@@ -32,11 +32,11 @@ namespace MIRARIO.Calc.App
         {
         }
 
-        public PartyPrintBlacklistWindow(AppSettings settings, string mchid)
+        public PartyPrintBlacklistWindow(AppSettings settings, string machineCode)
         {
             InitializeComponent();
             _settings = settings;
-            _mchid = mchid ?? string.Empty;
+            _machineCode = machineCode ?? string.Empty;
             _api = new PartyPrintApiClient(settings);
 
             // Loading starts once the window is shown. LoadAsync catches its own exceptions, so
@@ -65,7 +65,7 @@ namespace MIRARIO.Calc.App
 
             // With no machine code no request is sent. The parameterless constructor always ends
             // up here.
-            if (string.IsNullOrWhiteSpace(_mchid))
+            if (string.IsNullOrWhiteSpace(_machineCode))
             {
                 ShowError("未取得本机机器码，无法读取黑名单。");
                 _loading = false;
@@ -74,7 +74,7 @@ namespace MIRARIO.Calc.App
 
             try
             {
-                var response = await _api.ListBlacklistAsync(_mchid);
+                var response = await _api.ListBlacklistAsync(_machineCode);
                 if (!response.Ok)
                 {
                     ShowError("服务端拒绝了这次查询，请稍后重试。");
@@ -134,7 +134,7 @@ namespace MIRARIO.Calc.App
             };
 
             // 第一行：被拦的标识
-            var opidText = new TextBlock
+            var identifierText = new TextBlock
             {
                 Text = string.IsNullOrWhiteSpace(item.OpenIdMasked) ? "（无标识）" : item.OpenIdMasked,
                 FontSize = 13,
@@ -142,11 +142,11 @@ namespace MIRARIO.Calc.App
             };
             if (item.Expired)
             {
-                opidText.Foreground = new SolidColorBrush(Color.Parse("#94A3B8"));
+                identifierText.Foreground = new SolidColorBrush(Color.Parse("#94A3B8"));
             }
-            Grid.SetRow(opidText, 0);
-            Grid.SetColumn(opidText, 0);
-            grid.Children.Add(opidText);
+            Grid.SetRow(identifierText, 0);
+            Grid.SetColumn(identifierText, 0);
+            grid.Children.Add(identifierText);
 
             // 第二行：原因
             var reason = string.IsNullOrWhiteSpace(item.Reason) ? "未填写原因" : item.Reason;
@@ -225,8 +225,8 @@ namespace MIRARIO.Calc.App
 
             // Removal is keyed by Id, not by the masked identifier shown in the row; an entry
             // without an Id cannot be removed from here.
-            var openid = item.Id ?? string.Empty;
-            if (openid.Length == 0)
+            var entryId = item.Id ?? string.Empty;
+            if (entryId.Length == 0)
             {
                 HintText.Text = "这条记录缺少标识，无法移除。";
                 return;
@@ -237,7 +237,7 @@ namespace MIRARIO.Calc.App
             button.IsEnabled = false;
             try
             {
-                var response = await _api.RemoveBlacklistAsync(_mchid, openid);
+                var response = await _api.RemoveBlacklistAsync(_machineCode, entryId);
                 // Removed of zero means the entry was already gone; the list is reloaded in either
                 // case so it matches the service.
                 HintText.Text = response.Removed > 0

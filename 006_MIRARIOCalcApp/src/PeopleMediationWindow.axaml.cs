@@ -227,12 +227,12 @@ public partial class PeopleMediationWindow : Window
     private void OnBlockEdited(object? sender, BlockEditedEventArgs e)
     {
         if (_vm is null) return;
-        var wasLinked = _vm.SetBlockText(e.Key, e.Text);
+        var changed = _vm.SetBlockText(e.Key, e.Text);
         RefreshPreviewRow(e.Key);
 
         // The footer note is only replaced when SetBlockText returns true; otherwise
         // RefreshPreviewRow has already set the status line.
-        if (!wasLinked) return;
+        if (!changed) return;
         FooterText.Text = e.WasLinked
             ? "此段已改为人工文字，不再随要素联动（改了当事人/金额或重算都不会覆盖它）；点该段左边的 ↺ 可回到自动生成。"
             : "该段已修改（模板文字，不涉及要素联动）。";

@@ -120,8 +120,8 @@ public partial class PrintStationTemplatesWindow : Window
                                    + (capabilities.Paused ? "　·　已暂停" : string.Empty)
                                    + (string.IsNullOrWhiteSpace(capabilities.DefaultPrinter) ? string.Empty : "　·　默认打印机 " + capabilities.DefaultPrinter);
 
-            var station = capabilities.Templates;
-            if (station.Count == 0)
+            var stationTemplates = capabilities.Templates;
+            if (stationTemplates.Count == 0)
             {
                 SummaryText.Text = "打印站上没有文书式样。";
                 EmptyPanel.IsVisible = true;
@@ -133,13 +133,13 @@ public partial class PrintStationTemplatesWindow : Window
             }
 
             // 先按本机当前区划 + 本机样式包把两边算出来，再摆行 —— 行内要排更可用的那一侧。
-            var verdicts = new List<Verdict>(station.Count);
-            var rows = new List<Control>(station.Count);
+            var verdicts = new List<Verdict>(stationTemplates.Count);
+            var rows = new List<Control>(stationTemplates.Count);
             // This is decided across all templates. Once any template reports styles, a template
             // with an empty list is judged as missing styles rather than "not reported".
-            var stationReportsStyles = station.Any(t => t.RegionStyles.Count > 0);
+            var stationReportsStyles = stationTemplates.Any(t => t.RegionStyles.Count > 0);
             // Ordinal ordering keeps the row order stable between refreshes.
-            foreach (var template in station.OrderBy(t => t.TemplateId, StringComparer.Ordinal))
+            foreach (var template in stationTemplates.OrderBy(t => t.TemplateId, StringComparer.Ordinal))
             {
                 var local = ResolveLocal(template.TemplateId, region);
                 var verdict = Judge(template, local, region, stationReportsStyles);
@@ -153,7 +153,7 @@ public partial class PrintStationTemplatesWindow : Window
             var outOfSync = verdicts.Count(v => v.Level == "warn");
             var broken = verdicts.Count(v => v.Level == "bad");
             var unknown = verdicts.Count(v => v.Level == "muted");
-            SummaryText.Text = $"共 {station.Count} 个文书式样：一致 {agreed}"
+            SummaryText.Text = $"共 {stationTemplates.Count} 个文书式样：一致 {agreed}"
                                + (outOfSync > 0 ? $"，需处理 {outOfSync}" : string.Empty)
                                + (broken > 0 ? $"，有问题 {broken}" : string.Empty)
                                + (unknown > 0 ? $"，无法对比 {unknown}" : string.Empty)
@@ -314,7 +314,7 @@ public partial class PrintStationTemplatesWindow : Window
         Grid.SetColumn(title, 0);
         grid.Children.Add(title);
 
-        var id = new TextBlock
+        var idText = new TextBlock
         {
             Text = station.TemplateId + (local.Source.Length > 0 ? "　·　本机来源：" + local.Source : string.Empty),
             FontSize = 11,
@@ -322,9 +322,9 @@ public partial class PrintStationTemplatesWindow : Window
             Margin = new Thickness(0, 2, 0, 0),
             Foreground = TextTertiary,
         };
-        Grid.SetRow(id, 1);
-        Grid.SetColumn(id, 0);
-        grid.Children.Add(id);
+        Grid.SetRow(idText, 1);
+        Grid.SetColumn(idText, 0);
+        grid.Children.Add(idText);
 
         var stationLine = new TextBlock
         {
@@ -411,11 +411,11 @@ public partial class PrintStationTemplatesWindow : Window
 
     private static string DescribeLocal(LocalSide local)
     {
-        var d = local.Descriptor;
-        if (d == null) return local.Problem;
-        if (!d.Available) return "@" + d.Version + " 不可用（" + local.Problem + "）";
-        var regionText = d.MatchedRegion.Length > 0 ? "命中区划 " + d.MatchedRegion : "公共式样";
-        return "@" + d.Version + "　" + regionText;
+        var descriptor = local.Descriptor;
+        if (descriptor == null) return local.Problem;
+        if (!descriptor.Available) return "@" + descriptor.Version + " 不可用（" + local.Problem + "）";
+        var regionText = descriptor.MatchedRegion.Length > 0 ? "命中区划 " + descriptor.MatchedRegion : "公共式样";
+        return "@" + descriptor.Version + "　" + regionText;
     }
 
     private static string DescribeStyles(IReadOnlyList<string> styles)

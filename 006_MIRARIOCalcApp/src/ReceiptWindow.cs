@@ -75,12 +75,12 @@ public partial class ReceiptWindow : Window
             return;
         }
         const double margin = 24;
-        var wa = screen.WorkingArea;
+        var workingArea = screen.WorkingArea;
         // WorkingArea is in physical pixels and is divided by Scaling to get DIPs. Example: 3840
         // px at scaling 2.0 gives 1920 − 24 = 1896. Math.Max keeps the result at or above
         // MinWidth/MinHeight even on a smaller screen.
-        var maxWidth = wa.Width / screen.Scaling - margin;
-        var maxHeight = wa.Height / screen.Scaling - margin;
+        var maxWidth = workingArea.Width / screen.Scaling - margin;
+        var maxHeight = workingArea.Height / screen.Scaling - margin;
         Width = Math.Min(Width, Math.Max(MinWidth, maxWidth));
         Height = Math.Min(Height, Math.Max(MinHeight, maxHeight));
     }

@@ -35,7 +35,7 @@ public partial class RecordWindow : Window
     private LocalTemplatePreview? _paperPreview;
     private byte[]? _paperPngRef; // 只在内容变化时重建位图，避免反复解码
     private Avalonia.Media.Imaging.Bitmap? _paperBitmap;
-    private string? _htmlFallbackNote; // #69：HTML 套打降级时的提示文案
+    private string? _htmlFallbackNote; // HTML 套打降级时的提示文案
 
     public RecordWindow()
     {
@@ -55,7 +55,7 @@ public partial class RecordWindow : Window
         };
     }
 
-    // #117：弹出时按 WorkingArea.Scaling 限制窗口尺寸，避免 100% 显示器把底部 FooterBar 推溢出
+    // 弹出时按 WorkingArea.Scaling 限制窗口尺寸，避免 100% 显示器把底部 FooterBar 推溢出
     protected override void OnOpened(EventArgs e)
     {
         base.OnOpened(e);
@@ -63,11 +63,11 @@ public partial class RecordWindow : Window
         if (screen is null)
             return;
 
-        const double margin = 24; // 上下各留 12 DIU 给任务栏/标题栏
+        const double margin = 24; // 上下各留 12 DIP 给任务栏/标题栏
         var maxWidth = screen.WorkingArea.Width / screen.Scaling - margin;
         var maxHeight = screen.WorkingArea.Height / screen.Scaling - margin;
         // The result is clamped so it never drops below MinWidth and MinHeight, even on a small
-        // screen. For example, a 1920x1080 working area at scaling 1.5 is 1280x720 DIU, which
+        // screen. For example, a 1920x1080 working area at scaling 1.5 is 1280x720 DIP, which
         // gives at most 1256x696.
         Width = Math.Min(Width, Math.Max(MinWidth, maxWidth));
         Height = Math.Min(Height, Math.Max(MinHeight, maxHeight));
@@ -192,7 +192,7 @@ public partial class RecordWindow : Window
             ? $"调解时间 {document.Time}"
             : "调解时间未填";
 
-        // 缺什么（#59）
+        // 缺什么
         var missing = CollectMissing(document);
         var ready = missing.Count == 0;
         MissingText.IsVisible = !ready;
@@ -245,7 +245,7 @@ public partial class RecordWindow : Window
         }
         PaperImage.Source = _paperBitmap;
 
-        // #69：按区域说明版式由哪个渲染器出
+        // 按区域说明版式由哪个渲染器出
         var styleNote = PaperStyleNote.Build(
             regionCode,
             _paperPreview.Describe("zh-mediation-record", regionCode),
@@ -341,7 +341,7 @@ public partial class RecordWindow : Window
 
     private string BuildPrintableHtml(PeopleMediationRecordDocument document)
     {
-        var generation = DocumentPaperHtml.TryBuild(
+        var built = DocumentPaperHtml.TryBuild(
             "zh-mediation-record",
             RecordPrintData.From(document, _caseId),
             document.Title,
@@ -351,7 +351,7 @@ public partial class RecordWindow : Window
             out var note);
         // Each build overwrites the note, so a successful template build clears a fallback note
         // left by an earlier print.
-        _htmlFallbackNote = generation ? null : note;
+        _htmlFallbackNote = built ? null : note;
         return html;
     }
 
@@ -436,7 +436,7 @@ public partial class RecordWindow : Window
             return;
         }
 
-        // #70：先落盘（笔录要素 + 本地 HTML）再送打印站
+        // 先落盘（笔录要素 + 本地 HTML）再送打印站
         string htmlPath;
         string? savedMessage = null;
         try

@@ -186,7 +186,7 @@ public partial class RightsNoticeWindow : Window
         // A record without a region code falls back to the app-wide region.
         var region = _record?.RegionCode ?? AppSettings.Load().RegionCode;
         var png = _paperPreview.RenderFirstPage(
-            "zh-rights-notice", payload, region, out var error, 300);
+            "zh-rights-notice", payload, region, out var error, DocumentPaperHtml.PrintDpi);
         // A null or empty image counts as a render failure. The preview is blanked, but the cached
         // bitmap is kept for the next success.
         if (png is null || png.Length == 0)

@@ -210,17 +210,17 @@ public partial class SavedMediationWindow : Window
             var html = _document is null
                 ? System.IO.File.ReadAllText(_path)
                 : PeopleMediationHtml.ToPrintableHtml(_document);
-            var page = PrintService.WriteHtml(html, "人民调解协议书-" + _caseId);
+            var path = PrintService.WriteHtml(html, "人民调解协议书-" + _caseId);
             // 优先送本机默认打印机（不打扰用户弹出浏览器）；系统不支持 HTML 打印时才退回打开浏览器
-            if (PrintService.TryPrint(page, out var quiet))
+            if (PrintService.TryPrint(path, out var printMessage))
             {
-                FooterText.Text = quiet;
+                FooterText.Text = printMessage;
                 return;
             }
-            PrintService.OpenInBrowser(page, out var fallbackMessage);
+            PrintService.OpenInBrowser(path, out var fallbackMessage);
             // The message from the failed silent print stays in front, so the footer explains why
             // the browser opened.
-            FooterText.Text = quiet + " " + fallbackMessage;
+            FooterText.Text = printMessage + " " + fallbackMessage;
         }
         catch (Exception ex)
         {

@@ -20,14 +20,14 @@ public partial class UnitInfoWindow : Window
 
     private void OnSave(object? sender, RoutedEventArgs e)
     {
-        string v = (UnitBox.Text ?? string.Empty).Trim();
-        string v2 = (PoliceUnitBox.Text ?? string.Empty).Trim();
-        if (v.Length == 0)
+        string unit = (UnitBox.Text ?? string.Empty).Trim();
+        string policeUnit = (PoliceUnitBox.Text ?? string.Empty).Trim();
+        if (unit.Length == 0)
         {
             UnitBox.Watermark = "调解单位不能为空";
             return;
         }
-        MediationStore.SaveSettings(MediationStore.LoadSettings() with { Unit = v, PoliceUnit = v2 });
+        MediationStore.SaveSettings(MediationStore.LoadSettings() with { Unit = unit, PoliceUnit = policeUnit });
         this.Saved = true;
         Close();
     }

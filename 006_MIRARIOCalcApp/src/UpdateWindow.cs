@@ -530,7 +530,7 @@ public partial class UpdateWindow : Window
             }
 
             // 顺手清理旧备份，只保留最近几次。
-            backupService.PruneBackups(3);
+            backupService.PruneBackups(UpdatePaths.BackupKeep);
 
             // PendingRequest is set only after download, backup and backup verification have all
             // succeeded. The caller reads it after the window closes, so every earlier failure

@@ -119,7 +119,7 @@ public partial class VoucherWindow : Window
         }
         _suppressEvents = previous;
         // At most ten vouchers per case, and at least one always remains.
-        AddButton.IsEnabled = _settings.Entries.Count < 10;
+        AddButton.IsEnabled = _settings.Entries.Count < PaymentVoucher.MaxEntries;
         RemoveButton.IsEnabled = _settings.Entries.Count > 1;
         EntryTitleText.Text = EntryLabel(_current);
     }
@@ -298,7 +298,7 @@ public partial class VoucherWindow : Window
         var data = PaymentVoucherPrintData.From(document, _caseId);
         // Without a record region, the region from app settings is used.
         var regionCode = _record?.RegionCode ?? AppSettings.Load().RegionCode;
-        var png = _paperPreview.RenderFirstPage("zh-payment-voucher", data, regionCode, out var error, 300);
+        var png = _paperPreview.RenderFirstPage("zh-payment-voucher", data, regionCode, out var error, DocumentPaperHtml.PrintDpi);
         if (png is null || png.Length == 0)
         {
             PaperImage.Source = null;
@@ -573,13 +573,13 @@ public partial class VoucherWindow : Window
         var document = VoucherStore.Render(_settings.Entries[_current]);
         try
         {
-            var html = PrintService.WriteHtml(BuildPrintableHtml(document), $"交通事故经济赔偿凭证-{CaseLabel()}");
-            if (PrintService.TryPrint(html, out var note))
+            var path = PrintService.WriteHtml(BuildPrintableHtml(document), $"交通事故经济赔偿凭证-{CaseLabel()}");
+            if (PrintService.TryPrint(path, out var note))
             {
                 FooterText.Text = WithHtmlNote(note);
                 return;
             }
-            if (PrintService.OpenInBrowser(html, out var openNote))
+            if (PrintService.OpenInBrowser(path, out var openNote))
             {
                 FooterText.Text = "本机未注册 HTML 打印动作，已在浏览器中打开，请用浏览器的「打印」出纸。";
             }

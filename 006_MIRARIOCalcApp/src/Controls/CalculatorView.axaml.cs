@@ -194,10 +194,10 @@ public partial class CalculatorView : UserControl
     /// </summary>
     private bool TryAppend(string key)
     {
-        var rendered = ValidateAppend(key, out var insert);
-        if (rendered is not null)
+        var refusal = ValidateAppend(key, out var insert);
+        if (refusal is not null)
         {
-            ShowHint(rendered, warn: true);
+            ShowHint(refusal, warn: true);
             return false;
         }
 
@@ -211,9 +211,9 @@ public partial class CalculatorView : UserControl
         insert = key;
         var current = _expression.ToString();
         // At the limit every key is refused, including operators, until '=' or clear.
-        if (current.Length >= 1024)
+        if (current.Length >= AmountExpression.MaxLength)
         {
-            return $"算式已到 {1024} 字符上限，请先按「=」或「清除」。";
+            return $"算式已到 {AmountExpression.MaxLength} 字符上限，请先按「=」或「清除」。";
         }
 
         // '\0' stands for empty input and matches no digit, operator or parenthesis test below.
@@ -338,9 +338,9 @@ public partial class CalculatorView : UserControl
         if (!_evaluated)
         {
             ShowHint("请先按「=」算出结果，再点「核对」生成便笺。", warn: true);
-            if (TopLevel.GetTopLevel(this) is Window msg)
+            if (TopLevel.GetTopLevel(this) is Window owner)
             {
-                await MessageDialog.ShowAsync(msg, "数据校对便笺", "请先按「=」算出结果，再点「核对」生成便笺。");
+                await MessageDialog.ShowAsync(owner, "数据校对便笺", "请先按「=」算出结果，再点「核对」生成便笺。");
             }
             return;
         }
@@ -348,9 +348,9 @@ public partial class CalculatorView : UserControl
         if (_records.Count == 0)
         {
             ShowHint("还没有计算记录，请先按「=」计算。", warn: true);
-            if (TopLevel.GetTopLevel(this) is Window msg)
+            if (TopLevel.GetTopLevel(this) is Window owner)
             {
-                await MessageDialog.ShowAsync(msg, "数据校对便笺", "还没有计算记录，请先按「=」计算。");
+                await MessageDialog.ShowAsync(owner, "数据校对便笺", "还没有计算记录，请先按「=」计算。");
             }
             return;
         }

@@ -68,10 +68,10 @@ public static class QrScanNotice
         try
         {
             var root = WinCasePublishService.ResolveServerRoot();
-            var request = JsonSerializer.Serialize(
+            var requestJson = JsonSerializer.Serialize(
                 new AgreementDocRequest { code = AgreementCode },
                 AgreementDocJsonContext.Default.AgreementDocRequest);
-            using var body = new StringContent(request, Encoding.UTF8, "application/json");
+            using var body = new StringContent(requestJson, Encoding.UTF8, "application/json");
             using var response = await Http.PostAsync(root + "/api/article/agreement-doc", body, cancellationToken).ConfigureAwait(false);
             var payload = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
             // The body is parsed whatever the HTTP status. Only code 0 with a data object counts

@@ -180,7 +180,7 @@ public static class VoiceService
                     '分' => "FEN.WAV",
                     '整' => "ZHENG.WAV",
                     '负' => "DIAN.WAV",
-                    _ => null as string
+                    _ => null
                 };
 
                 if (file is not null)

@@ -139,8 +139,8 @@ public static class WinCasePublishService
         string text;
         try
         {
-            using StringContent content2 = new(body, Encoding.UTF8, "application/json");
-            using HttpResponseMessage response = await Http.PostAsync(url, content2, cancellationToken).ConfigureAwait(false);
+            using StringContent httpContent = new(body, Encoding.UTF8, "application/json");
+            using HttpResponseMessage response = await Http.PostAsync(url, httpContent, cancellationToken).ConfigureAwait(false);
             // The body is read before the status check so an error response can still supply the
             // server's msg.
             text = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);

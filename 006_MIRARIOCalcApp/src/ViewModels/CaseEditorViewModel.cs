@@ -354,14 +354,14 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
             return false;
         }
         var candidate = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-        var seq = 1;
+        var offsetSeconds = 1;
         // Ids are second-resolution timestamps, so a second case within the same second collides.
         // Each retry moves one more second ahead (now + 1s, now + 2s, …), for at most 120 tries.
         // Only the cases loaded into _allCases are consulted.
-        while (_allCases.Any(c => c.CaseId == candidate) && seq <= 120)
+        while (_allCases.Any(c => c.CaseId == candidate) && offsetSeconds <= 120)
         {
-            candidate = DateTime.Now.AddSeconds(seq).ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-            seq++;
+            candidate = DateTime.Now.AddSeconds(offsetSeconds).ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+            offsetSeconds++;
         }
 
         // On failure the draft token is put back, so the editor stays a draft under the same token
@@ -686,7 +686,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
                 return;
             }
             var flags = _workLog?.LoadCaseFlags() ?? new Dictionary<string, CaseWorkFlags>();
-            var terminal = _workLog?.LoadLastActivity() ?? new Dictionary<string, DateTime>();
+            var lastActivity = _workLog?.LoadLastActivity() ?? new Dictionary<string, DateTime>();
             foreach (var head in _repository.ListCaseHeads())
             {
                 flags.TryGetValue(head.CaseId, out var cf);
@@ -694,7 +694,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
                 // The list date is the later of the stored UpdatedAt and the newest work-log
                 // entry. Drawing a document therefore lifts a case to the top even when its record
                 // was not re-saved.
-                if (terminal.TryGetValue(head.CaseId, out var last) && last > updated) updated = last;
+                if (lastActivity.TryGetValue(head.CaseId, out var last) && last > updated) updated = last;
                 _allCases.Add(new CaseSummary(
                     head.CaseId,
                     head.AccidentTime,
@@ -1437,17 +1437,17 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
         // The old Seq is captured before renumbering. Both the rider reset below and the shift
         // after RemoveAt compare against the numbering the codes were written with.
         var seq = row.Seq;
-        var t = row.Transport.Value;
+        var transport = row.Transport.Value;
         // Only transport values 1 and 2 can carry riders, and the same filter builds the 乘…车
         // options. Parties riding the removed vehicle fall back to 0, so validation asks them to
         // choose again.
-        if (t is 1 or 2)
+        if (transport is TransportModes.MotorVehicle or TransportModes.NonMotorVehicle)
         {
-            var passSelf = TransportModes.PassengerCode(row.Transport.Value, seq);
+            var ownRiderCode = TransportModes.PassengerCode(row.Transport.Value, seq);
             foreach (var q in Parties)
             {
                 if (ReferenceEquals(q, row)) continue;
-                if (q.Transport.Value == passSelf)
+                if (q.Transport.Value == ownRiderCode)
                     q.SetTransportSilently(0);
             }
         }
@@ -1461,16 +1461,16 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
 
         foreach (var q in Parties)
         {
-            var t2 = q.Transport.Value;
-            if (!TransportModes.IsPassenger(t2)) continue;
+            var riderMode = q.Transport.Value;
+            if (!TransportModes.IsPassenger(riderMode)) continue;
             // Passenger codes are read here with the car's Seq in the units digit and the car's
             // transport value in the tens digit. Riders of cars numbered above the removed party
             // move down one number: after party 2 is removed, a rider of party 4 becomes a rider
             // of party 3. Riders of lower-numbered cars keep their code.
-            var seat = t2 % 10;
-            if (seat <= seq) continue;
-            var prefix = t2 / 10 % 10;
-            q.SetTransportSilently(TransportModes.PassengerCode(prefix, seat - 1));
+            var carSeq = riderMode % 10;
+            if (carSeq <= seq) continue;
+            var carMode = riderMode / 10 % 10;
+            q.SetTransportSilently(TransportModes.PassengerCode(carMode, carSeq - 1));
         }
 
         // The selection stays at the same position, or moves to the new last party when the last
@@ -1591,7 +1591,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
             }
 
             // int.TryParse uses the current culture: "60" passes, "60.5" and "60%" do not.
-            if (!int.TryParse(party.LiabilityRatioText.Trim(), out var ration))
+            if (!int.TryParse(party.LiabilityRatioText.Trim(), out var ratio))
             {
                 SelectedParty = party;
                 StatusText = party.Caption + "：赔偿比例必须是整数，请修改";
@@ -1600,7 +1600,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
 
             // 仅针对自身损失的比例不计入"按比例分摊"的合计
             if (!party.RatioSelfOnlyEffective)
-                sum += ration;
+                sum += ratio;
         }
 
         // Example: 60 + 40 passes. 50 + 30 plus a self-only 20 sums to 80 and fails, because
@@ -1707,15 +1707,15 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
 
     private void RebuildTransportOptions()
     {
-        var cars = Parties.Where(p => p.Transport.Value is 1 or 2).ToArray();
+        var cars = Parties.Where(p => p.Transport.Value is TransportModes.MotorVehicle or TransportModes.NonMotorVehicle).ToArray();
         foreach (var row in Parties)
         {
             var options = new List<OptionItem>
             {
                 new(0, "---请选择---"),
-                new(1, "机动车"),
-                new(2, "非机动车"),
-                new(3, "行人")
+                new(TransportModes.MotorVehicle, "机动车"),
+                new(TransportModes.NonMotorVehicle, "非机动车"),
+                new(TransportModes.Pedestrian, "行人")
             };
             foreach (var car in cars)
             {
@@ -1724,7 +1724,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
                 if (ReferenceEquals(car, row)) continue;
                 options.Add(new OptionItem(TransportModes.PassengerCode(car.Transport.Value, car.Seq), "乘" + car.Caption + "车"));
             }
-            options.Add(new OptionItem(5, "其它"));
+            options.Add(new OptionItem(TransportModes.Other, "其它"));
             row.SetTransportOptions(options);
         }
     }
@@ -1868,7 +1868,7 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
         // lists, and settlement.Parties is read at the same index.
         for (var i = 0; i < Parties.Count && i < result.Parties.Count; i++)
         {
-            var loss = (decimal)losses[i].TotalLoss;
+            var loss = losses[i].TotalLoss;
             Parties[i].SetTotals(loss, result.Parties[i].Payable);
             Parties[i].SetSettlement(settlement.Parties[i]);
             Parties[i].SetCategoryTotals(
@@ -2067,15 +2067,15 @@ public sealed class CaseEditorViewModel : INotifyPropertyChanged
         foreach (var p in Parties)
         {
             var rows = p.ItemRows.Where(r => r.Amount != 0m).ToList();
-            var caseTotal = rows.Sum(r => r.Amount);
-            total += caseTotal;
+            var partyTotal = rows.Sum(r => r.Amount);
+            total += partyTotal;
             if (rows.Count == 0)
             {
                 sb.AppendLine($"{p.Caption}无损失。");
                 continue;
             }
             var parts = string.Join("，", rows.Select(r => r.Title + Money.Format(r.Amount) + "元"));
-            sb.AppendLine($"{p.Caption}{parts}，合计{Money.Format(caseTotal)}元。");
+            sb.AppendLine($"{p.Caption}{parts}，合计{Money.Format(partyTotal)}元。");
         }
         sb.Append($"上述各方费用总计：{Money.Format(total)}元（大写：{Money.ToChineseUpper(total)}）。");
         return sb.ToString();

@@ -313,19 +313,19 @@ public sealed class PartyRow : INotifyPropertyChanged
     private static IReadOnlyList<OptionItem> DefaultTransportOptions() =>
     [
         new OptionItem(0, "---请选择---"),
-        new OptionItem(1, "机动车"),
-        new OptionItem(2, "非机动车"),
-        new OptionItem(3, "行人"),
-        new OptionItem(5, "其它"),
+        new OptionItem(TransportModes.MotorVehicle, "机动车"),
+        new OptionItem(TransportModes.NonMotorVehicle, "非机动车"),
+        new OptionItem(TransportModes.Pedestrian, "行人"),
+        new OptionItem(TransportModes.Other, "其它"),
     ];
 
     private static string TransportTextOf(int mode) => mode switch
     {
         0 => "---请选择---",
-        1 => "机动车",
-        2 => "非机动车",
-        3 => "行人",
-        5 => "其它",
+        TransportModes.MotorVehicle => "机动车",
+        TransportModes.NonMotorVehicle => "非机动车",
+        TransportModes.Pedestrian => "行人",
+        TransportModes.Other => "其它",
         _ => PassengerTextOf(mode),
     };
 

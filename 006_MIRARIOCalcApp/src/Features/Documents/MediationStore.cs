@@ -73,9 +73,8 @@ public static class MediationStore
                     return text;
                 }
             }
-            var fresh = DefaultTemplate;
-            SaveTemplate(fresh);
-            return fresh;
+            SaveTemplate(DefaultTemplate);
+            return DefaultTemplate;
         }
         catch
         {

@@ -87,13 +87,13 @@ public static class ReceiptStore
             return existing;
         }
 
-        var unit = MediationStore.LoadSettings();
+        var settings = MediationStore.LoadSettings();
         var created = new ReceiptCaseSettings
         {
             Number = string.Empty,
             Category = "交通事故",
             AcceptDate = now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
-            Unit = NullIfBlank(unit.Unit),
+            Unit = NullIfBlank(settings.Unit),
             Handler = string.Empty,
             Opinion = "同意受理。",
             Conclusion = ConclusionKey(ReceiptConclusion.Accept),

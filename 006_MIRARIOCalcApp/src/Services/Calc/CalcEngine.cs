@@ -58,8 +58,8 @@ public sealed class LocalCalcEngine : ICalcEngine
             return Draft(record);
         }
 
-        var o = ZgEngineCalc.Calculate(record);
-        return new CalcEngineResult(o.Insurance, o.Settlement, o.AlgoVersion, "本地", o.Numbers);
+        var outcome = ZgEngineCalc.Calculate(record);
+        return new CalcEngineResult(outcome.Insurance, outcome.Settlement, outcome.AlgoVersion, "本地", outcome.Numbers);
     }
 
     public Task<CalcEngineResult> CalculateAsync(
@@ -83,11 +83,11 @@ public sealed class LocalCalcEngine : ICalcEngine
         {
             // Only items with keys from 1 to 19 count. For example, items {3: 1000, 5: 500, 25:
             // 200} give 1500.
-            var preC = parties[i].Items.Where(kv => kv.Key is > 0 and < 20).Sum(kv => kv.Value);
-            total += preC;
+            var lossTotal = parties[i].Items.Where(kv => kv.Key is > 0 and < 20).Sum(kv => kv.Value);
+            total += lossTotal;
             outcomes.Add(new PartyInsuranceOutcome(
                 i, parties[i].Name, 0m, 0d, new Dictionary<CompensationCategory, decimal>()));
-            settlements.Add(new PartySettlement(i, parties[i].Name, preC, 0m, 0m, 0m, -preC, 0m, 0m));
+            settlements.Add(new PartySettlement(i, parties[i].Name, lossTotal, 0m, 0m, 0m, -lossTotal, 0m, 0m));
         }
 
         var insurance = new CaseInsuranceResult(

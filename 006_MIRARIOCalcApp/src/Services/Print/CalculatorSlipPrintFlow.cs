@@ -87,12 +87,12 @@ public static class CalculatorSlipPrintFlow
             return string.Empty;
         }
         // CRLF is replaced first so that a Windows line break becomes one space, not two.
-        string t = text.Replace("\r\n", " ", StringComparison.Ordinal)
-                       .Replace('\r', ' ')
-                       .Replace('\n', ' ').Trim();
+        string flattened = text.Replace("\r\n", " ", StringComparison.Ordinal)
+                               .Replace('\r', ' ')
+                               .Replace('\n', ' ').Trim();
         // Only the first character after trimming is checked. The zero-width space leaves the
         // visible text unchanged but stops it from starting a heading, list, quote or tag.
-        bool needEscape = t.Length > 0 && t[0] is '#' or '*' or '-' or '>' or '[' or ']' or '_';
-        return needEscape ? "\u200B" + t : t;
+        bool needEscape = flattened.Length > 0 && flattened[0] is '#' or '*' or '-' or '>' or '[' or ']' or '_';
+        return needEscape ? "\u200B" + flattened : flattened;
     }
 }

@@ -24,7 +24,7 @@ public static class RegionCatalog
 {
     public static IReadOnlyList<RegionOption> Load()
     {
-        var byRegion = new List<RegionOption>();
+        var options = new List<RegionOption>();
         // Template ids are compared case-insensitively. A root earlier in AllRoots wins over later
         // roots for the same id.
         var seenTemplates = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -81,7 +81,7 @@ public static class RegionCatalog
                     // The region code is normalized before grouping, so differently written codes
                     // for the same region merge. The first occurrence, by root and then folder
                     // order, supplies the name and template.
-                    byRegion.Add(new RegionOption(
+                    options.Add(new RegionOption(
                         TemplateStore.NormalizeRegion(v.Region),
                         v.RegionName ?? string.Empty, id));
                 }
@@ -89,7 +89,7 @@ public static class RegionCatalog
         }
 
         // 按大区编码去重（开发副本与正式位置可能各装一份同名模板），再按展示文本排序
-        return byRegion
+        return options
             .GroupBy(o => o.Region, StringComparer.Ordinal)
             .Select(g => g.First())
             .OrderBy(o => o.Display, StringComparer.CurrentCulture)

@@ -288,8 +288,8 @@ public static class RegionStyleService
         {
             // Only the template's folder in the user directory is deleted. The .bak left by
             // ImportPackage is not touched.
-            var owner = System.IO.Path.Combine(TemplateLocations.UserRoot, templateId);
-            if (!System.IO.Directory.Exists(owner))
+            var importedDirectory = System.IO.Path.Combine(TemplateLocations.UserRoot, templateId);
+            if (!System.IO.Directory.Exists(importedDirectory))
             {
                 message = "本机没有导入过这个模板，用的就是随包内置式样。";
                 // False here means there was nothing to remove rather than a failure; the message
@@ -297,7 +297,7 @@ public static class RegionStyleService
                 return false;
             }
 
-            System.IO.Directory.Delete(owner, true);
+            System.IO.Directory.Delete(importedDirectory, true);
             message = "已删除导入的 " + templateId + "，恢复随包内置式样。";
             return true;
         }

@@ -355,14 +355,14 @@ public static class SimpleResultPrintFlow
         {
             // Station errors show a code-specific hint before the raw message. Unknown codes get
             // no hint.
-            var localCode = ex.Code;
-            var localMessage = "打印失败：["
-                + localCode
+            var errorCode = ex.Code;
+            var failureMessage = "打印失败：["
+                + errorCode
                 + "] "
                 + ex.Message;
-            Report(localMessage);
+            Report(failureMessage);
 
-            var hint = BuildErrorHint(localCode);
+            var hint = BuildErrorHint(errorCode);
             await MessageDialog.ShowAsync(
                 owner,
                 "发送打印",
@@ -370,8 +370,8 @@ public static class SimpleResultPrintFlow
                 + "打印站返回错误：\r\n"
                 + ex.Message
                 + "\r\n\r\n错误码："
-                + localCode);
-            return localMessage;
+                + errorCode);
+            return failureMessage;
         }
         catch (Exception ex)
         {

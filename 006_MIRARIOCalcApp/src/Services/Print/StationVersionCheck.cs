@@ -86,7 +86,7 @@ public static class StationVersionCheck
         }
 
         bool stationOlder = diff < 0;
-        string arrow = stationOlder ? $"（打印站 v{station} 比本机客户端 v{clientVersion} 旧，建议升级）" :
+        string shortNote = stationOlder ? $"（打印站 v{station} 比本机客户端 v{clientVersion} 旧，建议升级）" :
                                                   $"（打印站 v{station} 比本机客户端 v{clientVersion} 新）";
         string detail = stationOlder ? "这台打印站的版本比本机客户端旧。\n\n" +
                                         "打印站与客户端是配套发行的，版本差得太远时，可能出现：\n" +
@@ -104,7 +104,7 @@ public static class StationVersionCheck
             station,
             clientVersion,
             NeedsAttention: true,
-            ShortNote: arrow,
+            ShortNote: shortNote,
             LongNote: detail);
     }
 

@@ -99,11 +99,9 @@ namespace MIRARIO.Calc.App.Services.Styles
             var items = new List<DocumentStyleItem>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             string? failure = null;
-            var attempted = 0;
             var succeeded = 0;
             foreach (var tryRegion in region.Length == 0 ? new string?[] { null } : new string?[] { region, null })
             {
-                attempted++;
                 var catalog = await client.GetCatalogAsync(tryRegion, cancellationToken).ConfigureAwait(false);
                 if (!catalog.Ok)
                 {

@@ -153,17 +153,17 @@ public sealed class UpdateApplier(UpdatePaths? paths = null, UpdateStateStore? s
 
     private static string BuildScript(UpdatePendingPlan plan, int pid)
     {
-        var p = plan.Paths;
-        var exe = Path.Combine(p.AppRoot, "MIRARIO.Calc.App.exe");
+        var paths = plan.Paths;
+        var exe = Path.Combine(paths.AppRoot, "MIRARIO.Calc.App.exe");
         return string.Join("\r\n",
             "@echo off",
             "setlocal",
             "chcp 65001 >nul",
-            $"set \"APP={p.AppRoot.TrimEnd('\\')}\"",
+            $"set \"APP={paths.AppRoot.TrimEnd('\\')}\"",
             $"set \"PKG={plan.PackageFile}\"",
-            $"set \"PREV={p.PreviousDirectory}\"",
-            $"set \"LOG={p.LogFile}\"",
-            $"set \"READY={p.ReadyFile}\"",
+            $"set \"PREV={paths.PreviousDirectory}\"",
+            $"set \"LOG={paths.LogFile}\"",
+            $"set \"READY={paths.ReadyFile}\"",
             $"set \"EXE={exe}\"",
             $"set \"OP={plan.OperationId}\"",
             "echo [%date% %time%][INFO] update.cmd %OP% start>>\"%LOG%\"",

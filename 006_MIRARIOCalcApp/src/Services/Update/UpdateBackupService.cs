@@ -11,16 +11,16 @@ using Microsoft.Data.Sqlite;
 namespace MIRARIO.Calc.App.Services.Update;
 
 /// <summary>
-/// Layer 1.1（§3）：升级前完整离线备份。
+/// 升级前完整离线备份。
 ///
 /// 设计要点：
 /// - 数据库连同 WAL/SHM 侧车一起复制（只复制 .db 而丢弃正在写入的侧车会默默丢失最后一次保存）。
 /// - 复制一律走共享读句柄（FileShare.Read|Write|Delete）：便携版工作法就是直接点开网盘里的案件库，
-///   独占读会被对方电脑整份粉碎（§3.6.1）。复制时对方正在写也不影响：备份记录的是字节快照时刻；
+///   独占读会被对方电脑整份粉碎。复制时对方正在写也不影响：备份记录的是字节快照时刻；
 ///   硬需求是备份后还原出来的库能开、QuickCheck = ok——无害的 WAL 中途漏拷是 SQLite 崩溃一致性承诺的范畴。
 /// - 备份不是快照：它只覆盖"备份那一刻本机一侧的文件"，对方电脑改的文件照片不会被带进备份——
 ///   还原会把它反向覆盖回去。
-/// - 删除只删列出的文件，绝不 Directory.Delete(AppRoot) 整目录（§3.6）——那会抹掉运行日志和打印机驱动。
+/// - 删除只删列出的文件，绝不 Directory.Delete(AppRoot) 整目录——那会抹掉运行日志和打印机驱动。
 /// - 清单最后写，写不上清单的备份算不存在。
 /// </summary>
 public sealed class UpdateBackupService
@@ -222,7 +222,7 @@ public sealed class UpdateBackupService
                 }
             }
 
-            // 备份完整性门禁：磁盘上实际文件数/字节数必须等于清单记录的预期（§3.8）。
+            // 备份完整性门禁：磁盘上实际文件数/字节数必须等于清单记录的预期。
             var (diskFiles, diskBytes) = CountFiles(backupDirectory, ManifestFileName);
             var expectedCount = manifest.Files.Count;
             var expectedBytes = manifest.Files.Sum(f => f.Bytes);
@@ -247,7 +247,7 @@ public sealed class UpdateBackupService
 
             // Pruning runs after the manifest is written, so the new backup counts among the three
             // that are kept.
-            PruneBackups(keep: 3);
+            PruneBackups(keep: UpdatePaths.BackupKeep);
 
             return new UpdateBackupResult { Ok = true, BackupId = backupId, Directory = backupDirectory, Manifest = manifest };
         }
@@ -294,7 +294,7 @@ public sealed class UpdateBackupService
         }
 
         var errors = new List<string>();
-        var checked_ = 0;
+        var filesChecked = 0;
 
         foreach (var entry in manifest.Files)
         {
@@ -320,7 +320,7 @@ public sealed class UpdateBackupService
 
             // Only files that pass existence, size and hash checks are counted; each file reports
             // at most one error.
-            checked_++;
+            filesChecked++;
         }
 
         foreach (var database in manifest.Databases)
@@ -362,7 +362,7 @@ public sealed class UpdateBackupService
                        $"清单 {manifest.FileCount} 个 / {manifest.TotalBytes} 字节。");
         }
 
-        return new UpdateVerifyResult { Ok = errors.Count == 0, Errors = errors, FilesChecked = checked_ };
+        return new UpdateVerifyResult { Ok = errors.Count == 0, Errors = errors, FilesChecked = filesChecked };
     }
 
     /// <summary>升级后校验：安装目录的程序文件必须存在且大小与基线一致。</summary>
@@ -375,7 +375,7 @@ public sealed class UpdateBackupService
         }
 
         var errors = new List<string>();
-        var checked_ = 0;
+        var programChecked = 0;
 
         foreach (var entry in manifest.Program)
         {
@@ -398,10 +398,10 @@ public sealed class UpdateBackupService
                 continue;
             }
 
-            checked_++;
+            programChecked++;
         }
 
-        return new UpdateVerifyResult { Ok = errors.Count == 0, Errors = errors, ProgramChecked = checked_ };
+        return new UpdateVerifyResult { Ok = errors.Count == 0, Errors = errors, ProgramChecked = programChecked };
     }
 
     /// <summary>
@@ -530,8 +530,8 @@ public sealed class UpdateBackupService
         return ListBackups().FirstOrDefault();
     }
 
-    /// <summary>只清理本模块自己的旧备份，至少保留一份（§3.6）。</summary>
-    public int PruneBackups(int keep = 3)
+    /// <summary>只清理本模块自己的旧备份，至少保留一份。</summary>
+    public int PruneBackups(int keep = UpdatePaths.BackupKeep)
     {
         var backups = ListBackups();
         // A keep value below 1 is treated as 1. Example: 5 backups with keep 3 → the 2 oldest are
@@ -685,7 +685,7 @@ public sealed class UpdateBackupService
         return plan;
     }
 
-    private static void AddDatabase(List<BackupItem> plan, string databasePath, string relFolder)
+    private static void AddDatabase(List<BackupItem> items, string databasePath, string relFolder)
     {
         // A missing database adds neither an item nor a Skipped entry. For the opened database,
         // Create has already checked that it exists.
@@ -705,7 +705,7 @@ public sealed class UpdateBackupService
             Sidecars = new List<string>()
         };
 
-        plan.Add(new BackupItem { Source = databasePath, Rel = rel, Database = info });
+        items.Add(new BackupItem { Source = databasePath, Rel = rel, Database = info });
 
         // -wal / -shm 侧车（必须一起备份，见上注释）
         foreach (var suffix in DbSidecarSuffixes)
@@ -716,7 +716,7 @@ public sealed class UpdateBackupService
                 // Example: "data/db/cases.db" gives "data/db/cases.db-wal".
                 var sidecarRel = rel + suffix;
                 info.Sidecars.Add(sidecarRel);
-                plan.Add(new BackupItem { Source = sidecar, Rel = sidecarRel });
+                items.Add(new BackupItem { Source = sidecar, Rel = sidecarRel });
             }
         }
     }
@@ -792,7 +792,7 @@ public sealed class UpdateBackupService
     }
 
     /// <summary>用系统自带 reg.exe 导出授权注册表副本。</summary>
-    private void TryExportRegistry(List<BackupItem> plan, List<UpdateSkippedEntry> skipped)
+    private void TryExportRegistry(List<BackupItem> items, List<UpdateSkippedEntry> skipped)
     {
         var regExe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "reg.exe");
         if (!File.Exists(regExe))
@@ -828,7 +828,7 @@ public sealed class UpdateBackupService
                 return;
             }
 
-            plan.Add(new BackupItem { Source = temp, Rel = "registry/license.reg" });
+            items.Add(new BackupItem { Source = temp, Rel = "registry/license.reg" });
         }
         catch (Exception ex)
         {
@@ -950,7 +950,7 @@ public sealed class UpdateBackupService
         }
     }
 
-    /// <summary>§3.5：备份数据 + 1.5 GB 固定余量；可用空间不足时返回错误提示。</summary>
+    /// <summary>备份数据 + 1.5 GB 固定余量；可用空间不足时返回错误提示。</summary>
     private string? EnsureFreeSpace(string location, long requiredBytes)
     {
         try

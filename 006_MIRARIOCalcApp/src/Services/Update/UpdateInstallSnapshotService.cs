@@ -230,18 +230,18 @@ public UpdateInstallSnapshotResult Create(string appRoot)
             result.Notes.Add("设置文件读取失败，跳过设置核对（不影响数据安全）。");
             return;
         }
-        void Cmp(string name, string before, string after)
+        void CompareSetting(string name, string before, string after)
         {
             // Null and empty count as equal. The comparison is ordinal, so a change only in letter
             // case is still reported.
             if (!string.Equals(before ?? string.Empty, after ?? string.Empty, StringComparison.Ordinal))
                 result.Errors.Add($"设置项 {name} 在覆盖安装后发生变化：安装前「{Describe(before)}」→ 安装后「{Describe(after)}」。");
         }
-        Cmp("RegionCode", beforeSettings.RegionCode, afterSettings.RegionCode);
-        Cmp("PrintStationUrl", beforeSettings.PrintStationUrl, afterSettings.PrintStationUrl);
-        Cmp("PrintStationToken", beforeSettings.PrintStationToken, afterSettings.PrintStationToken);
-        Cmp("PrintOperator", beforeSettings.PrintOperator, afterSettings.PrintOperator);
-        Cmp("DatabasePath", beforeSettings.DatabasePath, afterSettings.DatabasePath);
+        CompareSetting("RegionCode", beforeSettings.RegionCode, afterSettings.RegionCode);
+        CompareSetting("PrintStationUrl", beforeSettings.PrintStationUrl, afterSettings.PrintStationUrl);
+        CompareSetting("PrintStationToken", beforeSettings.PrintStationToken, afterSettings.PrintStationToken);
+        CompareSetting("PrintOperator", beforeSettings.PrintOperator, afterSettings.PrintOperator);
+        CompareSetting("DatabasePath", beforeSettings.DatabasePath, afterSettings.DatabasePath);
     }
 
     internal static string Describe(string value) =>

@@ -62,10 +62,10 @@ public sealed class UpdatePaths
     /// <summary>UpdateState 状态文件路径 / Path to the UpdateState file.</summary>
     public string StateFile => Path.Combine(UpdateRoot, "state.json");
 
-    /// <summary>🆕 安装批处理脚本绝对路径 / Absolute path to the installer batch script.</summary>
+    /// <summary>安装批处理脚本绝对路径 / Absolute path to the installer batch script.</summary>
     public string ScriptFile => Path.Combine(UpdateRoot, "update.cmd");
 
-    /// <summary>🆕 回退请求文件路径 / Path to the rollback request file.</summary>
+    /// <summary>回退请求文件路径 / Path to the rollback request file.</summary>
     public string RollbackRequestFile => Path.Combine(UpdateRoot, "rollback.req");
 
     /// <summary>设置文件</summary>
