@@ -158,7 +158,7 @@ public static class PeopleMediationRecord
         AppendQuestion(sb, parties, "调解员：当事人对调解员和记录员是否申请回避？", "不申请。");
         AppendQuestion(sb, parties, "调解员：当事人对交通事故发生的事实和责任认定有无异议？", "无异议。");
 
-        // Only item markers strictly between 0 and 19 with a nonzero value are counted.
+        // Only item markers from 1 to 19 with a nonzero value are counted.
         // BuildItemsSection uses the same filter, so the per-party totals match the items listed.
         var (sums, total) = SumItems(parties);
         // The whole damages exchange appears only when the grand total is positive. Negative
