@@ -125,17 +125,23 @@ public static class MediationStore
         }
         try
         {
-            var path = CasePath(caseId);
-            // A corrupt or unreadable file is treated as absent here. EnsureCase reads it again,
-            // so the error reaches its caller instead of a fresh number overwriting the file.
-            return File.Exists(path)
-                ? JsonSerializer.Deserialize(File.ReadAllText(path, Encoding.UTF8), AppJsonContext.Default.MediationCaseSettings)
-                : null;
+            // A corrupt or unreadable file is treated as absent here. EnsureCase reads through
+            // LoadCase, so there the error reaches its caller instead of a fresh number
+            // overwriting the file.
+            return LoadCase(caseId);
         }
         catch
         {
             return null;
         }
+    }
+
+    private static MediationCaseSettings? LoadCase(string caseId)
+    {
+        var path = CasePath(caseId);
+        return File.Exists(path)
+            ? JsonSerializer.Deserialize(File.ReadAllText(path, Encoding.UTF8), AppJsonContext.Default.MediationCaseSettings)
+            : null;
     }
 
     public static void SaveCase(string caseId, MediationCaseSettings settings)
@@ -156,12 +162,7 @@ public static class MediationStore
     {
         // A record without a number still keeps its other fields. Only the missing number is
         // filled in.
-        MediationCaseSettings? existing = TryLoadCase(caseId);
-        if (existing is null && !string.IsNullOrWhiteSpace(caseId) && File.Exists(CasePath(caseId)))
-        {
-            existing = JsonSerializer.Deserialize(
-                File.ReadAllText(CasePath(caseId), Encoding.UTF8), AppJsonContext.Default.MediationCaseSettings);
-        }
+        MediationCaseSettings? existing = string.IsNullOrWhiteSpace(caseId) ? null : LoadCase(caseId);
         if (existing is not null && !string.IsNullOrWhiteSpace(existing.Number))
         {
             return existing;
