@@ -58,14 +58,21 @@ internal static class DocWindows
 
 public class MediationWindowTests
 {
-    internal static async Task<(PeopleMediationWindow Window, MediationWindowViewModel Vm, CaseEditorViewModel Case)> OpenAsync(string database)
+    /// <summary>The agreement window on a case, once its first document is rendered.</summary>
+    private static async Task<(PeopleMediationWindow Window, MediationWindowViewModel Vm)> ShowAsync(CaseEditorViewModel caseVm)
     {
-        var caseVm = await DocWindows.CalculatedCaseAsync(database);
         var window = new PeopleMediationWindow();
         window.Initialize(caseVm);
         window.Show();
         var vm = (MediationWindowViewModel)window.DataContext!;
         await MainUi.UntilAsync(() => vm.Document is not null && !vm.IsInitializing);
+        return (window, vm);
+    }
+
+    internal static async Task<(PeopleMediationWindow Window, MediationWindowViewModel Vm, CaseEditorViewModel Case)> OpenAsync(string database)
+    {
+        var caseVm = await DocWindows.CalculatedCaseAsync(database);
+        var (window, vm) = await ShowAsync(caseVm);
         Assert.False(vm.HasInitError, vm.InitErrorText);
         var party = (PartyEditorViewModel)window.FindControl<PartyEditorSection>("PartyEditor")!.DataContext!;
         DocWindows.Fill(party, "contact", "1380000000");
@@ -120,11 +127,7 @@ public class MediationWindowTests
         vm.FactsText = "手写的纠纷事实。";
         Assert.True(vm.Generate(out message) is not null, message);
         window.Close();
-        var reopened = new PeopleMediationWindow();
-        reopened.Initialize(caseVm);
-        reopened.Show();
-        var reopenedVm = (MediationWindowViewModel)reopened.DataContext!;
-        await MainUi.UntilAsync(() => reopenedVm.Document is not null && !reopenedVm.IsInitializing);
+        var (reopened, reopenedVm) = await ShowAsync(caseVm);
         Assert.True(reopenedVm.IsFactsEdited);
         Assert.Contains("手写的纠纷事实。", reopenedVm.Document!.PlainText);
         reopened.Close();
