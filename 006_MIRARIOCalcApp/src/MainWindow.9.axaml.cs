@@ -155,7 +155,6 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             ratioToggle.Bind(TextBlock.ForegroundProperty, ratioToggle.GetResourceObservable("PrimaryBrush"));
-            ratioToggle.PointerPressed += owner.OnAnonymousName;
             ratioRow.Children.Add(ratioToggle);
 
             // The chip group and the self-only box share this panel so they stay to the right of
@@ -199,7 +198,7 @@ public partial class MainWindow : Window
             // Visibility and the checked state both read A.SelfOnlyInjury, so the box appears and
             // toggles from the same object.
             selfOnlyBox.Bind(Visual.IsVisibleProperty, new Binding("A.SelfOnlyInjury.IsOptionVisible"));
-            selfOnlyBox.Bind(ToggleButton.IsCheckedProperty, new Binding("A.SelfOnlyInjury") { Mode = BindingMode.TwoWay });
+            selfOnlyBox.Bind(ToggleButton.IsCheckedProperty, new Binding("A.SelfOnlyInjury.IsChecked") { Mode = BindingMode.TwoWay });
             ToolTip.SetTip(selfOnlyBox, "例如摩托车乘车人未戴安全头盔，导致本人头部受伤。\n勾选后该比例只抵扣本人损失，不参与「合计 100%」校验。");
             extraRatioOptions.Children.Add(selfOnlyBox);
 
